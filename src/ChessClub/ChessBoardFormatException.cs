@@ -1,0 +1,11 @@
+using System;
+
+namespace ChessClub
+{
+	public class ChessBoardFormatException : Exception
+	{
+		public ChessBoardFormatException ()
+		{
+		}
+	}
+}
