@@ -113,7 +113,7 @@ namespace ChessClub
 		{
 			get
 			{
-				return Speed == ChessGameSpeed.Bullet || Speed == ChessGameSpeed.UltraBullet || Speed == ChessGameSpeed.ThreeMinute;
+				return Speed == ChessGameSpeed.Bullet || Speed == ChessGameSpeed.ThreeMinute;
 			}
 		}
 

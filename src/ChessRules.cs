@@ -1,7 +1,6 @@
 using System.Text;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Storage;
 
 namespace ChessClub
 {
@@ -147,7 +146,7 @@ namespace ChessClub
 					outString.Append(Chess.RankToChar(move.y2));
 
 					// Add in a promotion indication if one is present.
-					if (move.Promotion != ChessPieceType.Nothing)
+					if (move.Promotion != ChessPieceType.None)
 					{
 						outString.Append('=');
 						outString.Append(Chess.PieceToChar(move.Promotion));

@@ -11,7 +11,6 @@ using Microsoft.Xna.Framework.Media;
 
 using Microsoft.Phone.Tasks;
 
-using TaldaZa.Annotate;
 using TaldaZa.Animation;
 
 namespace ChessClub

@@ -303,7 +303,7 @@ namespace ChessClub
         {
             int gameID = PopInt();
             bool blackAtBottom = PopBool();
-            Server.OnEventFlipGame(gameID, blackAtBottom ? FlipState.BlackAtBottom : FlipState.WhiteAtBottom);
+            Server.OnEventFlipGame(gameID, blackAtBottom ? FlipState.BlackOnBottom : FlipState.WhiteOnBottom);
         }
 
         /// <summary>
@@ -426,7 +426,7 @@ namespace ChessClub
             int whisperCode = PopInt();
             if (Server.ActiveGame != null)
                 Server.OnEventGameText(Server.ActiveGame != null ? Server.ActiveGame.GameID : 0,
-                    whisperCode == 4 ? Server.GameTextType.Tell : Server.GameTextType.Whisper,
+                    whisperCode == 4 ? Server.GameTextType.PersonalTell : Server.GameTextType.Whisper,
                     by, text);
         }
 

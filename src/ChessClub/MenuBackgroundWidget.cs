@@ -176,7 +176,7 @@ namespace ChessClub
 			{
 				for (int iFile = 0;iFile < 8;iFile++)
 				{
-					if (board.Squares[iFile, iRank].Piece != ChessPieceType.Empty)
+					if (board.Squares[iFile, iRank].Piece != ChessPieceType.None)
 					{
 						_pieces[iFile, iRank] = new MenuPieceWidget(App, this, this.Depth - 1, board.Squares[iFile, iRank].Piece, board.Squares[iFile, iRank].Player);
 						_pieces[iFile, iRank].Position = GetSquareRectangle(iFile, iRank);

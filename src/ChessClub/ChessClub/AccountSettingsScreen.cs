@@ -42,12 +42,12 @@ namespace ChessClub {
 
             Widgets.AddLast(_backgroundWidget = new MenuBackgroundWidget(App, this, DepthBackground, App.Resources, App.Preferences));
 
-            Widgets.AddLast(_titleWidget    = new ButtonWidget(this, DepthButtons));
-            Widgets.AddLast(_serverWidget   = new ButtonWidget(this, DepthButtons));
-            Widgets.AddLast(_loginWidget    = new ButtonWidget(this, DepthButtons));
-            Widgets.AddLast(_passwordWidget = new ButtonWidget(this, DepthButtons));
-            Widgets.AddLast(_idleWidget     = new ButtonWidget(this, DepthButtons));
-            Widgets.AddLast(_audioWidget    = new ButtonWidget(this, DepthButtons));
+            Widgets.AddLast(_titleWidget    = new ButtonWidget(this, DepthButtons, null));
+            Widgets.AddLast(_serverWidget   = new ButtonWidget(this, DepthButtons, null));
+            Widgets.AddLast(_loginWidget    = new ButtonWidget(this, DepthButtons, null));
+            Widgets.AddLast(_passwordWidget = new ButtonWidget(this, DepthButtons, null));
+            Widgets.AddLast(_idleWidget     = new ButtonWidget(this, DepthButtons, null));
+            Widgets.AddLast(_audioWidget    = new ButtonWidget(this, DepthButtons, null));
 
             _serverWidget.OnClick += new ButtonWidgetOnClick(onClickServer);
             _serverWidget.OnHold  += new ButtonWidgetOnHold(onHoldServer);

@@ -7,7 +7,7 @@ namespace ChessClub
 	public abstract class Server : GameComponent
 	{
 		public const int LoginTimeoutInSeconds = 20;
-		public enum GameTextType { Whisper, Kibitz, PersonalTell, Shout, System }
+		public enum GameTextType { Whisper, Kibitz, KibitzTourney, PersonalTell, Shout, System }
 		public enum LoginStatus { Disconnected, Connecting, LoginPrompt, ServerIdentity, ServerVerify, PasswordPrompt, CommandPrompt, Configure, Ready, LoginFail, PasswordFail }
 		public readonly Guid Client = Guid.NewGuid();
 		public LoginStatus Status;

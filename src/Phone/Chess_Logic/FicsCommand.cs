@@ -270,13 +270,13 @@ namespace ChessClub
 
             bool whiteWon = (resultWord == "1-0");
             bool blackWon = (resultWord == "0-1");
-            ChessResult result = whiteWon ? ChessResult.WhiteCheckmating :
-                (blackWon ? ChessResult.BlackCheckmating : ChessResult.DrawAgree);
+            ChessResult result = whiteWon ? ChessResult.WhiteWins :
+                (blackWon ? ChessResult.BlackWins : ChessResult.DrawAgree);
 
             if (reason == "checkmated")
-                result = (whiteWon ? ChessResult.WhiteCheckmating : ChessResult.BlackCheckmating);
+                result = (whiteWon ? ChessResult.WhiteWins : ChessResult.BlackWins);
             else if (reason == "forfeits on time")
-                result = (whiteWon ? ChessResult.WhiteOnTime : ChessResult.BlackOnTime);
+                result = (whiteWon ? ChessResult.BlackNoTime : ChessResult.WhiteNoTime);
             else if (reason == "resigns")
                 result = (whiteWon ? ChessResult.WhiteResigns : ChessResult.BlackResigns);
             else if (Misc.LineBegins(reason, "ran out of time and"))
@@ -284,7 +284,7 @@ namespace ChessClub
             else if (reason == "drawn by repetition")
                 result = ChessResult.DrawRepeat;
             else if (reason == "forfeits by disconnection")
-                result = (whiteWon ? ChessResult.WhiteForfeitsDisconnection : ChessResult.BlackForfeitsDisconnection);
+                result = (whiteWon ? ChessResult.BlackDisconnect : ChessResult.WhiteDisconnect);
             else if (reason == "player has mating material")
                 result = ChessResult.DrawMaterial;
             else if (reason == "drawn by mutual agreement")

@@ -316,7 +316,7 @@ namespace ChessClub
                     _topPlayerWidget.Set(ChessPlayer.None, null);
                     _bottomPlayerWidget.Set(ChessPlayer.None, null);
                 }
-                else if (Viewing.Flip == FlipState.BlackOnTop)
+                else if (Viewing.Flip == FlipState.WhiteOnBottom)
                 {
                     _topPlayerWidget.Set(ChessPlayer.Black, Viewing.BlackPlayer);
                     _bottomPlayerWidget.Set(ChessPlayer.White, Viewing.WhitePlayer);
@@ -362,8 +362,8 @@ namespace ChessClub
                 else
                 {
                     var atLivePoint = Viewing.EventsPlayed == Viewing.Events.Count;
-                    var whiteWidget = Viewing.Flip == FlipState.BlackOnTop ? _bottomClockWidget : _topClockWidget;
-                    var blackWidget = Viewing.Flip == FlipState.BlackOnTop ? _topClockWidget : _bottomClockWidget;
+                    var whiteWidget = Viewing.Flip == FlipState.WhiteOnBottom ? _bottomClockWidget : _topClockWidget;
+                    var blackWidget = Viewing.Flip == FlipState.WhiteOnBottom ? _topClockWidget : _bottomClockWidget;
                     if (atLivePoint && Viewing.ViewingPlayer == ChessPlayer.Black)
                     {
                         blackWidget.SetRunning(Viewing.ViewingClock.TimeBlack, ScreenManager.Now - Viewing.ClockSetTime);
@@ -714,7 +714,7 @@ namespace ChessClub
                             removeWidget.QueueAction(new DepthWidgetAction(start, removeWidget, DepthBoardPieces + 1));
                             removeWidget.QueueAction(new RemoveWidgetAction(_animationDone.Subtract(captureTime), removeWidget));
                         }
-                        if (move.Promotion != ChessPieceType.Empty)
+                        if (move.Promotion != ChessPieceType.None)
                         {
                             startWidget.QueueAction(new PromotePieceAction(_animationDone.Subtract(captureTime), startWidget, move.Promotion));
                         }
@@ -739,7 +739,7 @@ namespace ChessClub
             if (_boardWidget != null) // not initialized yet, otherwise
             {
                 var board = Viewing != null ? Viewing.ViewingBoard : _defaultBoard;
-                var flip = Viewing != null ? Viewing.Flip : FlipState.BlackOnTop;
+                var flip = Viewing != null ? Viewing.Flip : FlipState.WhiteOnBottom;
                 for (int iy = 0; iy < 8; iy += 1)
                 {
                     for (int ix = 0; ix < 8; ix += 1)

@@ -11,8 +11,6 @@ using TaldaZa.Input;
 
 namespace ChessClub
 {
-	public delegate void OnResignDelegate();
-
 	public class ResignScreen : Screen
 	{
 		public const int DepthWidgets = 20;

@@ -9,9 +9,6 @@ using TaldaZa.Input;
 
 namespace TaldaZa.Animation
 {
-	public delegate void ButtonWidgetOnPress();
-	public delegate void ButtonWidgetOnClick();
-	public delegate void ButtonWidgetOnHold();
 	public class ButtonWidget : Widget
 	{
 		public event ButtonWidgetOnPress OnPress;
