@@ -1,6 +1,8 @@
 using System;
+using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Input.Touch;
 
 namespace ChessClub
@@ -32,6 +34,7 @@ namespace ChessClub
 			graphics.IsFullScreen = false;
 			graphics.ApplyChanges();
 			TouchPanel.EnableMouseTouchPoint = true;
+			game.Components.Add(new MouseFinger(game));
 			game.Window.AllowUserResizing = true;
 			game.Window.ClientSizeChanged += (sender, e) =>
 			{
@@ -43,6 +46,42 @@ namespace ChessClub
 					graphics.ApplyChanges();
 				}
 			};
+		}
+	}
+
+	/// <summary>
+	/// The finger. The phone handed each touch to the touch panel; MonoGame's desktop window does not hand it the mouse,
+	/// so this does, as a mouse touch point, before the program reads the panel.
+	/// </summary>
+	public class MouseFinger : GameComponent
+	{
+		static readonly MethodInfo addEvent = typeof(TouchPanel).GetMethod("AddEvent", BindingFlags.NonPublic | BindingFlags.Static, null,
+			new[] { typeof(int), typeof(TouchLocationState), typeof(Vector2), typeof(bool) }, null);
+		bool _down;
+		Point _last;
+
+		public MouseFinger(Game game) : base(game)
+		{
+			UpdateOrder = -1;
+		}
+
+		public override void Update(GameTime gameTime)
+		{
+			var mouse = Mouse.GetState();
+			bool down = mouse.LeftButton == ButtonState.Pressed;
+			if (down && !_down)
+				touch(TouchLocationState.Pressed, mouse.Position);
+			else if (down && mouse.Position != _last)
+				touch(TouchLocationState.Moved, mouse.Position);
+			else if (!down && _down)
+				touch(TouchLocationState.Released, mouse.Position);
+			_down = down;
+			_last = mouse.Position;
+		}
+
+		static void touch(TouchLocationState state, Point position)
+		{
+			addEvent.Invoke(null, new object[] { 0, state, position.ToVector2(), true });
 		}
 	}
 }
