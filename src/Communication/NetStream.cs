@@ -181,7 +181,7 @@ namespace ChessClub
 						SocketAsyncEventArgs args = new SocketAsyncEventArgs ();
 						args.SetBuffer (_receiveBuffer, 0, _receiveBuffer.Length);
 						args.Completed += new EventHandler<SocketAsyncEventArgs> (onDataReceived);
-						_socket.ReceiveAsync (args);
+						if (!_socket.ReceiveAsync (args)) onDataReceived (_socket, args);
 					}
 				}
 			}
@@ -193,6 +193,8 @@ namespace ChessClub
 		{
 			lock (_lock)
 			{
+				// -- a connect begun for an earlier socket (the server changed meanwhile) says nothing about this one
+				if (sender != _socket) return;
 				// -- reject the connection if the socket did not say it completed successfully
 				if (e.SocketError != SocketError.Success)
 				{

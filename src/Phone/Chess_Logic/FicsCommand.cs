@@ -278,7 +278,7 @@ namespace ChessClub
             else if (reason == "forfeits on time")
                 result = (whiteWon ? ChessResult.BlackNoTime : ChessResult.WhiteNoTime);
             else if (reason == "resigns")
-                result = (whiteWon ? ChessResult.WhiteResigns : ChessResult.BlackResigns);
+                result = (whiteWon ? ChessResult.BlackResigns : ChessResult.WhiteResigns);
             else if (Misc.LineBegins(reason, "ran out of time and"))
                 result = ChessResult.DrawTimeMaterial;
             else if (reason == "drawn by repetition")
@@ -291,7 +291,7 @@ namespace ChessClub
                 result = ChessResult.DrawAgree;
             else if (Misc.LineBegins(reason, "aborted"))
                 result = ChessResult.Aborted;
-            else if (Misc.LineBegins(reason, "lost connection; game adjourned"))
+            else if (Misc.LineContains(reason, "adjourned"))
                 result = ChessResult.Adjourned;
             else if (reason == "drawn by stalemate")
                 result = ChessResult.Stalemate;
