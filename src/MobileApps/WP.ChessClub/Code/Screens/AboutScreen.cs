@@ -80,7 +80,7 @@ namespace ChessClub
 
 					touch.Handler = null;
 				}
-				else if (touch.State == Microsoft.Xna.Framework.Input.Touch.TouchLocationState.Moved)
+				else if (touch.State == Microsoft.Xna.Framework.Input.Touch.TouchLocationState.Released)
 				{
 					ScreenManager.FadeOutPopup();
 					touch.Handler = null;

@@ -72,7 +72,7 @@ namespace TaldaZa.Animation
 					if (OnPress != null)
 						OnPress();
 				}
-				else if (touch.State == TouchLocationState.Moved)
+				else if (touch.State == TouchLocationState.Released)
 				{
 					touchEffect = null;
 					if (OnClick != null)
