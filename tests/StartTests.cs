@@ -1,3 +1,7 @@
+using System.Linq;
+using Microsoft.Xna.Framework;
+using Microsoft.Phone.Shell;
+using Microsoft.Xna.Framework.Graphics;
 using TaldaZa.Animation;
 using Xunit;
 
@@ -6,12 +10,67 @@ namespace ChessClub.Tests
 	public class StartTests
 	{
 		[Fact]
-		public void StartShowsTheMainMenu()
+		public void StartShowsTheMainMenuWithItsTexts()
 		{
 			using (var game = Harness.Start())
 			{
 				game.Frames(5);
 				Assert.Same(game.MainMenuScreen, game.ScreenManager.Primary);
+				Assert.Equal(new Point(480, 800), new Point(game.GraphicsDevice.PresentationParameters.BackBufferWidth, game.GraphicsDevice.PresentationParameters.BackBufferHeight));
+				Assert.Equal(DisplayOrientation.Portrait, Configuration.Orientation);
+
+				var buttons = game.MainMenuScreen.Widgets.OfType<ButtonWidget>().ToList();
+				var expected = new[] { Strings.MainMenuTitle, Strings.MainMenuButtonPlay1, Strings.MainMenuButtonWatch1, Strings.MainMenuButtonLecture1,
+					Strings.MainMenuButtonPuzzle1, Strings.MainMenuButtonEndgame1, Strings.MainMenuButtonAccount1 };
+				Assert.Equal(expected.Length, buttons.Count);
+
+				// -- what is on screen: each button's first line is its string, and its text is drawn inside it
+				var pixels = new Color[480 * 800];
+				game.GraphicsDevice.GetBackBufferData(pixels);
+				for (int i = 0; i < buttons.Count; i++)
+				{
+					var font = i == 0 ? game.Resources.TitleFont : game.Resources.MajorFont;
+					int width = (int)font.MeasureString(expected[i]).X;
+					Assert.InRange(buttons[i].Line1.Width, width - 2, width + 2);
+					var box = buttons[i].Position;
+					int bright = 0;
+					for (int y = box.Top; y < box.Bottom; y++)
+						for (int x = box.Left; x < box.Right; x++)
+							if (pixels[y * 480 + x].R > 200)
+								bright++;
+					Assert.True(bright > 50, expected[i] + " is not drawn");
+				}
+			}
+		}
+
+		[Fact]
+		public void AWindowWiderThanTallIsThePhoneTurned()
+		{
+			using (var game = Harness.Start())
+			{
+				game.GraphicsDeviceManager.PreferredBackBufferWidth = 800;
+				game.GraphicsDeviceManager.PreferredBackBufferHeight = 480;
+				game.GraphicsDeviceManager.ApplyChanges();
+				game.Frames(3);
+				Assert.Equal(DisplayOrientation.LandscapeLeft, Configuration.Orientation);
+				Assert.Equal(800, Configuration.ScreenWidth);
+				var buttons = game.MainMenuScreen.Widgets.OfType<ButtonWidget>().ToList();
+				Assert.True(buttons[4].Position.X > buttons[1].Position.Right - 5, "Puzzle stands in a second column beside Play");
+			}
+		}
+
+		[Fact]
+		public void TheGameScreenKeepsThePhoneUnlockedWhenAsked()
+		{
+			using (var game = Harness.Start())
+			{
+				game.Preferences.PreventLockScreen = true;
+				game.OnMainMenuClickLecture();
+				game.FramesUntil(() => game.ScreenManager.Primary == game.GameScreen && !game.ScreenManager.IsInTransition);
+				Assert.Equal(IdleDetectionMode.Disabled, PhoneApplicationService.Current.UserIdleDetectionMode);
+				game.OnGameScreenClickBack();
+				game.FramesUntil(() => game.ScreenManager.Primary == game.MainMenuScreen && !game.ScreenManager.IsInTransition);
+				Assert.Equal(IdleDetectionMode.Enabled, PhoneApplicationService.Current.UserIdleDetectionMode);
 			}
 		}
 	}
