@@ -7,8 +7,13 @@ namespace ChessClub.Tests
 	/// <summary>
 	/// FicsCracker and FicsCommand on FICS lines, fed to a FicsServer of the running program.
 	/// </summary>
-	public class FicsCrackerTests
+	public class FicsCrackerTests : System.IDisposable
 	{
+		public void Dispose()
+		{
+			FicsGoalTests.ForgetSlideSpriteBatch();
+		}
+
 		class Feed : NetStream
 		{
 			public Feed(ChessClub game) : base(game) { }
@@ -22,6 +27,7 @@ namespace ChessClub.Tests
 		static FicsServer Fics(ChessClub game, Server.LoginStatus status)
 		{
 			game.Preferences.ShowChat = true;
+			game.Preferences.PlaySounds = false;
 			return new FicsServer(game) { Status = status };
 		}
 
@@ -115,14 +121,14 @@ namespace ChessClub.Tests
 				Assert.Contains(watched.Events, e => e.Sender == "puzzlebot" && e.Text == "White to move and mate in one.");
 
 				Lines(fics, game, "Finger of alice:\n\n             rating     RD      win    loss    draw   total   best\n",
-					"Wild          1200    0.0       1       2       3       6   1250 (01-Jan-2011)\n",
-					"Blitz         1520    0.0      12       8       3      23   1601 (12-Mar-2011)\n");
+					"Wild          1200    0.0       1       2       3       6   1250 01-Jan-2011\n",
+					"Blitz         1520    0.0      12       8       3      23   1601 12-Mar-2011\n");
 				fics.PurgeRatings();
 				Assert.True(fics.Cracker.IsReadingFinger);
 				Lines(fics, game, "\nfics% ");
 				Assert.False(fics.Cracker.IsReadingFinger);
 				Assert.Equal(new[] { "Blitz", "Wild" }, fics.Ratings.Select(r => r.Category));
-				Assert.Equal("(12-Mar-2011)", fics.Ratings[0].BestDate);
+				Assert.Equal("12-Mar-2011", fics.Ratings[0].BestDate);
 				fics.PurgeRatings();
 				Assert.Null(fics.Ratings);
 			}

@@ -392,7 +392,7 @@ namespace ChessServer
 			line("");
 			line("             rating     RD      win    loss    draw   total   best");
 			foreach (Rating r in account.Ratings)
-				line(string.Format("{0,-12} {1,6}  {2,7}  {3,6}  {4,6}  {5,6}  {6,6}  {7,5} ({8})", r.Category, r.Value, "0.0", r.Win, r.Loss, r.Draw, r.Win + r.Loss + r.Draw, r.Best, r.BestDate));
+				line(string.Format("{0,-12} {1,6}  {2,7}  {3,6}  {4,6}  {5,6}  {6,6}  {7,5} {8}", r.Category, r.Value, "0.0", r.Win, r.Loss, r.Draw, r.Win + r.Loss + r.Draw, r.Best, r.BestDate));
 			line("");
 		}
 
