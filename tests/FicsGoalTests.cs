@@ -258,8 +258,8 @@ namespace ChessClub.Tests
 			{
 				game.Preferences.EndgamePractice = EndgameType.KQk;
 				game.Transition(Goal.Endgame);
-				game.FramesUntil(() => game.Server.IsPlaying);
-				var ending = game.Server.ActiveGame;
+				game.FramesUntil(() => game.Server.VisibleGame != null && game.Server.VisibleGame.Relationship == GameRelationship.Editing);
+				var ending = game.Server.VisibleGame;
 				game.Server.CommandSendMove(Move("b1b2"));
 				game.FramesUntil(() => ending.CurrentHalfmoveCount == 2);
 				Assert.Equal(TapAction.TakebackEndgame, game.GameScreen.TapAction);
@@ -269,10 +269,10 @@ namespace ChessClub.Tests
 				game.FramesUntil(() => ending.CurrentHalfmoveCount == 2);
 				game.Server.CommandSendMove(Move("b7g7"));
 				game.FramesUntil(() => game.Server.IsGoalFinished);
-				Assert.Equal(ChessResult.WhiteWins, ending.Result);
+				Assert.Contains(ending.Events, e => e.Text == Strings.FinishedEndgameSuccess);
 				Assert.Equal(TapAction.RestartEndgame, game.GameScreen.TapAction);
 				game.Server.Goal = Goal.Endgame;
-				game.FramesUntil(() => game.Server.IsPlaying && game.Server.ActiveGame.GameID != ending.GameID);
+				game.FramesUntil(() => game.Server.VisibleGame != null && game.Server.VisibleGame.GameID != ending.GameID);
 			}
 			server.Stop();
 		}

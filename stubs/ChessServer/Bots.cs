@@ -199,13 +199,15 @@ namespace ChessServer
 	}
 
 	/// <summary>
-	/// Plays an ending (by the client's EndgameType names) with the black pieces against its user, defending with legal
-	/// moves; "back" takes back the user's last move.
+	/// Sets up an ending (by the client's EndgameType names) as a game its user examines with the white pieces, and defends
+	/// the black side with legal moves; says when the user mated, stalemated or can no longer mate. "back" takes back the
+	/// user's last move.
 	/// </summary>
 	public class EndgameBot : Bot
 	{
 		protected Dictionary<string, string> _endings = new Dictionary<string, string>();
 		protected Dictionary<Game, string> _playing = new Dictionary<Game, string>();
+		protected bool _moving;
 
 		public EndgameBot(Club club, List<string> endings) : base(club, "endgamebot")
 		{
@@ -216,7 +218,7 @@ namespace ChessServer
 		public override void Told(User from, string text)
 		{
 			string[] words = text.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-			Game game = from.Playing;
+			Game game = from.Examining;
 			if (words.Length > 0 && words[0] == "back")
 			{
 				if (game != null && _playing.ContainsKey(game))
@@ -228,15 +230,15 @@ namespace ChessServer
 				tell(from, "Type \"tell endgamebot play <ending>\" with one of: " + string.Join(", ", _endings.Keys) + ".");
 				return;
 			}
-			if (game != null && !_playing.ContainsKey(game))
+			if (from.Playing != null)
 			{
 				tell(from, "You are playing a game.");
 				return;
 			}
-			if (game != null)
-				Club.End(game, "*", "Game aborted by endgamebot");
 			Club.Unexamine(from);
-			game = new Game { White = from, Black = User, WhiteName = from.Name, BlackName = User.Name, Minutes = 30 };
+			game = new Game { Examined = true, WhiteName = from.Name, BlackName = User.Name };
+			game.Examiners.Add(from);
+			game.Examiners.Add(User);
 			_playing[game] = words[1];
 			Club.StartGame(game, Board.FromFen(_endings[words[1]]));
 			tell(from, "Hello from endgamebot. Mate my king; \"tell endgamebot back\" takes back your last move.");
@@ -244,13 +246,32 @@ namespace ChessServer
 
 		public override void Moved(Game game)
 		{
-			if (game.Over || game.Board.WhiteToMove)
+			string ending;
+			if (_moving || game.Board.WhiteToMove || !_playing.TryGetValue(game, out ending))
 				return;
+			User user = game.Examiners.First(u => u != User);
+			string again = "To play again type \"tell endgamebot play " + ending + "\".";
+			if (game.Board.LegalMoves().Count == 0 && game.Board.InCheck(false))
+			{
+				tell(user, "You mated in " + (game.Moves.Count + 1) / 2 + " moves.");
+				tell(user, again);
+				return;
+			}
+			if (game.Board.LegalMoves().Count == 0)
+			{
+				tell(user, "Stalemate. " + again);
+				return;
+			}
 			int moves = game.Moves.Count;
 			Club.Later(300, () =>
 			{
-				if (!game.Over && game.Moves.Count == moves)
-					Club.Apply(game, defend(game.Board));
+				if (!Club.Games.Contains(game) || game.Moves.Count != moves)
+					return;
+				_moving = true;
+				Club.Apply(game, defend(game.Board));
+				_moving = false;
+				if (!game.Board.CanMate(true))
+					tell(user, "Sorry, this position is drawn. " + again);
 			});
 		}
 
@@ -283,20 +304,7 @@ namespace ChessServer
 
 		public override void Ended(Game game)
 		{
-			string ending;
-			if (!_playing.TryGetValue(game, out ending))
-				return;
 			_playing.Remove(game);
-			string again = "To play again type \"tell endgamebot play " + ending + "\".";
-			if (game.Reason.EndsWith("checkmated") && game.Result == "1-0")
-			{
-				tell(game.White, "You mated in " + (game.Moves.Count + 1) / 2 + " moves.");
-				tell(game.White, again);
-			}
-			else if (game.Reason.Contains("stalemate"))
-				tell(game.White, "Stalemate. " + again);
-			else if (game.Result == "1/2-1/2")
-				tell(game.White, "Sorry, this position is drawn. " + again);
 		}
 	}
 }
