@@ -22,11 +22,6 @@ namespace ChessServer
 			Promotion = promotion;
 		}
 
-		public bool Same(Move other)
-		{
-			return other != null && From == other.From && To == other.To && Promotion == other.Promotion;
-		}
-
 		public static string Square(int sq)
 		{
 			return "" + (char)('a' + sq % 8) + (char)('1' + sq / 8);

@@ -21,7 +21,6 @@ namespace ChessServer
 		public virtual void Told(User from, string text) { }
 		public virtual void Moved(Game game) { }
 		public virtual void Ended(Game game) { }
-		public virtual void Offered(Game game, OfferKind kind) { }
 
 		protected void tell(User user, string text)
 		{

@@ -48,8 +48,6 @@ namespace ChessServer
 		public abstract void Offered(Game game, User from, OfferKind kind, int count);
 		public abstract void Text(TextKind kind, User from, Game game, string text);
 		public abstract void Challenged(Challenge challenge);
-		// a plain notice for the user
-		public abstract void Notice(string text);
 		// another login took this name
 		public abstract void Close();
 	}
@@ -65,8 +63,6 @@ namespace ChessServer
 		public List<Game> Observing = new List<Game>();
 		public string Following;
 		public User LastOpponent;
-
-		public bool IsGuest { get { return Account == null && Bot == null; } }
 	}
 
 	public class Seek
@@ -562,8 +558,6 @@ namespace ChessServer
 				game.Offers.Add(new Offer { From = user, Kind = kind, Count = count });
 				if (opponent.Seat != null)
 					opponent.Seat.Offered(game, user, kind, count);
-				if (opponent.Bot != null)
-					opponent.Bot.Offered(game, kind);
 				return "Offer sent to " + opponent.Name + ".";
 			}
 		}
@@ -615,15 +609,7 @@ namespace ChessServer
 				Backward(game, offer.Count);
 		}
 
-		/// <summary>
-		/// Ends a played game: the result line to everyone in it, then the bots.
-		/// </summary>
-		public void End(Game game, string result, string reason)
-		{
-			lock (this)
-				end(game, result, reason);
-		}
-
+		// ends a played game: the result line to everyone in it, then the bots
 		void end(Game game, string result, string reason)
 		{
 			if (game.Over)
