@@ -423,6 +423,12 @@ namespace ChessClub
 
 				switch (type)
 				{
+					case 0:
+						{
+							IccServer.OnEventWhoAmI(datagram.PopString());
+							break;
+						}
+
 					case 18:
 						{
 							datagram.ProcessStartedObserving();

@@ -1,0 +1,206 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace ChessClub.Tests
+{
+	/// <summary>
+	/// The ICC connection through the program: the timestamp handshake and cipher, the cracker's
+	/// splitting and command characters, and the datagrams, against a server played by the test.
+	/// </summary>
+	public class IccTests
+	{
+		// The server's side of one ICC connection, driven a step at a time between the program's frames.
+		class Wire : IDisposable
+		{
+			public ChessClub Game;
+			public Socket Socket;
+			public TimestampEncryptor SendCipher, ReceiveCipher;
+			public List<byte> Raw = new List<byte>();
+			List<byte> _pending = new List<byte>();
+			TcpListener _listener;
+			ServerType _oldType;
+			string _oldAddress;
+			bool _oldChat, _oldShout;
+
+			public Wire(ServerType type)
+			{
+				_listener = new TcpListener(IPAddress.Loopback, 0);
+				_listener.Start();
+				Game = Harness.Start();
+				_oldType = Game.Preferences.ServerType;
+				_oldAddress = Game.Preferences.ServerAddress;
+				_oldChat = Game.Preferences.ShowChat;
+				_oldShout = Game.Preferences.ShowShout;
+				Game.Preferences.ShowChat = Game.Preferences.ShowShout = true;
+				Game.Preferences.ServerType = type;
+				Game.Preferences.ServerAddress = "localhost:" + ((IPEndPoint)_listener.LocalEndpoint).Port;
+				Game.Preferences.Login = "alice";
+				Game.Preferences.Password = "secret";
+				Game.ReconstructServer();
+				Game.FramesUntil(() => _listener.Pending());
+				Socket = _listener.AcceptSocket();
+			}
+
+			public void Send(string text)
+			{
+				byte[] data = Encoding.Latin1.GetBytes(text);
+				if (SendCipher != null)
+					SendCipher.Encrypt(data);
+				Socket.Send(data);
+				Game.Frames(3);
+			}
+
+			public string ReadLine()
+			{
+				string line = null;
+				Game.FramesUntil(() =>
+				{
+					while (Socket.Available > 0)
+					{
+						byte[] data = new byte[Socket.Available];
+						Socket.Receive(data);
+						Raw.AddRange(data);
+						if (ReceiveCipher != null)
+							ReceiveCipher.Encrypt(data);
+						_pending.AddRange(data);
+					}
+					int end = _pending.IndexOf((byte)'\n');
+					if (end == -1)
+						return false;
+					line = Encoding.Latin1.GetString(_pending.GetRange(0, end).ToArray());
+					_pending.RemoveRange(0, end + 1);
+					return true;
+				});
+				return line;
+			}
+
+			// Reads past the lines that the program sends unasked, to the one that begins so, without its timestamp.
+			public string ReadLineBeginning(string begin)
+			{
+				string line;
+				while (!(line = Regex.Replace(ReadLine(), "^[0-9]+ ", "")).StartsWith(begin))
+				{
+				}
+				return line;
+			}
+
+			public void Dispose()
+			{
+				Game.Preferences.ServerType = _oldType;
+				Game.Preferences.ServerAddress = _oldAddress;
+				Game.Preferences.ShowChat = _oldChat;
+				Game.Preferences.ShowShout = _oldShout;
+				Socket.Close();
+				_listener.Stop();
+				Game.Dispose();
+			}
+
+			// The timestamp handshake and the login as the server sees them, to Ready.
+			public void Login(string password)
+			{
+				Send("Welcome.\r\nlogin: ");
+				string[] hello = ReadLine().Split(' ');
+				Assert.Equal("Timestamp-Client", hello[0]);
+				Assert.Equal(new ChessClubTimestampClientKey().KeyNumber.ToString(), hello[1]);
+				var clientKey = new TimestampKey(hello[2]);
+				var serverKey = new TimestampKey();
+				var fixedKey = new ChessClubTimestampClientKey();
+				Send("Timestamp-Server " + serverKey + "\n");
+				ReceiveCipher = new TimestampEncryptor(new TimestampKey(0u).encrypt(clientKey).encrypt(serverKey).encrypt(fixedKey));
+				Raw.Clear();
+				Assert.StartsWith("Quenby was here disk=", ReadLine());
+				Assert.DoesNotContain("Quenby", Encoding.Latin1.GetString(Raw.ToArray()));
+				SendCipher = new TimestampEncryptor(new TimestampKey(1u).encrypt(clientKey).encrypt(serverKey).encrypt(fixedKey));
+				Send("Quenby was here\n");
+				Assert.Matches("^[0-9]+ level2settings=" + IccDatagram.DatagramList + "$", ReadLine());
+				Assert.Matches("^[0-9]+ alice$", ReadLine());
+				Send("password: ");
+				if (ReadLine().EndsWith(" " + password))
+					Send("\x19(0 Alice {}\x19)\n");
+				else
+					Send("Invalid password.\nlogin: ");
+			}
+		}
+
+		[Fact]
+		public void TimestampLoginSplittingAndPings()
+		{
+			using (var wire = new Wire(ServerType.WCL))
+			{
+				Assert.Equal(ServerType.WCL, wire.Game.Server.ServerType);
+				wire.Login("secret");
+				wire.Game.FramesUntil(() => wire.Game.Server.Status == Server.LoginStatus.Ready);
+				Assert.Equal("Alice", wire.Game.Server.Identity);
+
+				// A datagram cut across two reads, plaintext around it, a ping and a board that follows.
+				wire.Send("some \x19(15 7 Alice bob 0 Blitz 1 5 0 0 0 1 {} 1500 1600 0 {} {} 0 0 0 0 0\x19");
+				wire.Send(")\r\ntext\n\x9C" + "4711\n\x9E\n");
+				Assert.Equal("\x9A" + "4711", wire.ReadLineBeginning("\x9A"));
+				Assert.Equal("\x9B", wire.ReadLine());
+				var game = wire.Game.Server.ActiveGame;
+				Assert.Equal(7, game.GameID);
+				Assert.Equal(GameRelationship.PlayingWhite, game.Relationship);
+				Assert.Equal(1600, game.BlackPlayer.Rating);
+			}
+		}
+
+		[Fact]
+		public void WrongPasswordFails()
+		{
+			using (var wire = new Wire(ServerType.ICC))
+			{
+				wire.Login("other");
+				wire.Game.FramesUntil(() => wire.Game.Server.Status == Server.LoginStatus.PasswordFail);
+			}
+		}
+
+		[Fact]
+		public void DatagramsDriveTheGame()
+		{
+			using (var wire = new Wire(ServerType.ICC))
+			{
+				wire.Login("secret");
+				wire.Game.FramesUntil(() => wire.Game.Server.Status == Server.LoginStatus.Ready);
+				var server = wire.Game.Server;
+				wire.Send("\x19(15 3 bob Alice 0 Blitz 1 5 0 0 0 1 {} 1600 1500 0 {} {} 0 0 0 0 0\x19)\n");
+				var game = server.ActiveGame;
+				Assert.Equal(GameRelationship.PlayingBlack, game.Relationship);
+				Assert.Equal(5, game.TimeControl.MinutesStart);
+
+				wire.Send("\x19(25 3 * {e4 e2e4 298} {e5 e7e5 299}\x19)\x19(24 3 Nf3 g1f3 0\x19)\x19(56 3 W 290500 0\x19)\n");
+				Assert.Equal(3, game.CurrentHalfmoveCount);
+				Assert.Equal(ChessPieceType.Knight, game.CurrentBoard.Squares[5, 2].Piece);
+				Assert.Equal(TimeSpan.FromMilliseconds(290500), game.CurrentClock.TimeWhite);
+				Assert.Equal(TimeSpan.FromSeconds(299), game.CurrentClock.TimeBlack);
+
+				wire.Send("\x19(21 3 1 0 0 0 0 0 0 0\x19)\n");
+				Assert.True(game.Offers.WhiteOffersDraw);
+				wire.Send("\x19(22 3 2\x19)\n");
+				Assert.Equal(1, game.CurrentHalfmoveCount);
+				wire.Send("\x19(39 3 1\x19)\n");
+				Assert.Equal(FlipState.BlackOnBottom, game.Flip);
+
+				wire.Send("\x19(26 3 bob {} 0 {good luck}\x19)\x19(31 dave {} {hello there} 4\x19)\x19(32 carol {} 0 {hi all}\x19)\n");
+				foreach (var text in new[] { "good luck", "hello there", "hi all" })
+					Assert.Contains(game.Events, e => e.Text == text);
+
+				wire.Send("\x19(16 3 1 Res 1-0\x19)\n");
+				Assert.Equal(ChessResult.BlackResigns, game.Result);
+
+				server.CommandSendFinger();
+				Assert.Equal("finger", wire.ReadLineBeginning("finger"));
+				wire.Send("Finger of Alice:\n                 rating [need] win  loss  draw  disc   best\n" +
+					"Bullet           1420         3     4     0     0   1450 (2011-02-03)\nBlitz            1500 [5]     6     2     1     0   1500 (2011-02-03)\n\naics% ");
+				Assert.Equal(2, server.Ratings.Count);
+				Assert.Equal("Blitz", server.Ratings[0].Category);
+				Assert.Equal(9, server.Ratings[0].GamesPlayed);
+				Assert.Equal("2011-02-03", server.Ratings[1].BestDate);
+			}
+		}
+	}
+}
