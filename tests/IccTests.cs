@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -22,6 +23,7 @@ namespace ChessClub.Tests
 			public TimestampEncryptor SendCipher, ReceiveCipher;
 			public List<byte> Raw = new List<byte>();
 			List<byte> _pending = new List<byte>();
+			int _pings;
 			TcpListener _listener;
 			ServerType _oldType;
 			string _oldAddress;
@@ -31,6 +33,8 @@ namespace ChessClub.Tests
 			{
 				_listener = new TcpListener(IPAddress.Loopback, 0);
 				_listener.Start();
+				// the slide between screens keeps its SpriteBatch in a static, made on the first game's device
+				typeof(TaldaZa.Animation.ScreenManager).GetNestedType("SlideTransition", BindingFlags.NonPublic).GetField("_spriteBatch", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 				Game = Harness.Start();
 				_oldType = Game.Preferences.ServerType;
 				_oldAddress = Game.Preferences.ServerAddress;
@@ -53,6 +57,15 @@ namespace ChessClub.Tests
 					SendCipher.Encrypt(data);
 				Socket.Send(data);
 				Game.Frames(3);
+			}
+
+			// Sends, then pings: the answer comes once the program has cracked everything before the ping.
+			public void Deliver(string text)
+			{
+				string ping = (++_pings).ToString();
+				Send(text + "\x9C" + ping + "\n");
+				ReadLineBeginning("\x9A" + ping);
+				Game.Frames(1);
 			}
 
 			public string ReadLine()
@@ -83,7 +96,7 @@ namespace ChessClub.Tests
 			public string ReadLineBeginning(string begin)
 			{
 				string line;
-				while (!(line = Regex.Replace(ReadLine(), "^[0-9]+ ", "")).StartsWith(begin))
+				while (!(line = Regex.Replace(ReadLine(), "^[0-9]+ ", "")).StartsWith(begin, StringComparison.Ordinal))
 				{
 				}
 				return line;
@@ -138,8 +151,8 @@ namespace ChessClub.Tests
 				Assert.Equal("Alice", wire.Game.Server.Identity);
 
 				// A datagram cut across two reads, plaintext around it, a ping and a board that follows.
-				wire.Send("some \x19(15 7 Alice bob 0 Blitz 1 5 0 0 0 1 {} 1500 1600 0 {} {} 0 0 0 0 0\x19");
-				wire.Send(")\r\ntext\n\x9C" + "4711\n\x9E\n");
+				wire.Send("some \x19(15 7 Alice bob 0 Blitz 1 5 0 0 0 1 {} 1500 16");
+				wire.Send("00 0 {} {} 0 0 0 0 0\x19)\r\ntext\n\x9C" + "4711\n\x9E\n");
 				Assert.Equal("\x9A" + "4711", wire.ReadLineBeginning("\x9A"));
 				Assert.Equal("\x9B", wire.ReadLine());
 				var game = wire.Game.Server.ActiveGame;
@@ -167,34 +180,34 @@ namespace ChessClub.Tests
 				wire.Login("secret");
 				wire.Game.FramesUntil(() => wire.Game.Server.Status == Server.LoginStatus.Ready);
 				var server = wire.Game.Server;
-				wire.Send("\x19(15 3 bob Alice 0 Blitz 1 5 0 0 0 1 {} 1600 1500 0 {} {} 0 0 0 0 0\x19)\n");
+				wire.Deliver("\x19(15 3 bob Alice 0 Blitz 1 5 0 0 0 1 {} 1600 1500 0 {} {} 0 0 0 0 0\x19)\n");
 				var game = server.ActiveGame;
 				Assert.Equal(GameRelationship.PlayingBlack, game.Relationship);
 				Assert.Equal(5, game.TimeControl.MinutesStart);
 
-				wire.Send("\x19(25 3 * {e4 e2e4 298} {e5 e7e5 299}\x19)\x19(24 3 Nf3 g1f3 0\x19)\x19(56 3 W 290500 0\x19)\n");
+				wire.Deliver("\x19(25 3 * {e4 e2e4 298} {e5 e7e5 299}\x19)\x19(24 3 Nf3 g1f3 0\x19)\x19(56 3 W 290500 0\x19)\n");
 				Assert.Equal(3, game.CurrentHalfmoveCount);
 				Assert.Equal(ChessPieceType.Knight, game.CurrentBoard.Squares[5, 2].Piece);
 				Assert.Equal(TimeSpan.FromMilliseconds(290500), game.CurrentClock.TimeWhite);
 				Assert.Equal(TimeSpan.FromSeconds(299), game.CurrentClock.TimeBlack);
 
-				wire.Send("\x19(21 3 1 0 0 0 0 0 0 0\x19)\n");
+				wire.Deliver("\x19(21 3 1 0 0 0 0 0 0 0\x19)\n");
 				Assert.True(game.Offers.WhiteOffersDraw);
-				wire.Send("\x19(22 3 2\x19)\n");
+				wire.Deliver("\x19(22 3 2\x19)\n");
 				Assert.Equal(1, game.CurrentHalfmoveCount);
-				wire.Send("\x19(39 3 1\x19)\n");
+				wire.Deliver("\x19(39 3 1\x19)\n");
 				Assert.Equal(FlipState.BlackOnBottom, game.Flip);
 
-				wire.Send("\x19(26 3 bob {} 0 {good luck}\x19)\x19(31 dave {} {hello there} 4\x19)\x19(32 carol {} 0 {hi all}\x19)\n");
+				wire.Deliver("\x19(26 3 bob {} 0 {good luck}\x19)\x19(31 dave {} {hello there} 4\x19)\x19(32 carol {} 0 {hi all}\x19)\n");
 				foreach (var text in new[] { "good luck", "hello there", "hi all" })
 					Assert.Contains(game.Events, e => e.Text == text);
 
-				wire.Send("\x19(16 3 1 Res 1-0\x19)\n");
+				wire.Deliver("\x19(16 3 1 Res 1-0 {Alice resigns}\x19)\n");
 				Assert.Equal(ChessResult.BlackResigns, game.Result);
 
 				server.CommandSendFinger();
 				Assert.Equal("finger", wire.ReadLineBeginning("finger"));
-				wire.Send("Finger of Alice:\n                 rating [need] win  loss  draw  disc   best\n" +
+				wire.Deliver("Finger of Alice:\n                 rating [need] win  loss  draw  disc   best\n" +
 					"Bullet           1420         3     4     0     0   1450 (2011-02-03)\nBlitz            1500 [5]     6     2     1     0   1500 (2011-02-03)\n\naics% ");
 				Assert.Equal(2, server.Ratings.Count);
 				Assert.Equal("Blitz", server.Ratings[0].Category);
