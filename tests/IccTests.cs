@@ -5,6 +5,8 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
+using ChessServer;
 using Xunit;
 
 namespace ChessClub.Tests
@@ -15,6 +17,31 @@ namespace ChessClub.Tests
 	/// </summary>
 	public class IccTests
 	{
+		// The program pointed at an ICC port; the preferences it changes are put back afterwards.
+		static ChessClub Start(ServerType type, int port, string login, string password, Dictionary<string, object> saved)
+		{
+			// the slide between screens keeps its SpriteBatch in a static, made on the first game's device
+			typeof(TaldaZa.Animation.ScreenManager).GetNestedType("SlideTransition", BindingFlags.NonPublic).GetField("_spriteBatch", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+			var game = Harness.Start();
+			var values = new Dictionary<string, object> { { "ServerType", type }, { "ServerAddress", "localhost:" + port }, { "Login", login }, { "Password", password },
+				{ "ShowChat", true }, { "ShowShout", true }, { "PlaySpeed", ChessGameSpeed.FiveMinute }, { "PlayAnyone", true } };
+			foreach (var value in values)
+			{
+				var property = typeof(Preferences).GetProperty(value.Key);
+				saved[value.Key] = property.GetValue(game.Preferences);
+				property.SetValue(game.Preferences, value.Value);
+			}
+			game.ReconstructServer();
+			return game;
+		}
+
+		static void Stop(ChessClub game, Dictionary<string, object> saved)
+		{
+			foreach (var value in saved)
+				typeof(Preferences).GetProperty(value.Key).SetValue(game.Preferences, value.Value);
+			game.Dispose();
+		}
+
 		// The server's side of one ICC connection, driven a step at a time between the program's frames.
 		class Wire : IDisposable
 		{
@@ -25,27 +52,13 @@ namespace ChessClub.Tests
 			List<byte> _pending = new List<byte>();
 			int _pings;
 			TcpListener _listener;
-			ServerType _oldType;
-			string _oldAddress;
-			bool _oldChat, _oldShout;
+			Dictionary<string, object> _saved = new Dictionary<string, object>();
 
 			public Wire(ServerType type)
 			{
 				_listener = new TcpListener(IPAddress.Loopback, 0);
 				_listener.Start();
-				// the slide between screens keeps its SpriteBatch in a static, made on the first game's device
-				typeof(TaldaZa.Animation.ScreenManager).GetNestedType("SlideTransition", BindingFlags.NonPublic).GetField("_spriteBatch", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-				Game = Harness.Start();
-				_oldType = Game.Preferences.ServerType;
-				_oldAddress = Game.Preferences.ServerAddress;
-				_oldChat = Game.Preferences.ShowChat;
-				_oldShout = Game.Preferences.ShowShout;
-				Game.Preferences.ShowChat = Game.Preferences.ShowShout = true;
-				Game.Preferences.ServerType = type;
-				Game.Preferences.ServerAddress = "localhost:" + ((IPEndPoint)_listener.LocalEndpoint).Port;
-				Game.Preferences.Login = "alice";
-				Game.Preferences.Password = "secret";
-				Game.ReconstructServer();
+				Game = Start(type, ((IPEndPoint)_listener.LocalEndpoint).Port, "alice", "secret", _saved);
 				Game.FramesUntil(() => _listener.Pending());
 				Socket = _listener.AcceptSocket();
 			}
@@ -104,13 +117,9 @@ namespace ChessClub.Tests
 
 			public void Dispose()
 			{
-				Game.Preferences.ServerType = _oldType;
-				Game.Preferences.ServerAddress = _oldAddress;
-				Game.Preferences.ShowChat = _oldChat;
-				Game.Preferences.ShowShout = _oldShout;
 				Socket.Close();
 				_listener.Stop();
-				Game.Dispose();
+				Stop(Game, _saved);
 			}
 
 			// The timestamp handshake and the login as the server sees them, to Ready.
@@ -213,6 +222,97 @@ namespace ChessClub.Tests
 				Assert.Equal("Blitz", server.Ratings[0].Category);
 				Assert.Equal(9, server.Ratings[0].GamesPlayed);
 				Assert.Equal("2011-02-03", server.Ratings[1].BestDate);
+			}
+		}
+
+		// A second seat on the stand-in's ICC port, in plain text as `nc localhost PORT` would be.
+		class Seat : IDisposable
+		{
+			TcpClient _client;
+			StringBuilder _text = new StringBuilder();
+
+			public Seat(int port, string login, string password)
+			{
+				_client = new TcpClient("localhost", port);
+				new Thread(() =>
+				{
+					var buffer = new byte[4096];
+					int count;
+					try
+					{
+						while ((count = _client.GetStream().Read(buffer, 0, buffer.Length)) > 0)
+							lock (_text)
+								_text.Append(Encoding.UTF8.GetString(buffer, 0, count));
+					}
+					catch (Exception) { }
+				}) { IsBackground = true }.Start();
+				Send(login);
+				Send(password);
+			}
+
+			public void Send(string line)
+			{
+				var data = Encoding.UTF8.GetBytes(line + "\n");
+				_client.GetStream().Write(data, 0, data.Length);
+			}
+
+			public bool Has(string text)
+			{
+				lock (_text)
+					return _text.ToString().Contains(text);
+			}
+
+			public void Dispose()
+			{
+				_client.Close();
+			}
+		}
+
+		[Fact]
+		public void PlayAgainstASecondSeatOnTheStandIn()
+		{
+			var standIn = StandIn.Start(0);
+			var saved = new Dictionary<string, object>();
+			var game = Start(ServerType.ICC, standIn.IccPort, "alice", "wonderland", saved);
+			try
+			{
+				using (var bob = new Seat(standIn.IccPort, "bob", "builder"))
+				{
+					var server = (IccServer)game.Server;
+					game.FramesUntil(() => server.Status == Server.LoginStatus.Ready && bob.Has("Starting ICC session"));
+					Assert.Equal(IccTimestamp.TimestampState.Active, server.Timestamp.State);
+					server.Goal = Goal.Play;
+					game.FramesUntil(() => standIn.Club.Sought().Count == 1);
+					bob.Send("seek 5 0 u");
+					game.FramesUntil(() => server.ActiveGame != null);
+					var chess = server.ActiveGame;
+					Assert.Equal(GameRelationship.PlayingWhite, chess.Relationship);
+
+					server.CommandSendMove(new ChessMove { x1 = 4, y1 = 1, x2 = 4, y2 = 3 });
+					game.FramesUntil(() => chess.CurrentHalfmoveCount == 1 && bob.Has("1. e4"));
+					bob.Send("e5");
+					game.FramesUntil(() => chess.CurrentHalfmoveCount == 2);
+					Assert.InRange(chess.CurrentClock.TimeWhite, TimeSpan.FromMinutes(4), TimeSpan.FromMinutes(5));
+
+					bob.Send("takeback 1");
+					game.FramesUntil(() => chess.Offers != null && chess.Offers.BlackOffersTakeback == 1);
+					server.CommandSendAcceptTakeback();
+					game.FramesUntil(() => chess.CurrentHalfmoveCount == 1);
+
+					bob.Send("kibitz good luck");
+					server.CommandSendKibitz("thanks");
+					game.FramesUntil(() => chess.Events.Exists(e => e.Text == "good luck") && chess.Events.Exists(e => e.Text == "thanks") && bob.Has("kibitzes: thanks"));
+
+					server.CommandSendOfferDraw();
+					game.FramesUntil(() => bob.Has("alice offers to draw"));
+					bob.Send("draw");
+					game.FramesUntil(() => chess.Result == ChessResult.DrawAgree);
+				}
+			}
+			finally
+			{
+				Stop(game, saved);
+				standIn.Stop();
 			}
 		}
 	}

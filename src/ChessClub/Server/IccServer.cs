@@ -118,21 +118,21 @@ namespace ChessClub
 			case ChessGameSpeed.OneMinute:
 			case ChessGameSpeed.ThreeMinute:
 			case ChessGameSpeed.Bullet:
-				Send("observe *bullet\n");
+				Send("follow *bullet\n");
 				break;
 			case ChessGameSpeed.FiveMinute:
 			case ChessGameSpeed.Blitz:
-				Send("observe *blitz\n");
+				Send("follow *blitz\n");
 				break;
 			case ChessGameSpeed.FifteenMinute:
 			case ChessGameSpeed.Standard:
-				Send("observe *standard\n");
+				Send("follow *standard\n");
 				break;
 			}
 		}
 		public override void CommandEndWatch()
 		{
-			Send("unobserve\nunexamine\n");
+			Send("unfollow\nunobserve\nunexamine\n");
 		}
 		public override void CommandStartLecture()
 		{
@@ -145,13 +145,13 @@ namespace ChessClub
 		public override void CommandStartPuzzle()
 		{
 			if(App.Preferences.PuzzleDifficulty == PuzzleType.Easy) {
-				Send("tell puzzlebot get easy\n");
+				Send("tell puzzlebot gm1\n");
 			}
 			else if(App.Preferences.PuzzleDifficulty == PuzzleType.Medium) {
-				Send("tell puzzlebot get medium\n");
+				Send("tell puzzlebot gt3\n");
 			}
 			else {
-				Send("tell puzzlebot get hard\n");
+				Send("tell puzzlebot gt\n");
 			}
 		}
 		public override void CommandEndPuzzle()
@@ -241,11 +241,20 @@ namespace ChessClub
 					return 20;
 				}
 				else if(lower == "puzzlebot") {
-					if(text == "There is a better move.") {
+					if(Misc.LineBegins(text, "To solve the next problem type ")) {
+						return 0;
+					}
+					else if(text == "There is a better move.") {
 						return -1;
+					}
+					else if(Misc.LineContains(text, "wrong moves and needed")) {
+						return 0;
 					}
 					else if(Misc.LineBegins(text, "You solved ")) {
 						OnEventFinishedPuzzle();
+						return 0;
+					}
+					else if(Misc.LineBegins(text, "This is ")) {
 						return 0;
 					}
 					else if(Misc.LineBegins(text, "try ")) {
@@ -260,11 +269,24 @@ namespace ChessClub
 					}
 				}
 				else if(lower == "endgamebot") {
-					if(Misc.LineBegins(text, "You mated in ")) {
+					if(Misc.LineBegins(text, "Hello from endgamebot.")) {
+						return 0;
+					}
+					else if(Misc.LineBegins(text, "You mated in ")) {
+						return 0;
+					}
+					else if(Misc.LineBegins(text, "You drew in ")) {
+						return 0;
+					}
+					else if(Misc.LineBegins(text, "Stalemate")) {
+						OnEventFinishedEndgame(false);
+						return 0;
+					}
+					else if(Misc.LineBegins(text, "To play again type")) {
 						OnEventFinishedEndgame(true);
 						return 0;
 					}
-					else if(Misc.LineBegins(text, "Stalemate") || Misc.LineContains(text, "this position is drawn")) {
+					else if(Misc.LineContains(text, "this position is drawn")) {
 						OnEventFinishedEndgame(false);
 						return 0;
 					}
