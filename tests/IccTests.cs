@@ -24,7 +24,8 @@ namespace ChessClub.Tests
 			typeof(TaldaZa.Animation.ScreenManager).GetNestedType("SlideTransition", BindingFlags.NonPublic).GetField("_spriteBatch", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 			var game = Harness.Start();
 			var values = new Dictionary<string, object> { { "ServerType", type }, { "ServerAddress", "localhost:" + port }, { "Login", login }, { "Password", password },
-				{ "ShowChat", true }, { "ShowShout", true }, { "PlaySpeed", ChessGameSpeed.FiveMinute }, { "PlayAnyone", true } };
+				{ "ShowChat", true }, { "ShowShout", true }, { "PlaySpeed", ChessGameSpeed.FiveMinute }, { "PlayAnyone", true },
+				{ "PuzzleDifficulty", PuzzleType.Easy }, { "EndgamePractice", EndgameType.KQk } };
 			foreach (var value in values)
 			{
 				var property = typeof(Preferences).GetProperty(value.Key);
@@ -308,6 +309,44 @@ namespace ChessClub.Tests
 					bob.Send("draw");
 					game.FramesUntil(() => chess.Result == ChessResult.DrawAgree);
 				}
+			}
+			finally
+			{
+				Stop(game, saved);
+				standIn.Stop();
+			}
+		}
+
+		[Fact]
+		public void PuzzleAndEndgameOnTheStandInEndWithTheirTexts()
+		{
+			var standIn = StandIn.Start(0);
+			var saved = new Dictionary<string, object>();
+			var game = Start(ServerType.WCL, standIn.IccPort, "alice", "wonderland", saved);
+			try
+			{
+				var server = game.Server;
+				game.FramesUntil(() => server.Status == Server.LoginStatus.Ready);
+				server.Goal = Goal.Puzzle;
+				game.FramesUntil(() => server.ActiveGame != null);
+				Assert.Equal(GameRelationship.Editing, server.ActiveGame.Relationship);
+				server.CommandSendMove(new ChessMove { x1 = 3, y1 = 0, x2 = 3, y2 = 7 });
+				game.FramesUntil(() => server.IsGoalFinished);
+				Assert.Contains(server.VisibleGame.Events, e => e.Text == Strings.FinishedPuzzle);
+
+				// the endgame bot answers a move, takes it back on request, and gives up on stalemate
+				server.Goal = Goal.Endgame;
+				game.FramesUntil(() => server.ActiveGame != null);
+				var chess = server.ActiveGame;
+				Assert.Equal(GameRelationship.PlayingWhite, chess.Relationship);
+				server.CommandSendMove(new ChessMove { x1 = 1, y1 = 0, x2 = 1, y2 = 1 });
+				game.FramesUntil(() => chess.CurrentHalfmoveCount == 2);
+				server.CommandSendTakebackEndgame();
+				game.FramesUntil(() => chess.CurrentHalfmoveCount == 0);
+				server.CommandSendMove(new ChessMove { x1 = 1, y1 = 0, x2 = 6, y2 = 5 });
+				game.FramesUntil(() => server.IsGoalFinished);
+				Assert.Equal(ChessResult.Stalemate, chess.Result);
+				Assert.Contains(chess.Events, e => e.Text == Strings.FinishedEndgameFail);
 			}
 			finally
 			{

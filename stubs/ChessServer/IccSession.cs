@@ -382,11 +382,14 @@ namespace ChessServer
 				break;
 			case "kibitz":
 			case "whisper":
-				// ICC sends your own kibitz back to you
-				game = _club.CurrentGame(User);
-				reply = _club.Kibitz(User, game, rest, word == "whisper");
+			case "xkibitz":
+			case "xwhisper":
+				// xkibitz and xwhisper name the game; ICC sends your own kibitz back to you
+				game = word.StartsWith("x") ? _club.FindGame(number(args, 0, 0)) : _club.CurrentGame(User);
+				rest = word.StartsWith("x") && args.Length > 0 ? rest.Substring(args[0].Length).Trim() : rest;
+				reply = _club.Kibitz(User, game, rest, word.EndsWith("whisper"));
 				if (reply == null)
-					Text(word == "whisper" ? TextKind.Whisper : TextKind.Kibitz, User, game, rest);
+					Text(word.EndsWith("whisper") ? TextKind.Whisper : TextKind.Kibitz, User, game, rest);
 				break;
 			case "say":
 				reply = _club.Say(User, rest);

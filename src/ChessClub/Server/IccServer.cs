@@ -208,11 +208,11 @@ namespace ChessClub
 		}
 		public override void CommandSendKibitz(string text)
 		{
-			Send("kibitz " + text + "\n");
+			Send("xkibitz " + ActiveGame.GameID + " " + text + "\n");
 		}
 		public override void CommandSendWhisper(string text)
 		{
-			Send("whisper " + text + "\n");
+			Send("xwhisper " + ActiveGame.GameID + " " + text + "\n");
 		}
 		public override void CommandSendSay(string text)
 		{
