@@ -20,8 +20,7 @@ namespace ChessClub.Tests
 		// The program pointed at an ICC port; the preferences it changes are put back afterwards.
 		static ChessClub Start(ServerType type, int port, string login, string password, Dictionary<string, object> saved)
 		{
-			// the slide between screens keeps its SpriteBatch in a static, made on the first game's device
-			typeof(TaldaZa.Animation.ScreenManager).GetNestedType("SlideTransition", BindingFlags.NonPublic).GetField("_spriteBatch", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+			resetSlide();
 			var game = Harness.Start();
 			var values = new Dictionary<string, object> { { "ServerType", type }, { "ServerAddress", "localhost:" + port }, { "Login", login }, { "Password", password },
 				{ "ShowChat", true }, { "ShowShout", true }, { "PlaySpeed", ChessGameSpeed.FiveMinute }, { "PlayAnyone", true },
@@ -41,6 +40,13 @@ namespace ChessClub.Tests
 			foreach (var value in saved)
 				typeof(Preferences).GetProperty(value.Key).SetValue(game.Preferences, value.Value);
 			game.Dispose();
+			resetSlide();
+		}
+
+		// the slide between screens keeps its SpriteBatch in a static, made on the device of the game that first slides
+		static void resetSlide()
+		{
+			typeof(TaldaZa.Animation.ScreenManager).GetNestedType("SlideTransition", BindingFlags.NonPublic).GetField("_spriteBatch", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 		}
 
 		// The server's side of one ICC connection, driven a step at a time between the program's frames.
