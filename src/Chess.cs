@@ -632,11 +632,11 @@ namespace ChessClub
                 {
                     WhiteCanCastleShort = WhiteCanCastleLong = false;
                 }
-                if (move.x1 == 0 && move.y1 == 0)
+                if ((move.x1 == 0 && move.y1 == 0) || (move.x2 == 0 && move.y2 == 0))
                 {
                     WhiteCanCastleLong = false;
                 }
-                if (move.x1 == 7 && move.y1 == 0)
+                if ((move.x1 == 7 && move.y1 == 0) || (move.x2 == 7 && move.y2 == 0))
                 {
                     WhiteCanCastleShort = false;
                 }
@@ -644,11 +644,11 @@ namespace ChessClub
                 {
                     BlackCanCastleShort = BlackCanCastleLong = false;
                 }
-                if (move.x1 == 0 && move.y1 == 7)
+                if ((move.x1 == 0 && move.y1 == 7) || (move.x2 == 0 && move.y2 == 7))
                 {
                     BlackCanCastleLong = false;
                 }
-                if (move.x1 == 7 && move.y1 == 7)
+                if ((move.x1 == 7 && move.y1 == 7) || (move.x2 == 7 && move.y2 == 7))
                 {
                     BlackCanCastleShort = false;
                 }

@@ -148,7 +148,6 @@ namespace ChessClub.Tests
 			_game.FramesUntil(() => pieceAt("e5") != null);
 			Assert.Equal(2, Viewing.Events.Count);
 			Assert.Equal(ChessPlayer.Black, pieceAt("e5").Player);
-
 		}
 
 		[Fact]
@@ -159,15 +158,16 @@ namespace ChessClub.Tests
 				for (int y = 0; y < 8; y++)
 					board.Squares[x, y] = new ChessPiece();
 			board.Squares[4, 0] = new ChessPiece { Piece = ChessPieceType.King, Player = ChessPlayer.White };
-			board.Squares[0, 7] = new ChessPiece { Piece = ChessPieceType.King, Player = ChessPlayer.Black };
-			board.Squares[4, 6] = new ChessPiece { Piece = ChessPieceType.Pawn, Player = ChessPlayer.White };
+			board.Squares[7, 7] = new ChessPiece { Piece = ChessPieceType.King, Player = ChessPlayer.Black };
+			board.Squares[0, 7] = new ChessPiece { Piece = ChessPieceType.Rook, Player = ChessPlayer.Black };
+			board.Squares[1, 6] = new ChessPiece { Piece = ChessPieceType.Pawn, Player = ChessPlayer.White };
 			startGame(GameRelationship.PlayingWhite, board);
 
 			// -- the drop opens PromoteScreen and sends nothing yet; the pawn waits on its square
-			drag("e7e8");
+			drag("b7a8");
 			_game.FramesUntil(() => _game.ScreenManager.Primary is PromoteScreen && !_game.ScreenManager.IsInTransition);
 			Assert.Equal("", sent());
-			Assert.Equal(ChessPieceType.Pawn, pieceAt("e7").Piece);
+			Assert.Equal(ChessPieceType.Pawn, pieceAt("b7").Piece);
 
 			// -- the knight is the fourth choice
 			var promote = (PromoteScreen)_game.ScreenManager.Primary;
@@ -179,10 +179,21 @@ namespace ChessClub.Tests
 			send(tap);
 
 			_game.FramesUntil(() => _game.ScreenManager.Primary == _game.GameScreen && !_game.ScreenManager.IsInTransition);
-			Assert.Equal("e7e8=N", sent());
-			Assert.Equal("e8=N", Viewing.Events.Last().MoveText);
-			_game.FramesUntil(() => pieceAt("e8") != null && pieceAt("e8").Piece == ChessPieceType.Knight);
-			Assert.Null(pieceAt("e7"));
+			Assert.Equal("b7a8=N", sent());
+			Assert.Equal("bxa8=N", Viewing.Events.Last().MoveText);
+			_game.FramesUntil(() => pieceAt("a8") != null && pieceAt("a8").Piece == ChessPieceType.Knight);
+			Assert.Null(pieceAt("b7"));
+
+			// -- the server's board has lost black's long castling with the rook: the premove is still confirmed
+			var after = new ChessBoard(board);
+			after.Squares[1, 6] = new ChessPiece();
+			after.Squares[0, 7] = new ChessPiece { Piece = ChessPieceType.Knight, Player = ChessPlayer.White };
+			after.BlackCanCastleLong = false;
+			var count = Viewing.Events.Count;
+			_game.Server.OnEventRadicalMove(7, move("b7a8=N"), "bxa8=N", after, 1);
+			Assert.Equal(count, Viewing.Events.Count);
+			Assert.False(Viewing.Events.Last().IsPremove);
+			Assert.True(Viewing.IsCaughtUp);
 		}
 
 		[Fact]

@@ -38,6 +38,7 @@ namespace ChessClub
                     _dragging = GameScreen.StartDragging(square);
                     if (_dragging != null)
                     {
+                        Screen.ScreenManager.ApplyAllActions(_dragging);
                         GameScreen.App.PlaySound(SoundEffectType.Tap);
                         _fromHighlight = addHighlight(SquareHighlightType.Touch, GameScreen.GetSquareRectangle(square.ix, square.iy, game.Flip));
                     }

@@ -58,23 +58,24 @@ namespace ChessClub
                 }
             }
 
-            // -- the newest moves end at the divider; as many of the older ones as fit go before them
+            // -- the newest moves end at the divider; as many of the older ones as fit go before them, the first with its number
             var text = "";
+            var shown = "";
             var width = DividerPosition - Position.Left - Configuration.ScaleX(TextLeftEdge) * 2;
             for (int i = moves.Count - 1; i >= 0; i--)
             {
                 var halfmove = moves[i].Key;
-                var number = (halfmove / 2 + 1).ToString();
-                var token = halfmove % 2 == 0 ? number + ". " + moves[i].Value
-                          : (i == 0 || moves[i - 1].Key != halfmove - 1 ? number + "... " : "") + moves[i].Value;
-                var longer = text == "" ? token : token + " " + text;
-                if (text != "" && Resources.MinorFont.MeasureString(longer).X > width)
+                var numbered = (halfmove / 2 + 1) + (halfmove % 2 == 0 ? ". " : "... ") + moves[i].Value;
+                var token = halfmove % 2 == 0 || i == 0 || moves[i - 1].Key != halfmove - 1 ? numbered : moves[i].Value;
+                var longer = text == "" ? numbered : numbered + " " + text;
+                if (shown != "" && Resources.MinorFont.MeasureString(longer).X > width)
                 {
                     break;
                 }
-                text = longer;
+                shown = longer;
+                text = text == "" ? token : token + " " + text;
             }
-            _moveText = new CompiledText(text != "" ? text : Strings.DefaultMoveListText, CompiledText.MarkupType.HtmlMarkup, style, 0);
+            _moveText = new CompiledText(shown != "" ? shown : Strings.DefaultMoveListText, CompiledText.MarkupType.HtmlMarkup, style, 0);
             _countText = game == null ? null : new CompiledText(game.ViewingHalfmoveCount + "/" + game.CurrentHalfmoveCount, CompiledText.MarkupType.HtmlMarkup, style, 0);
         }
 
