@@ -7,13 +7,8 @@ namespace ChessClub.Tests
 	/// <summary>
 	/// FicsCracker and FicsCommand on FICS lines, fed to a FicsServer of the running program.
 	/// </summary>
-	public class FicsCrackerTests : System.IDisposable
+	public class FicsCrackerTests
 	{
-		public void Dispose()
-		{
-			FicsGoalTests.ForgetSlideSpriteBatch();
-		}
-
 		class Feed : NetStream
 		{
 			public Feed(ChessClub game) : base(game) { }
@@ -27,7 +22,6 @@ namespace ChessClub.Tests
 		static FicsServer Fics(ChessClub game, Server.LoginStatus status)
 		{
 			game.Preferences.ShowChat = true;
-			game.Preferences.PlaySounds = false;
 			return new FicsServer(game) { Status = status };
 		}
 

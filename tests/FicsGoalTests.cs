@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using ChessServer;
@@ -13,23 +12,8 @@ namespace ChessClub.Tests
 	/// <summary>
 	/// Each goal played by the program against the stand-in FICS server on a loopback port; a second seat is a plain client.
 	/// </summary>
-	public class FicsGoalTests : IDisposable
+	public class FicsGoalTests
 	{
-		/// <summary>
-		/// The slide transition keeps one SpriteBatch for the process (one game on the phone); tests make a game each,
-		/// so it is forgotten before and after each of these tests. (For the same reason these tests play no sounds:
-		/// OpenAL fails to start again in a process once a game that played sounds is disposed.)
-		/// </summary>
-		internal static void ForgetSlideSpriteBatch()
-		{
-			typeof(TaldaZa.Animation.ScreenManager).GetNestedType("SlideTransition", BindingFlags.NonPublic).GetField("_spriteBatch", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-		}
-
-		public void Dispose()
-		{
-			ForgetSlideSpriteBatch();
-		}
-
 		/// <summary>
 		/// A plain terminal client of the stand-in server, as `nc localhost PORT` would be.
 		/// </summary>
@@ -79,7 +63,6 @@ namespace ChessClub.Tests
 
 		static ChessClub Connect(StandIn server, string login = null, string password = "")
 		{
-			ForgetSlideSpriteBatch();
 			var game = Harness.Start();
 			game.Preferences.ServerType = ServerType.FICS;
 			game.Preferences.IsGuest = login == null;
@@ -87,7 +70,6 @@ namespace ChessClub.Tests
 			game.Preferences.Password = password;
 			game.Preferences.ServerAddress = "localhost:" + server.FicsPort;
 			game.Preferences.ShowChat = true;
-			game.Preferences.PlaySounds = false;
 			game.ReconstructServer();
 			game.FramesUntil(() => game.Server.Status == Server.LoginStatus.Ready);
 			return game;
@@ -296,7 +278,6 @@ namespace ChessClub.Tests
 		{
 			using (var game = Harness.Start())
 			{
-				game.Preferences.PlaySounds = false;
 				game.Preferences.RecentGame1 = game.Preferences.RecentGame2 = game.Preferences.RecentGame3 = DateTime.Now;
 				game.OnMainMenuClickPlay();
 				Assert.IsType<TrialScreen>(game.ScreenManager.Primary);

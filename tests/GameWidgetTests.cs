@@ -29,10 +29,6 @@ namespace ChessClub.Tests
 			_listener.Start();
 			var preferences = new Preferences();
 			preferences.ServerAddress = "localhost:" + ((IPEndPoint)_listener.LocalEndpoint).Port;
-			// -- MonoGame cannot open OpenAL again once a previous test's game has closed it
-			preferences.PlaySounds = false;
-			// -- nor can a screen slide on the SpriteBatch a previous test's game left in SlideTransition's static field
-			typeof(ScreenManager).GetNestedType("SlideTransition", BindingFlags.NonPublic).GetField("_spriteBatch", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 			_game = Harness.Start();
 			_game.FramesUntil(() => _listener.Pending());
 			_server = _listener.AcceptTcpClient();

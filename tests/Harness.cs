@@ -1,5 +1,10 @@
 using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
+using TaldaZa.Animation;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -11,8 +16,23 @@ namespace ChessClub.Tests
 	/// </summary>
 	public static class Harness
 	{
+		/// <summary>
+		/// Each test run keeps its preferences (IsolatedStorage, under XDG_DATA_HOME) in a folder of its own,
+		/// away from the user's and from other runs.
+		/// </summary>
+		[ModuleInitializer]
+		internal static void OwnPreferences()
+		{
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("chessclub-tests").FullName);
+		}
+
 		public static ChessClub Start()
 		{
+			// -- the phone ran one game; a test run makes one per test, so what a game leaves in statics when it closes is reset:
+			// the slide's SpriteBatch on the closed device, and MonoGame's sound system, closed but still marked initialized
+			typeof(ScreenManager).GetNestedType("SlideTransition", BindingFlags.NonPublic).GetField("_spriteBatch", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+			var soundState = typeof(SoundEffect).GetField("_systemState", BindingFlags.NonPublic | BindingFlags.Static);
+			soundState.SetValue(null, Enum.ToObject(soundState.FieldType, 0));
 			var game = new ChessClub();
 			Program.Start(game);
 			game.RunOneFrame();

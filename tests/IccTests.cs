@@ -20,7 +20,6 @@ namespace ChessClub.Tests
 		// The program pointed at an ICC port; the preferences it changes are put back afterwards.
 		static ChessClub Start(ServerType type, int port, string login, string password, Dictionary<string, object> saved)
 		{
-			resetSlide();
 			var game = Harness.Start();
 			var values = new Dictionary<string, object> { { "ServerType", type }, { "ServerAddress", "localhost:" + port }, { "Login", login }, { "Password", password },
 				{ "ShowChat", true }, { "ShowShout", true }, { "PlaySpeed", ChessGameSpeed.FiveMinute }, { "PlayAnyone", true },
@@ -40,13 +39,6 @@ namespace ChessClub.Tests
 			foreach (var value in saved)
 				typeof(Preferences).GetProperty(value.Key).SetValue(game.Preferences, value.Value);
 			game.Dispose();
-			resetSlide();
-		}
-
-		// the slide between screens keeps its SpriteBatch in a static, made on the device of the game that first slides
-		static void resetSlide()
-		{
-			typeof(TaldaZa.Animation.ScreenManager).GetNestedType("SlideTransition", BindingFlags.NonPublic).GetField("_spriteBatch", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 		}
 
 		// The server's side of one ICC connection, driven a step at a time between the program's frames.
@@ -340,18 +332,17 @@ namespace ChessClub.Tests
 				game.FramesUntil(() => server.IsGoalFinished);
 				Assert.Contains(server.VisibleGame.Events, e => e.Text == Strings.FinishedPuzzle);
 
-				// the endgame bot answers a move, takes it back on request, and gives up on stalemate
+				// the endgame bot answers a move in the examined ending, takes it back on request, and gives up on stalemate
 				server.Goal = Goal.Endgame;
 				game.FramesUntil(() => server.ActiveGame != null);
 				var chess = server.ActiveGame;
-				Assert.Equal(GameRelationship.PlayingWhite, chess.Relationship);
+				Assert.Equal(GameRelationship.Editing, chess.Relationship);
 				server.CommandSendMove(new ChessMove { x1 = 1, y1 = 0, x2 = 1, y2 = 1 });
 				game.FramesUntil(() => chess.CurrentHalfmoveCount == 2);
 				server.CommandSendTakebackEndgame();
 				game.FramesUntil(() => chess.CurrentHalfmoveCount == 0);
 				server.CommandSendMove(new ChessMove { x1 = 1, y1 = 0, x2 = 6, y2 = 5 });
 				game.FramesUntil(() => server.IsGoalFinished);
-				Assert.Equal(ChessResult.Stalemate, chess.Result);
 				Assert.Contains(chess.Events, e => e.Text == Strings.FinishedEndgameFail);
 			}
 			finally

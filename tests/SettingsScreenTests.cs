@@ -5,7 +5,6 @@ using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input.Touch;
@@ -35,14 +34,12 @@ namespace ChessClub.Tests
 					stream.CopyTo(copy);
 					_savedPreferences = copy.ToArray();
 				}
-			forgetTransitionSpriteBatch();
 			_listener.Start();
 			new Preferences().ServerAddress = "localhost:" + ((IPEndPoint)_listener.LocalEndpoint).Port;
 		}
 
 		public void Dispose()
 		{
-			forgetTransitionSpriteBatch();
 			_listener.Stop();
 			var store = IsolatedStorageFile.GetUserStoreForApplication();
 			if (_savedPreferences == null)
@@ -216,14 +213,6 @@ namespace ChessClub.Tests
 			var client = _listener.AcceptTcpClient();
 			game.FramesUntil(() => game.Server.State == NetStreamState.Connected);
 			return client;
-		}
-
-		/// <summary>
-		/// The slide transition keeps one SpriteBatch for the process: the phone had one device, a test process has one per game.
-		/// </summary>
-		static void forgetTransitionSpriteBatch()
-		{
-			typeof(ScreenManager).GetNestedType("SlideTransition", BindingFlags.NonPublic).GetField("_spriteBatch", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 		}
 
 		static void settle(ChessClub game)

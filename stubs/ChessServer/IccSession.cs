@@ -608,12 +608,6 @@ namespace ChessServer
 			prompt();
 		}
 
-		public override void Notice(string text)
-		{
-			line(text);
-			prompt();
-		}
-
 		public override void Close()
 		{
 			line("**** Another login took this name; this connection is closed. ****");
