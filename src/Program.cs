@@ -51,12 +51,14 @@ namespace ChessClub
 
 	/// <summary>
 	/// The finger. The phone handed each touch to the touch panel; MonoGame's desktop window does not hand it the mouse,
-	/// so this does, as a mouse touch point, before the program reads the panel.
+	/// so this does, as a mouse touch point, before the program reads the panel. The position is SDL's mouse state of the window:
+	/// Mouse.GetState reads SDL's global state, which on X (seen under Xvfb) stays where the button went down until it is released.
 	/// </summary>
 	public class MouseFinger : GameComponent
 	{
 		static readonly MethodInfo addEvent = typeof(TouchPanel).GetMethod("AddEvent", BindingFlags.NonPublic | BindingFlags.Static, null,
 			new[] { typeof(int), typeof(TouchLocationState), typeof(Vector2), typeof(bool) }, null);
+		static readonly Delegate windowMouseState = (Delegate)typeof(Game).Assembly.GetType("Sdl+Mouse").GetField("GetState", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 		bool _down;
 		Point _last;
 
@@ -69,14 +71,17 @@ namespace ChessClub
 		{
 			var mouse = Mouse.GetState();
 			bool down = mouse.LeftButton == ButtonState.Pressed;
+			var xy = new object[] { 0, 0 };
+			windowMouseState.DynamicInvoke(xy);
+			var position = new Point((int)xy[0], (int)xy[1]);
 			if (down && !_down)
-				touch(TouchLocationState.Pressed, mouse.Position);
-			else if (down && mouse.Position != _last)
-				touch(TouchLocationState.Moved, mouse.Position);
+				touch(TouchLocationState.Pressed, position);
+			else if (down && position != _last)
+				touch(TouchLocationState.Moved, position);
 			else if (!down && _down)
-				touch(TouchLocationState.Released, mouse.Position);
+				touch(TouchLocationState.Released, position);
 			_down = down;
-			_last = mouse.Position;
+			_last = position;
 		}
 
 		static void touch(TouchLocationState state, Point position)
