@@ -147,6 +147,16 @@ namespace ChessClub.Tests
 		}
 
 		[Fact]
+		public void DragsInAGameThePlayerExaminesBecomeMoves()
+		{
+			// -- the puzzle and endgame bots set up their positions as games the player examines
+			_game.ScreenManager.Select(_game.MainMenuScreen, _game.GameScreen, null, ScreenManager.SelectAction.Jump);
+			startGame(GameRelationship.Editing, new ChessBoard());
+			drag("e2e4");
+			Assert.Equal("e2e4", sent());
+		}
+
+		[Fact]
 		public void APawnReachingTheLastRankIsPromotedThroughPromoteScreen()
 		{
 			var board = new ChessBoard();

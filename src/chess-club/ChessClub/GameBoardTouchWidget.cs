@@ -10,8 +10,8 @@ namespace ChessClub
     /// <summary>
     /// The player's hand on the board. A piece of a side the player may move is picked up, dragged and dropped: a legal move
     /// goes to the server and into the game as a premove until the server confirms it, a pawn reaching the last rank first
-    /// asks for its promotion piece, and anything else returns to its square. Holding the board (not a piece picked up)
-    /// during a game opens the offers.
+    /// asks for its promotion piece, and anything else returns to its square. The same holds in a game the player examines
+    /// (the puzzle and endgame bots set theirs up so). Holding the board (not a piece picked up) during a game opens the offers.
     /// </summary>
     public class GameBoardTouchWidget : Widget
     {
@@ -26,7 +26,7 @@ namespace ChessClub
         {
             var game = GameScreen.Viewing;
             if (touch.Handler == null && touch.State == TouchLocationState.Pressed && Position.Contains(touch.Current)
-            && game != null && game.IsPlaying)
+            && game != null && (game.IsPlaying || game.Relationship == GameRelationship.Editing))
             {
                 touch.Handler = this;
                 _touch = touch;
@@ -51,7 +51,7 @@ namespace ChessClub
                     touch.Handler = null;
                     _touch = null;
                 }
-                else if (_dragging == null && touch.IsTapAndHold)
+                else if (_dragging == null && touch.IsTapAndHold && game.IsPlaying)
                 {
                     touch.Handler = InputManager.DeadInputHandler;
                     GameScreen.ShowOfferScreen();
