@@ -27,6 +27,18 @@ namespace ChessServer
 			Club.TellFrom(User, user, text);
 		}
 
+		// before the bot sets up a game for the user: false (and says so) while the user plays one, else the user stops examining
+		protected bool ready(User user)
+		{
+			if (user.Playing != null)
+			{
+				tell(user, "You are playing a game.");
+				return false;
+			}
+			Club.Unexamine(user);
+			return true;
+		}
+
 		protected static string[] fields(string line)
 		{
 			return line.Split('|').Select(f => f.Trim()).ToArray();
@@ -129,12 +141,8 @@ namespace ChessServer
 				tell(from, "Type \"tell puzzlebot gm1\", \"gt3\" or \"gt\" for a problem, \"hint\" for a hint.");
 				return;
 			}
-			if (from.Playing != null)
-			{
-				tell(from, "You are playing a game.");
+			if (!ready(from))
 				return;
-			}
-			Club.Unexamine(from);
 			int next;
 			_next.TryGetValue(word, out next);
 			_next[word] = next + 1;
@@ -229,12 +237,8 @@ namespace ChessServer
 				tell(from, "Type \"tell endgamebot play <ending>\" with one of: " + string.Join(", ", _endings.Keys) + ".");
 				return;
 			}
-			if (from.Playing != null)
-			{
-				tell(from, "You are playing a game.");
+			if (!ready(from))
 				return;
-			}
-			Club.Unexamine(from);
 			game = new Game { Examined = true, WhiteName = from.Name, BlackName = User.Name };
 			game.Examiners.Add(from);
 			game.Examiners.Add(User);

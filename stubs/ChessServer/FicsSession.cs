@@ -1,12 +1,8 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 
 namespace ChessServer
 {
@@ -15,110 +11,32 @@ namespace ChessServer
 	// TimesealEncryptor (lines the client encodes, decoded here); a plain terminal (nc) needs no timeseal.
 
 	/// <summary>
-	/// Accepts FICS connections on a loopback port.
-	/// </summary>
-	public class FicsListener
-	{
-		public int Port;
-		protected Club _club;
-		protected TcpListener _listener;
-		protected List<FicsSession> _sessions = new List<FicsSession>();
-		protected int _count;
-
-		public FicsListener(Club club, int port)
-		{
-			_club = club;
-			_listener = new TcpListener(IPAddress.Loopback, port);
-			_listener.Start();
-			Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-			new Thread(accept) { IsBackground = true }.Start();
-		}
-
-		void accept()
-		{
-			try
-			{
-				while (true)
-				{
-					FicsSession session = new FicsSession(_club, _listener.AcceptTcpClient(), ++_count);
-					lock (_sessions)
-						_sessions.Add(session);
-					new Thread(session.Run) { IsBackground = true }.Start();
-				}
-			}
-			catch (Exception)
-			{
-			}
-		}
-
-		public void Stop()
-		{
-			_listener.Stop();
-			lock (_sessions)
-				foreach (FicsSession session in _sessions)
-					session.Disconnect();
-		}
-	}
-
-	/// <summary>
 	/// One FICS connection: login, then commands, and the club's events written as FICS lines.
 	/// </summary>
-	public class FicsSession : Seat
+	public class FicsSession : Session
 	{
 		// TimesealEncryptor.Key: the client encodes with it, so the server decodes with it
 		protected static readonly byte[] TimesealKey = Encoding.ASCII.GetBytes("TIMESEAL_KEY_PLACEHOLDER");
 		protected static readonly Regex MoveLike = new Regex(@"^([a-h][1-8][-x]?[a-h][1-8](=?[qrbnQRBN])?|[KQRBN]?[a-h]?[1-8]?x?[a-h][1-8](=?[QRBN])?[+#]?|[oO0]-[oO0](-[oO0])?[+#]?)$");
 
-		protected Club _club;
-		protected TcpClient _client;
-		protected Stream _stream;
-		protected int _number;
-		protected object _out = new object();
-		protected bool _atPrompt;
-		protected string _state = "login";
 		protected string _name;
-		protected Account _account;
 
-		public FicsSession(Club club, TcpClient client, int number)
+		public FicsSession(Club club, TcpClient client, int number) : base(club, client, number, "fics", "fics% ")
 		{
-			_club = club;
-			_client = client;
-			_stream = client.GetStream();
-			_number = number;
 		}
 
-		public void Run()
+		protected override void greet()
 		{
-			try
-			{
-				line("Chess Club stand-in chess server, FICS protocol.");
-				line("Log in as \"guest\", or with a name and password from the accounts file.");
-				raw("\nlogin: ");
-				List<byte> bytes = new List<byte>();
-				byte[] buffer = new byte[4096];
-				int count;
-				while ((count = _stream.Read(buffer, 0, buffer.Length)) > 0)
-				{
-					for (int i = 0; i < count; i++)
-					{
-						if (buffer[i] != (byte)'\n')
-						{
-							bytes.Add(buffer[i]);
-							continue;
-						}
-						string text = decode(bytes.ToArray());
-						bytes.Clear();
-						_club.Write("fics" + _number + " < " + text);
-						received(text);
-					}
-				}
-			}
-			catch (Exception)
-			{
-			}
-			if (User != null)
-				_club.Leave(User);
-			Disconnect();
+			line("Chess Club stand-in chess server, FICS protocol.");
+			line("Log in as \"guest\", or with a name and password from the accounts file.");
+			raw("\nlogin: ");
+		}
+
+		protected override void received(byte[] bytes)
+		{
+			string text = decode(bytes);
+			_club.Write("fics" + _number + " < " + text);
+			received(text);
 		}
 
 		// a timeseal line ends in 0x80; its bytes are un-keyed, its blocks of twelve unswapped, its timestamp cut off
@@ -145,56 +63,6 @@ namespace ChessServer
 			byte t = data[a];
 			data[a] = data[b];
 			data[b] = t;
-		}
-
-		/********************************************************** output */
-
-		void raw(string text)
-		{
-			lock (_out)
-			{
-				try
-				{
-					byte[] data = Encoding.UTF8.GetBytes(text);
-					_stream.Write(data, 0, data.Length);
-				}
-				catch (Exception)
-				{
-				}
-			}
-		}
-
-		void line(string text)
-		{
-			lock (_out)
-			{
-				_club.Write("fics" + _number + " > " + text);
-				raw((_atPrompt ? "\n" : "") + text + "\n");
-				_atPrompt = false;
-			}
-		}
-
-		void prompt()
-		{
-			lock (_out)
-			{
-				if (!_atPrompt && _state == "session")
-				{
-					raw("fics% ");
-					_atPrompt = true;
-				}
-			}
-		}
-
-		public void Disconnect()
-		{
-			try
-			{
-				_client.Close();
-			}
-			catch (Exception)
-			{
-			}
 		}
 
 		/********************************************************** login */
@@ -228,17 +96,7 @@ namespace ChessServer
 			else if (_state == "guest")
 				enter(_name, null);
 			else if (_state == "password")
-			{
-				if (text == _account.Password)
-					enter(_account.Name, _account);
-				else
-				{
-					line("");
-					line("**** Invalid password! ****");
-					_state = "login";
-					raw("login: ");
-				}
-			}
+				password(text, "", "**** Invalid password! ****");
 			else if (trimmed != "")
 			{
 				command(trimmed);
@@ -254,7 +112,7 @@ namespace ChessServer
 			line("Press return to enter the server as \"" + _name + "\":");
 		}
 
-		void enter(string name, Account account)
+		protected override void enter(string name, Account account)
 		{
 			_club.Enter(name, account, this);
 			line("**** Starting FICS session as " + User.Name + " ****");
@@ -264,22 +122,11 @@ namespace ChessServer
 
 		/********************************************************** commands */
 
-		void command(string text)
+		protected override string command(string word, string rest, string[] args, string text)
 		{
-			string word = text.Split(' ')[0];
-			string rest = text.Substring(word.Length).Trim();
-			string[] args = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			string reply = null;
 			switch (word.ToLower())
 			{
-			case "set":
-				break;
-			case "seek":
-				reply = _club.SeekGame(User, number(args, 0, 5), number(args, 1, 0), args.Contains("r"));
-				break;
-			case "unseek":
-				reply = _club.Unseek(User);
-				break;
 			case "sought":
 				foreach (Seek seek in _club.Sought())
 					line(string.Format("{0,3} {1,4} {2,-17} {3,3} {4,3} {5} {6}", seek.Index, rating(seek.User, "blitz"), seek.User.Name, seek.Minutes, seek.Increment, seek.Rated ? "rated" : "unrated", "blitz"));
@@ -287,50 +134,14 @@ namespace ChessServer
 			case "play":
 				reply = _club.Play(User, number(args, 0, 0));
 				break;
-			case "match":
-				reply = args.Length == 0 ? "Usage: match <name> [minutes increment] [r|u]" : _club.Match(User, args[0], number(args, 1, 5), number(args, 2, 0), args.Contains("r"));
-				break;
-			case "accept":
-				reply = _club.Accept(User);
-				break;
-			case "decline":
-				reply = _club.Decline(User);
-				break;
-			case "resign":
-				reply = _club.Resign(User);
-				break;
-			case "flag":
-				reply = _club.Flag(User);
-				break;
-			case "draw":
-				reply = _club.MakeOffer(User, OfferKind.Draw, 0);
-				break;
-			case "abort":
-				reply = _club.MakeOffer(User, OfferKind.Abort, 0);
-				break;
-			case "adjourn":
-				reply = _club.MakeOffer(User, OfferKind.Adjourn, 0);
-				break;
-			case "takeback":
-				reply = _club.MakeOffer(User, OfferKind.Takeback, number(args, 0, 1));
-				break;
 			case "moves":
 				moves(args.Length > 0 ? _club.FindGame(number(args, 0, 0)) : _club.CurrentGame(User));
 				break;
 			case "observe":
 				reply = _club.Observe(User, number(args, 0, 0));
 				break;
-			case "unobserve":
-				reply = _club.Unobserve(User);
-				break;
 			case "follow":
 				reply = args.Length == 0 ? "Usage: follow <name> or /l, /b, /s" : _club.Follow(User, args[0]);
-				break;
-			case "unfollow":
-				reply = _club.Unfollow(User);
-				break;
-			case "unexamine":
-				reply = _club.Unexamine(User);
 				break;
 			case "kibitz":
 			case "whisper":
@@ -343,16 +154,6 @@ namespace ChessServer
 			case "say":
 				reply = _club.Say(User, rest);
 				break;
-			case "tell":
-				reply = args.Length < 2 ? "Usage: tell <name> <text>" : _club.Tell(User, args[0], rest.Substring(args[0].Length).Trim());
-				break;
-			case "finger":
-				finger(args.Length > 0 ? args[0] : User.Name);
-				break;
-			case "quit":
-				line("Thank you for using the stand-in chess server.");
-				Disconnect();
-				break;
 			default:
 				if (MoveLike.IsMatch(text) && (User.Playing != null || User.Examining != null))
 					reply = _club.MakeMove(User, text);
@@ -360,19 +161,7 @@ namespace ChessServer
 					reply = word + ": Command not found.";
 				break;
 			}
-			if (!string.IsNullOrEmpty(reply))
-				line(reply);
-		}
-
-		static int number(string[] args, int index, int otherwise)
-		{
-			int value;
-			return args.Length > index && int.TryParse(args[index], out value) ? value : otherwise;
-		}
-
-		static int rating(User user, string category)
-		{
-			return user.Account == null ? 0 : user.Account.RatingOf(category);
+			return reply;
 		}
 
 		static string tag(User user)
@@ -380,14 +169,8 @@ namespace ChessServer
 			return user.Bot != null ? "(B)" : (user.Account != null ? "(M)" : "(U)");
 		}
 
-		void finger(string name)
+		protected override void finger(Account account)
 		{
-			Account account = _club.Finger(name);
-			if (account == null)
-			{
-				line(name + " has no account here, and no ratings.");
-				return;
-			}
 			line("Finger of " + account.Name + ":");
 			line("");
 			line("             rating     RD      win    loss    draw   total   best");
@@ -515,19 +298,6 @@ namespace ChessServer
 			else
 				line(from.Name + tag(from) + (kind == TextKind.Say ? " says: " : " tells you: ") + text);
 			prompt();
-		}
-
-		public override void Challenged(Challenge challenge)
-		{
-			line("Challenge: " + challenge.From.Name + " (" + rating(challenge.From, "blitz") + ") " + challenge.To.Name + " (" + rating(challenge.To, "blitz") + ") " + (challenge.Rated ? "rated" : "unrated") + " " + challenge.Minutes + " " + challenge.Increment + ".");
-			line("You can \"accept\" or \"decline\", or \"match\" back with other terms.");
-			prompt();
-		}
-
-		public override void Close()
-		{
-			line("**** Another login took this name; this connection is closed. ****");
-			Disconnect();
 		}
 	}
 }

@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 
 namespace ChessServer
 {
@@ -16,55 +13,9 @@ namespace ChessServer
 	// of each datagram). A plain terminal (nc) logs in without timestamp and level 2, and gets plain lines.
 
 	/// <summary>
-	/// Accepts ICC connections on a loopback port.
-	/// </summary>
-	public class IccListener
-	{
-		public int Port;
-		protected Club _club;
-		protected TcpListener _listener;
-		protected List<IccSession> _sessions = new List<IccSession>();
-		protected int _count;
-
-		public IccListener(Club club, int port)
-		{
-			_club = club;
-			_listener = new TcpListener(IPAddress.Loopback, port);
-			_listener.Start();
-			Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-			new Thread(accept) { IsBackground = true }.Start();
-		}
-
-		void accept()
-		{
-			try
-			{
-				while (true)
-				{
-					IccSession session = new IccSession(_club, _listener.AcceptTcpClient(), ++_count);
-					lock (_sessions)
-						_sessions.Add(session);
-					new Thread(session.Run) { IsBackground = true }.Start();
-				}
-			}
-			catch (Exception)
-			{
-			}
-		}
-
-		public void Stop()
-		{
-			_listener.Stop();
-			lock (_sessions)
-				foreach (IccSession session in _sessions)
-					session.Disconnect();
-		}
-	}
-
-	/// <summary>
 	/// One ICC connection: login, then commands, and the club's events as level-2 datagrams (or plain lines).
 	/// </summary>
-	public class IccSession : Seat
+	public class IccSession : Session
 	{
 		const char Ping = '\x9C', EndOfBoard = '\x9D', BoardFollows = '\x9E';
 		const byte AckPing = 0x9A, AckBoard = 0x9B;
@@ -72,114 +23,48 @@ namespace ChessServer
 			Backward = 23, SendMoves = 24, MoveList = 25, KibitzDg = 26, PersonalTell = 31, ShoutDg = 32, Flip = 39, Msec = 56;
 		static readonly Regex Stamp = new Regex("^[0-9]+ ");
 
-		protected Club _club;
-		protected TcpClient _client;
-		protected Stream _stream;
-		protected int _number;
-		protected object _out = new object();
-		protected bool _atPrompt;
-		protected string _state = "login";
-		protected Account _account;
 		protected IccTimestampServer _timestamp;
 		protected IccCipher _receive, _send;
 		protected string _level2 = "";
 		protected DateTime _lastPing;
 		protected Dictionary<Game, int> _sent = new Dictionary<Game, int>();
 
-		public IccSession(Club club, TcpClient client, int number)
+		public IccSession(Club club, TcpClient client, int number) : base(club, client, number, "icc", "aics% ")
 		{
-			_club = club;
-			_client = client;
-			_stream = client.GetStream();
-			_number = number;
 		}
 
-		public void Run()
+		protected override void greet()
 		{
-			try
-			{
-				line("Chess Club stand-in chess server, ICC protocol.");
-				line("Log in with a name and password from the accounts file, or as \"guest\".");
-				raw("login: ");
-				List<byte> bytes = new List<byte>();
-				byte[] buffer = new byte[4096];
-				int count;
-				while ((count = _stream.Read(buffer, 0, buffer.Length)) > 0)
-				{
-					if (_receive != null)
-						_receive.Apply(buffer, 0, count);
-					for (int i = 0; i < count; i++)
-					{
-						if (buffer[i] != (byte)'\n')
-						{
-							bytes.Add(buffer[i]);
-							continue;
-						}
-						bool plain = _receive == null;
-						received(bytes.ToArray());
-						bytes.Clear();
-						// the client encrypts what follows its Timestamp-Client line
-						if (plain && _receive != null)
-							_receive.Apply(buffer, i + 1, count - i - 1);
-					}
-				}
-			}
-			catch (Exception)
-			{
-			}
-			if (User != null)
-				_club.Leave(User);
-			Disconnect();
+			line("Chess Club stand-in chess server, ICC protocol.");
+			line("Log in with a name and password from the accounts file, or as \"guest\".");
+			raw("login: ");
+		}
+
+		// the client encrypts what follows its Timestamp-Client line
+		protected override bool decrypt(byte[] buffer, int start, int count)
+		{
+			if (_receive != null)
+				_receive.Apply(buffer, start, count);
+			return _receive != null;
 		}
 
 		/********************************************************** output */
 
 		// ICC's command characters go as single bytes, the rest as UTF-8; encrypted once the timestamp is verified
-		void raw(string text)
+		protected override byte[] encode(string text)
 		{
-			lock (_out)
+			List<byte> data = new List<byte>();
+			foreach (char c in text)
 			{
-				try
-				{
-					List<byte> data = new List<byte>();
-					foreach (char c in text)
-					{
-						if (c >= '\x80' && c <= '\x9F')
-							data.Add((byte)c);
-						else
-							data.AddRange(Encoding.UTF8.GetBytes(c.ToString()));
-					}
-					byte[] bytes = data.ToArray();
-					if (_send != null)
-						_send.Apply(bytes, 0, bytes.Length);
-					_stream.Write(bytes, 0, bytes.Length);
-				}
-				catch (Exception)
-				{
-				}
+				if (c >= '\x80' && c <= '\x9F')
+					data.Add((byte)c);
+				else
+					data.AddRange(Encoding.UTF8.GetBytes(c.ToString()));
 			}
-		}
-
-		void line(string text)
-		{
-			lock (_out)
-			{
-				_club.Write("icc" + _number + " > " + text);
-				raw((_atPrompt ? "\n" : "") + text + "\n");
-				_atPrompt = false;
-			}
-		}
-
-		void prompt()
-		{
-			lock (_out)
-			{
-				if (!_atPrompt && _state == "session")
-				{
-					raw("aics% ");
-					_atPrompt = true;
-				}
-			}
+			byte[] bytes = data.ToArray();
+			if (_send != null)
+				_send.Apply(bytes, 0, bytes.Length);
+			return bytes;
 		}
 
 		bool level2(int type)
@@ -207,20 +92,9 @@ namespace ChessServer
 			}
 		}
 
-		public void Disconnect()
-		{
-			try
-			{
-				_client.Close();
-			}
-			catch (Exception)
-			{
-			}
-		}
-
 		/********************************************************** login */
 
-		void received(byte[] bytes)
+		protected override void received(byte[] bytes)
 		{
 			if (bytes.Length > 0 && bytes[0] == AckPing)
 			{
@@ -283,16 +157,7 @@ namespace ChessServer
 				}
 			}
 			else if (_state == "password")
-			{
-				if (text == _account.Password)
-					enter(_account.Name, _account);
-				else
-				{
-					line("Invalid password.");
-					_state = "login";
-					raw("login: ");
-				}
-			}
+				password(text, "Invalid password.");
 			else if (trimmed != "")
 			{
 				command(trimmed);
@@ -302,7 +167,7 @@ namespace ChessServer
 			}
 		}
 
-		void enter(string name, Account account)
+		protected override void enter(string name, Account account)
 		{
 			_club.Enter(name, account, this);
 			if (level2(WhoAmI))
@@ -315,50 +180,12 @@ namespace ChessServer
 
 		/********************************************************** commands */
 
-		void command(string text)
+		protected override string command(string word, string rest, string[] args, string text)
 		{
-			string word = text.Split(' ')[0];
-			string rest = text.Substring(word.Length).Trim();
-			string[] args = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			string reply = null;
 			Game game;
 			switch (word.ToLower())
 			{
-			case "set":
-				break;
-			case "seek":
-				reply = _club.SeekGame(User, number(args, 0, 5), number(args, 1, 0), args.Contains("r"));
-				break;
-			case "unseek":
-				reply = _club.Unseek(User);
-				break;
-			case "match":
-				reply = args.Length == 0 ? "Usage: match <name> [minutes increment] [r|u]" : _club.Match(User, args[0], number(args, 1, 5), number(args, 2, 0), args.Contains("r"));
-				break;
-			case "accept":
-				reply = _club.Accept(User);
-				break;
-			case "decline":
-				reply = _club.Decline(User);
-				break;
-			case "resign":
-				reply = _club.Resign(User);
-				break;
-			case "flag":
-				reply = _club.Flag(User);
-				break;
-			case "draw":
-				reply = _club.MakeOffer(User, OfferKind.Draw, 0);
-				break;
-			case "abort":
-				reply = _club.MakeOffer(User, OfferKind.Abort, 0);
-				break;
-			case "adjourn":
-				reply = _club.MakeOffer(User, OfferKind.Adjourn, 0);
-				break;
-			case "takeback":
-				reply = _club.MakeOffer(User, OfferKind.Takeback, number(args, 0, 1));
-				break;
 			case "observe":
 				lock (_club)
 				{
@@ -370,15 +197,6 @@ namespace ChessServer
 			case "follow":
 				// *bullet, *blitz, *standard: the club's lightning, blitz and standard games
 				reply = args.Length == 0 ? "Usage: follow <name> or *bullet, *blitz, *standard" : _club.Follow(User, args[0].StartsWith("*") ? "/" + (args[0] == "*bullet" ? 'l' : args[0][1]) : args[0]);
-				break;
-			case "unfollow":
-				reply = _club.Unfollow(User);
-				break;
-			case "unobserve":
-				reply = _club.Unobserve(User);
-				break;
-			case "unexamine":
-				reply = _club.Unexamine(User);
 				break;
 			case "kibitz":
 			case "whisper":
@@ -396,50 +214,22 @@ namespace ChessServer
 				if (reply == null)
 					Text(TextKind.Say, User, User.Playing, rest);
 				break;
-			case "tell":
-				reply = args.Length < 2 ? "Usage: tell <name> <text>" : _club.Tell(User, args[0], rest.Substring(args[0].Length).Trim());
-				break;
 			case "shout":
 				lock (_club)
 					foreach (User user in _club.Users)
 						if (user.Seat is IccSession)
 							((IccSession)user.Seat).shouted(User, rest);
 				break;
-			case "finger":
-				finger(args.Length > 0 ? args[0] : User.Name);
-				break;
-			case "quit":
-				line("Thank you for using the stand-in chess server.");
-				Disconnect();
-				break;
 			default:
 				reply = User.Playing != null || User.Examining != null ? _club.MakeMove(User, text) : word + ": Command not found.";
 				break;
 			}
-			if (!string.IsNullOrEmpty(reply))
-				line(reply);
-		}
-
-		static int number(string[] args, int index, int otherwise)
-		{
-			int value;
-			return args.Length > index && int.TryParse(args[index], out value) ? value : otherwise;
-		}
-
-		static int rating(User user, string category)
-		{
-			return user == null || user.Account == null ? 0 : user.Account.RatingOf(category);
+			return reply;
 		}
 
 		// the rating lines IccCracker.PullFinger reads, under the header IccServer looks for; ICC calls lightning bullet
-		void finger(string name)
+		protected override void finger(Account account)
 		{
-			Account account = _club.Finger(name);
-			if (account == null)
-			{
-				line(name + " has no account here, and no ratings.");
-				return;
-			}
 			line("Statistics for " + account.Name + ":");
 			line("                  rating [need]  win  loss  draw  disc   best");
 			foreach (Rating r in account.Ratings)
@@ -599,19 +389,6 @@ namespace ChessServer
 			else
 				line(from.Name + (kind == TextKind.Say ? " says: " : " tells you: ") + text);
 			prompt();
-		}
-
-		public override void Challenged(Challenge challenge)
-		{
-			line("Challenge: " + challenge.From.Name + " (" + rating(challenge.From, "blitz") + ") " + challenge.To.Name + " (" + rating(challenge.To, "blitz") + ") " + (challenge.Rated ? "rated" : "unrated") + " " + challenge.Minutes + " " + challenge.Increment + ".");
-			line("You can \"accept\" or \"decline\", or \"match\" back with other terms.");
-			prompt();
-		}
-
-		public override void Close()
-		{
-			line("**** Another login took this name; this connection is closed. ****");
-			Disconnect();
 		}
 	}
 }

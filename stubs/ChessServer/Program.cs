@@ -13,8 +13,8 @@ namespace ChessServer
 	public class StandIn
 	{
 		public Club Club;
-		public FicsListener Fics;
-		public IccListener Icc;
+		public Listener Fics;
+		public Listener Icc;
 
 		public int FicsPort { get { return Fics.Port; } }
 		public int IccPort { get { return Icc.Port; } }
@@ -23,8 +23,8 @@ namespace ChessServer
 		{
 			StandIn standIn = new StandIn();
 			standIn.Club = new Club(dataDir ?? Path.Combine(AppContext.BaseDirectory, "data"), lectureStepMs, log);
-			standIn.Fics = new FicsListener(standIn.Club, ficsPort);
-			standIn.Icc = new IccListener(standIn.Club, iccPort);
+			standIn.Fics = new Listener(standIn.Club, ficsPort, (club, client, number) => new FicsSession(club, client, number));
+			standIn.Icc = new Listener(standIn.Club, iccPort, (club, client, number) => new IccSession(club, client, number));
 			return standIn;
 		}
 
