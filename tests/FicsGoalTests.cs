@@ -14,53 +14,6 @@ namespace ChessClub.Tests
 	/// </summary>
 	public class FicsGoalTests
 	{
-		/// <summary>
-		/// A plain terminal client of the stand-in server, as `nc localhost PORT` would be.
-		/// </summary>
-		class Seat : IDisposable
-		{
-			readonly TcpClient _client;
-			readonly StringBuilder _text = new StringBuilder();
-
-			public Seat(int port, string login, string password = null)
-			{
-				_client = new TcpClient("localhost", port);
-				new Thread(() =>
-				{
-					var buffer = new byte[4096];
-					int count;
-					try
-					{
-						while ((count = _client.GetStream().Read(buffer, 0, buffer.Length)) > 0)
-							lock (_text)
-								_text.Append(Encoding.UTF8.GetString(buffer, 0, count));
-					}
-					catch (Exception) { }
-				}) { IsBackground = true }.Start();
-				Send(login);
-				Send(password ?? "");
-				for (int i = 0; i < 100 && !Has("**** Starting FICS session"); i++)
-					Thread.Sleep(20);
-			}
-
-			public void Send(string line)
-			{
-				var data = Encoding.UTF8.GetBytes(line + "\n");
-				_client.GetStream().Write(data, 0, data.Length);
-			}
-
-			public bool Has(string text)
-			{
-				lock (_text)
-					return _text.ToString().Contains(text);
-			}
-
-			public void Dispose()
-			{
-				_client.Close();
-			}
-		}
-
 		static ChessClub Connect(StandIn server, string login = null, string password = "")
 		{
 			var game = Harness.Start();

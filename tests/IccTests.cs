@@ -224,49 +224,6 @@ namespace ChessClub.Tests
 			}
 		}
 
-		// A second seat on the stand-in's ICC port, in plain text as `nc localhost PORT` would be.
-		class Seat : IDisposable
-		{
-			TcpClient _client;
-			StringBuilder _text = new StringBuilder();
-
-			public Seat(int port, string login, string password)
-			{
-				_client = new TcpClient("localhost", port);
-				new Thread(() =>
-				{
-					var buffer = new byte[4096];
-					int count;
-					try
-					{
-						while ((count = _client.GetStream().Read(buffer, 0, buffer.Length)) > 0)
-							lock (_text)
-								_text.Append(Encoding.UTF8.GetString(buffer, 0, count));
-					}
-					catch (Exception) { }
-				}) { IsBackground = true }.Start();
-				Send(login);
-				Send(password);
-			}
-
-			public void Send(string line)
-			{
-				var data = Encoding.UTF8.GetBytes(line + "\n");
-				_client.GetStream().Write(data, 0, data.Length);
-			}
-
-			public bool Has(string text)
-			{
-				lock (_text)
-					return _text.ToString().Contains(text);
-			}
-
-			public void Dispose()
-			{
-				_client.Close();
-			}
-		}
-
 		[Fact]
 		public void PlayAgainstASecondSeatOnTheStandIn()
 		{
