@@ -68,6 +68,12 @@ namespace ChessClub.Tests
 				game.OnMainMenuClickLecture();
 				game.FramesUntil(() => game.ScreenManager.Primary == game.GameScreen && !game.ScreenManager.IsInTransition);
 				Assert.Equal(IdleDetectionMode.Disabled, PhoneApplicationService.Current.UserIdleDetectionMode);
+				// -- a popup over the game screen does not leave it
+				game.GameScreen.ShowOfferScreen();
+				game.FramesUntil(() => game.ScreenManager.Primary is OfferScreen && !game.ScreenManager.IsInTransition);
+				game.ScreenManager.FadeOutPopup();
+				game.FramesUntil(() => game.ScreenManager.Primary == game.GameScreen && !game.ScreenManager.IsInTransition);
+				Assert.Equal(IdleDetectionMode.Disabled, PhoneApplicationService.Current.UserIdleDetectionMode);
 				game.OnGameScreenClickBack();
 				game.FramesUntil(() => game.ScreenManager.Primary == game.MainMenuScreen && !game.ScreenManager.IsInTransition);
 				Assert.Equal(IdleDetectionMode.Enabled, PhoneApplicationService.Current.UserIdleDetectionMode);

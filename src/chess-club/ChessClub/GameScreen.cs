@@ -1035,7 +1035,7 @@ namespace ChessClub
                     ScreenManager.Select(App.MainMenuScreen, this, App.BoardSettingsScreen, ScreenManager.SelectAction.Jump);
                 }
             }
-            else if (oldPrimary == this)
+            else if (oldPrimary == this && ScreenManager.Secondary != this)
             {
                 App.IdleSensor.SetAppActive(false);
             }
