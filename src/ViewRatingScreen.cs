@@ -172,7 +172,7 @@ namespace ChessClub
 				string text = App.Server.StatusText;
 				if (text == null)
 				{
-					if (App.Server.Status == Server.LoginStatus.Ready)
+					if (App.Server.Ratings == null)
 					{
 						text = Strings.ViewRatingWait;
 					}
@@ -209,6 +209,7 @@ namespace ChessClub
 			if ((App.Server.Status == Server.LoginStatus.Ready) && !_askingForRatings)
 			{
 				_askingForRatings = true;
+				App.Server.PurgeRatings();
 				App.Server.CommandSendFinger();
 				Layout();
 			}

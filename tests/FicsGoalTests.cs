@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using ChessServer;
+using TaldaZa.Animation;
 using Xunit;
 
 namespace ChessClub.Tests
@@ -218,10 +219,24 @@ namespace ChessClub.Tests
 			var server = StandIn.Start(0);
 			using (var game = Connect(server, "alice", "wonderland"))
 			{
-				game.ScreenManager.Select(game.MainMenuScreen, new ViewRatingScreen(game.ScreenManager, game, game.MainMenuScreen), null, TaldaZa.Animation.ScreenManager.SelectAction.AppearFromRight);
+				game.ScreenManager.Select(game.MainMenuScreen, new ViewRatingScreen(game.ScreenManager, game, game.MainMenuScreen), null, ScreenManager.SelectAction.AppearFromRight);
 				game.FramesUntil(() => game.Server.Ratings != null && game.Server.Ratings.Count == 3);
 				var blitz = game.Server.Ratings.Single(r => r.Category == "Blitz");
 				Assert.Equal(new[] { 1520, 12, 8, 3, 1601 }, new[] { blitz.CurrentRating, blitz.GamesWon, blitz.GamesLost, blitz.GamesDrawn, blitz.BestRating });
+
+				// -- asked again, the screen forgets the answer given before and waits; a member with no ratings is told so
+				game.ScreenManager.Select(null, game.MainMenuScreen, null, ScreenManager.SelectAction.Jump);
+				game.Preferences.Login = "carol";
+				game.Preferences.Password = "singer";
+				game.ReconstructServer();
+				game.FramesUntil(() => game.Server.Status == Server.LoginStatus.Ready && game.Server.Identity == "carol");
+				var screen = new ViewRatingScreen(game.ScreenManager, game, game.MainMenuScreen);
+				game.ScreenManager.Select(game.MainMenuScreen, screen, null, ScreenManager.SelectAction.Jump);
+				var style = new CompiledText.Style(game.Resources.SmallFont);
+				Func<string, int> width = text => new CompiledText(text, CompiledText.MarkupType.HtmlMarkup, style, Configuration.ScaleX(0.96)).Width;
+				Func<int?> shown = () => screen.Widgets.OfType<TextWidget>().ElementAt(3).Text?.Width;
+				Assert.Equal(width(Strings.ViewRatingWait), shown());
+				game.FramesUntil(() => shown() == width(Strings.ViewRatingNone));
 			}
 			server.Stop();
 		}
