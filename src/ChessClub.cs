@@ -128,6 +128,7 @@ namespace ChessClub
 					if (Components [i] == oldServer)
 					{
 						Components.RemoveAt (i);
+						oldServer.Stop ();
 						break;
 					}
 				}

@@ -35,18 +35,30 @@ namespace ChessClub.Tests
 		}
 
 		[Fact]
-		public void GuestMemberWrongPasswordAndUnknownNameLogins()
+		public void GuestMemberIccWrongPasswordAndUnknownNameLoginsEachEndTheOneBefore()
 		{
 			var server = StandIn.Start(0);
 			using (var game = Connect(server))
 			{
-				Assert.StartsWith("Guest", game.Server.Identity);
+				var guest = game.Server.Identity;
+				Assert.StartsWith("Guest", guest);
 				var prefs = game.Preferences;
 				prefs.IsGuest = false;
 				prefs.Login = "alice";
 				prefs.Password = "wonderland";
 				game.ReconstructServer();
 				game.FramesUntil(() => game.Server.Status == Server.LoginStatus.Ready && game.Server.Identity == "alice");
+				game.FramesUntil(() => { lock (server.Club) return server.Club.Find(guest) == null; });
+				prefs.ServerType = ServerType.ICC;
+				prefs.ServerAddress = "localhost:" + server.IccPort;
+				prefs.Login = "bob";
+				prefs.Password = "builder";
+				game.ReconstructServer();
+				game.FramesUntil(() => game.Server.Status == Server.LoginStatus.Ready);
+				game.FramesUntil(() => { lock (server.Club) return server.Club.Find("alice") == null; });
+				prefs.ServerType = ServerType.FICS;
+				prefs.ServerAddress = "localhost:" + server.FicsPort;
+				prefs.Login = "alice";
 				prefs.Password = "wrong";
 				game.ReconstructServer();
 				game.FramesUntil(() => game.Server.Status == Server.LoginStatus.PasswordFail);

@@ -274,6 +274,7 @@ namespace ChessClub
 			_inbound.Clear ();
 			_outbound.Clear ();
 			_receiveOutstanding = false;
+			if (_socket != null) _socket.Dispose ();
 			_socket = null;
 		}
 

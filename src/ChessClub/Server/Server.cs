@@ -112,6 +112,12 @@ namespace ChessClub
 			debugStatus();
 			base.Update(gameTime);
 		}
+		public void Stop()
+		{
+			_stream.Connect = false;
+			_stream.Update(new GameTime());
+			App.Components.Remove(_stream);
+		}
 		protected string getStartPlayCommand()
 		{
 			var cmd = new StringBuilder();
