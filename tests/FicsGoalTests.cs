@@ -199,15 +199,18 @@ namespace ChessClub.Tests
 		}
 
 		[Fact]
-		public void EndgameIsPlayedToMateWithATakebackAndRestarted()
+		public void EndgameAfterALectureIsPlayedToMateWithATakebackAndRestarted()
 		{
-			var server = StandIn.Start(0);
+			var server = StandIn.Start(0, 20);
 			using (var game = Connect(server))
 			{
+				game.Transition(Goal.Lecture);
+				game.FramesUntil(() => game.Server.VisibleGame != null && game.Server.VisibleGame.Events.Any(e => e.Text == Strings.FinishedLectureFics), 600);
 				game.Preferences.EndgamePractice = EndgameType.KQk;
 				game.Transition(Goal.Endgame);
 				game.FramesUntil(() => game.Server.VisibleGame != null && game.Server.VisibleGame.Relationship == GameRelationship.Editing);
 				var ending = game.Server.VisibleGame;
+				Assert.Equal(TapAction.None, game.GameScreen.TapAction);
 				game.Server.CommandSendMove(Move("b1b2"));
 				game.FramesUntil(() => ending.CurrentHalfmoveCount == 2);
 				Assert.Equal(TapAction.TakebackEndgame, game.GameScreen.TapAction);

@@ -459,11 +459,12 @@ namespace ChessClub
 				ActiveGame = null;
 			}
 			_goal = newGoal;
+			if(App.GameScreen != null) {
+				App.GameScreen.TapAction = TapAction.None;
+				App.GameScreen.ShowGame(null);
+			}
 			if(Status == LoginStatus.Ready) {
 				startGoal();
-			}
-			if(App.GameScreen != null) {
-				App.GameScreen.ShowGame(null);
 			}
 		}
 		protected void startGoal()
