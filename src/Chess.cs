@@ -768,8 +768,8 @@ namespace ChessClub
                 sb.Append(DropPlayerChars[(int)Drop.Player]);
                 sb.Append(PromotionChars[(int)Drop.Piece]);
                 sb.Append('@');
-                sb.Append((char)('a' + x1));
-                sb.Append((char)('1' + y1));
+                sb.Append((char)('a' + x2));
+                sb.Append((char)('1' + y2));
             }
             else
             {
@@ -1068,7 +1068,7 @@ namespace ChessClub
 
         public override int GetHashCode()
         {
- 	        return base.GetHashCode();
+ 	        return x1 + 8 * (y1 + 8 * (x2 + 8 * (y2 + 8 * (int)Promotion)));
         }
 
         public override bool Equals(object obj)

@@ -262,7 +262,7 @@ namespace ChessClub
 				}
 			}
 
-			return new ChessClock(TimeControl);
+			return InitialClock ?? new ChessClock(TimeControl);
 		}
 
 		public int GetHalfmoveCountAtEvent(int index)

@@ -106,6 +106,11 @@ namespace ChessClub
 
 					// Find the piece we're dealing with.	
 					ChessPiece fromPiece = board.Squares[move.x1, move.y1];
+					// A king that moves two squares castles.
+					if (fromPiece.Piece == ChessPieceType.King && System.Math.Abs(move.x2 - move.x1) == 2)
+					{
+						return move.x2 > move.x1 ? "O-O" : "O-O-O";
+					}
 					StringBuilder outString = new StringBuilder();
 
 					// Start with piece name.  Pawns are omitted, but we need
@@ -124,7 +129,7 @@ namespace ChessClub
 
 					// See if we have an ambiguous move.
 					ChessMove otherMove;
-					if ((otherMove = rules.FindAmbiguousMove(move,
+					if (fromPiece.Piece != ChessPieceType.Pawn && (otherMove = rules.FindAmbiguousMove(move,
 						fromPiece.Piece, move.x2, move.y2)) != null)
 					{
 						// Either append the "from" file or rank
@@ -138,8 +143,8 @@ namespace ChessClub
 						}
 					}
 
-					// Add a capture 'x' if there's a piece there now.
-					if (!board.Squares[move.x2, move.y2].IsEmpty) outString.Append("x");
+					// Add a capture 'x' if there's a piece there now, or if a pawn takes en passant.
+					if (!board.Squares[move.x2, move.y2].IsEmpty || (fromPiece.Piece == ChessPieceType.Pawn && move.x1 != move.x2)) outString.Append("x");
 
 					// Now the target file.
 					outString.Append(Chess.FileToChar(move.x2));
@@ -470,11 +475,14 @@ namespace ChessClub
 				if ( ((PlayerToMove == ChessPlayer.White) && InitialBoard.WhiteCanCastleShort) ||
 					 ((PlayerToMove == ChessPlayer.Black) && InitialBoard.BlackCanCastleShort))
 				{
-					// Squares between the king and the short rook must be empty.
+					// Squares between the king and the short rook must be empty, and the king may
+					// not castle out of check or through an attacked square.
 					if ((InitialBoard.Squares[7, iy].Player == PlayerToMove) &&
 						(InitialBoard.Squares[7, iy].Piece == ChessPieceType.Rook) &&
 						InitialBoard.Squares[5, iy].IsEmpty &&
-						InitialBoard.Squares[6, iy].IsEmpty)
+						InitialBoard.Squares[6, iy].IsEmpty &&
+						(TestForCheck == TestForCheck.No || (!IsPlayerInCheck(InitialBoard, PlayerToMove) &&
+						LegalMoves.Exists(m => m.x1 == ix && m.y1 == iy && m.x2 == ix+1 && m.y2 == iy))))
 					{
 						addMoveIfNotInCheck(ix, iy, ix+2, iy);
 					}
@@ -484,12 +492,15 @@ namespace ChessClub
 				if ( ((PlayerToMove == ChessPlayer.White) && InitialBoard.WhiteCanCastleLong) ||
 					 ((PlayerToMove == ChessPlayer.Black) && InitialBoard.BlackCanCastleLong))
 				{
-					// Squares between the king and the long rook must be empty.
+					// Squares between the king and the long rook must be empty, and the king may
+					// not castle out of check or through an attacked square.
 					if ((InitialBoard.Squares[0, iy].Player == PlayerToMove) &&
 						(InitialBoard.Squares[0, iy].Piece == ChessPieceType.Rook) &&
 						InitialBoard.Squares[3, iy].IsEmpty &&
 						InitialBoard.Squares[2, iy].IsEmpty &&
-						InitialBoard.Squares[1, iy].IsEmpty)
+						InitialBoard.Squares[1, iy].IsEmpty &&
+						(TestForCheck == TestForCheck.No || (!IsPlayerInCheck(InitialBoard, PlayerToMove) &&
+						LegalMoves.Exists(m => m.x1 == ix && m.y1 == iy && m.x2 == ix-1 && m.y2 == iy))))
 					{
 						addMoveIfNotInCheck(ix, iy, ix-2, iy);
 					}

@@ -37,7 +37,7 @@ namespace TaldaZa.Animation
 
 				if (i > 0)
 				{
-					angle = i * Math.PI * 2 / _numVertices;
+					angle = i * Math.PI * 2 / (_numVertices - 1);
 					x += (float)Math.Cos(angle) * Position.Width / 2;
 					y -= (float)Math.Sin(angle) * Position.Height / 2;
 					u += (float)Math.Cos(angle) * 0.5f;

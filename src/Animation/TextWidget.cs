@@ -101,7 +101,7 @@ namespace TaldaZa.Animation
 					// -- calculate a new rect
 					_drawRect = new Rectangle(
 						Position.X + Margin, getDrawPosition (), 
-						Position.Width - Margin * 2, Position.Bottom - getDrawPosition () - Margin * 2);
+						Position.Width - Margin * 2, Position.Bottom - getDrawPosition () - Margin);
 				}
 			}
 		}
@@ -117,7 +117,7 @@ namespace TaldaZa.Animation
 			}
 			else
 			{
-				if (Text.Height >= Position.Height + Margin * 2)
+				if (Text.Height >= Position.Height - Margin * 2)
 				{
 					return Position.Y + Margin;
 				}

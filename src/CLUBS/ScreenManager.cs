@@ -709,6 +709,7 @@ namespace TaldaZa.Animation
             public void CommitNow()
             {
                 Manager._transition = null;
+                _spriteBatch.Dispose();
                 if (Action == FadeAction.FadeInPopup)
                 {
                     Manager.Background = _final;

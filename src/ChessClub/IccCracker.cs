@@ -70,6 +70,17 @@ namespace ChessClub
 		protected Byte[] _command;
 
 		/// <summary>
+		/// A command character that ended the last packet; its second character ('(' or ')' of a
+		/// datagram) comes with the next packet.
+		/// </summary>
+		protected Byte[] _split;
+
+		/// <summary>
+		/// The text of a plaintext line whose end has not arrived yet.
+		/// </summary>
+		protected String _partial = "";
+
+		/// <summary>
 		/// We use this string as delimiters for plaintext messages.  Note that
 		/// some odd plaintext messages contain \0 and maybe \r\n\0 so we *don't*
 		/// want to include \0 in these delimiters.
@@ -107,6 +118,8 @@ namespace ChessClub
 			this.Received.Clear();
 			_datagram = null;
 			_command = null;
+			_split = null;
+			_partial = "";
 			IsReadingFinger = false;
 		}
 
@@ -220,6 +233,19 @@ namespace ChessClub
 				if (this.IccServer.Encryptor != null)
 				{
 					this.IccServer.Encryptor.Decode(data);
+				}
+
+				// A datagram's two-character start or end may be cut between two packets.
+
+				if (_split != null)
+				{
+					data = Misc.AppendByteArray(_split, data, 0, data.Length);
+					_split = null;
+				}
+				if (data.Length > 0 && data[data.Length - 1] == COMMAND_DATAGRAM)
+				{
+					_split = new Byte[] { COMMAND_DATAGRAM };
+					data = Misc.AppendByteArray(new Byte[0], data, 0, data.Length - 1);
 				}
 
 				int ich = 0;
@@ -538,14 +564,15 @@ namespace ChessClub
 		/// <summary>
 		/// This function is called to convert plaintext into the Received Q.  The
 		/// plaintext is split into lines at every '\r' and '\n', and empty lines
-		/// are dropped.
+		/// are dropped.  Text left at the end waits for the rest of its line, unless
+		/// it ends like a prompt ("login: ", "password: ", "aics% ").
 		/// </summary>
 		/// <param name="data">the buffer holding the plaintext</param>
 		/// <param name="index">the index of the plaintext's first byte</param>
 		/// <param name="length">the number of bytes of plaintext</param>
 		protected void processPlaintext(Byte[] data, Int32 index, Int32 length)
 		{
-			String allText = _encoding.GetString(data, index, length);
+			String allText = _partial + _encoding.GetString(data, index, length);
 
 			int begin = 0;
 			int end = 0;
@@ -567,9 +594,12 @@ namespace ChessClub
 				}
 			}
 
-			if (begin < allText.Length)
+			_partial = allText.Substring(begin);
+
+			if (_partial.EndsWith(": ") || _partial.EndsWith("% "))
 			{
-				this.Received.Enqueue(begin == 0 ? allText : allText.Substring(begin));
+				this.Received.Enqueue(_partial);
+				_partial = "";
 			}
 		}
 

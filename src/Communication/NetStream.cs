@@ -140,7 +140,7 @@ namespace ChessClub
 
 							_server = Server;
 							_socket = new Socket (args.RemoteEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-							_socket.ConnectAsync (args);
+							if (!_socket.ConnectAsync (args)) onConnected (_socket, args);
 						}
 						// -- if there was an exception at any stage of building the connection, write off this connection
 						catch 
@@ -169,13 +169,13 @@ namespace ChessClub
 						SocketAsyncEventArgs args = new SocketAsyncEventArgs ();
 						args.SetBuffer (data, 0, data.Length);
 						args.Completed += new EventHandler<SocketAsyncEventArgs> (onDataSent);
-						_socket.SendAsync (args);
+						if (!_socket.SendAsync (args)) onDataSent (_socket, args);
 					}
 
 					// -- only one receive task should be outstanding at a time, it's assumed that chunks will always be a
 					// LF ending complete section of text, and the ChessServer will buffer all assembly if that were not the
-					// case
-					if (!_receiveOutstanding)
+					// case; a send that failed at once has disconnected
+					if (!_receiveOutstanding && State == NetStreamState.Connected)
 					{
 						_receiveOutstanding = true;
 						SocketAsyncEventArgs args = new SocketAsyncEventArgs ();
@@ -238,8 +238,8 @@ namespace ChessClub
 					debug ("> receive from weird socket; ignoring", null);
 				}
 
-				// -- disconnect on failure
-				else if (e.SocketError != SocketError.Success)
+				// -- disconnect on failure, or when the server has closed the connection (a receive of no bytes)
+				else if (e.SocketError != SocketError.Success || e.BytesTransferred == 0)
 				{
 					debug ("> receive failed", null);
 					disconnect ();
@@ -254,7 +254,7 @@ namespace ChessClub
 					// -- start new receive task
 					_receiveOutstanding = false;
 
-					// -- queue received data, if any; it might be 0 size in which case we discard it
+					// -- queue received data
 					if (e.BytesTransferred != 0)
 					{
 						Byte [] copy = new Byte [e.BytesTransferred];

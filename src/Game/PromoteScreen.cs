@@ -71,7 +71,6 @@ namespace ChessClub
             _boardPosition = boardPostion;
             _indexSelected = -1;
             _highlightWidget = null;
-            screenManager.OnChangedLayout += new ChangedLayout(onChangedLayout);
         }
 
         /// <summary>
@@ -79,6 +78,7 @@ namespace ChessClub
         /// </summary>
         public override void LoadContent()
         {
+            ScreenManager.OnChangedLayout += new ChangedLayout(onChangedLayout);
             base.LoadContent();
         }
 
@@ -87,6 +87,7 @@ namespace ChessClub
         /// </summary>
         public override void UnloadContent()
         {
+            ScreenManager.OnChangedLayout -= new ChangedLayout(onChangedLayout);
             Widgets.Clear();
             base.UnloadContent();
         }

@@ -192,6 +192,8 @@ namespace TaldaZa.Animation
         protected void onChangedLayout()
         {
             _primitive = null;
+            if (_pickerEffect != null)
+                _pickerEffect.Dispose();
             _pickerEffect = null;
         }
     }

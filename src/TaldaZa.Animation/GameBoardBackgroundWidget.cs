@@ -39,6 +39,8 @@ namespace ChessClub
 
 		public void Refresh()
 		{
+			if (_image != null)
+				_image.Dispose();
 			_image = null;
 		}
 

@@ -28,6 +28,9 @@ namespace TaldaZa.Animation
 		{
 			_device = device;
 			_spriteBatch = spriteBatch;
+			// -- the button moved (a new layout, the screen turned): the pushed-in corners are drawn anew
+			if (_quad != null && position != _position)
+				_quad = null;
 			_position = position;
 			if (_buffer == null || _buffer.Width != position.Width || _buffer.Height != position.Height)
 			{

@@ -72,6 +72,9 @@ namespace ChessClub {
             _idleWidget     = null;
             _audioWidget    = null;
 
+            // -- the buttons are made anew at the next load, with no handlers hooked
+            _isTitleHooked = _isLoginHooked = _isPasswordHooked = false;
+
             Widgets.Clear();
 
             base.UnloadContent();    // this must be the last statement

@@ -53,6 +53,7 @@ namespace ChessClub
 			_ratedWidget = null;
 			_otherParamsWidget = null;
 			_startWidget = null;
+			_isRatedHooked = false;
 			Widgets.Clear ();
 			base.UnloadContent ();
 		}

@@ -36,7 +36,7 @@ namespace ChessClub
 				data = Encryptor.Encode(data, start, count);
 			}
 			else {
-				data = Misc.AppendByteArray(data, new byte[] { 0x0A }, 0, 1);
+				data = Misc.AppendByteArray(Misc.AppendByteArray(new byte[0], data, start, count), new byte[] { 0x0A }, 0, 1);
 			}
 			_stream.Send(data);
 		}

@@ -529,7 +529,7 @@ namespace ChessClub
 		}
 		protected void debugStatus()
 		{
-			string newStatus = Status.ToString() + ", lag " + TimeSpan.FromTicks(LagTime.Ticks / 10000000L);
+			string newStatus = Status.ToString() + ", lag " + TimeSpan.FromSeconds(LagTime.Ticks / 10000000L);
 			if(newStatus != lastStatus) {
 				lastStatus = newStatus;
 				_stream.debug("< status " + newStatus);

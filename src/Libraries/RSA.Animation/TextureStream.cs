@@ -48,6 +48,7 @@ namespace TaldaZa.Animation
 			{
 				if (lockWasTaken)
 					System.Threading.Monitor.Exit(_spriteBatchLock);
+				raw.Dispose();
 			}
 		}
 

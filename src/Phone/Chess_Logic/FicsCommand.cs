@@ -437,7 +437,7 @@ namespace ChessClub
                     }
                 }
             }
-            else
+            else if (this.FicsServer.ActiveGame != null)
             {
                 //tag is a username
                 ChessPlayer playerType = (tag == this.FicsServer.ActiveGame.BlackPlayer.Identity) ?

@@ -646,6 +646,7 @@ namespace ChessClub
                 }
                 if (Viewing == null
                 || (action == IncrementalMoveAction.AdvanceToCurrent && Viewing.EventsPlayed != Viewing.Events.Count - 1)
+                || Viewing.EventsPlayed == Viewing.Events.Count
                 || Viewing.Events[Viewing.EventsPlayed].Move == null
                 || Viewing.Events[Viewing.EventsPlayed].IsRadicalChange
                 || _isDraggingPiece)

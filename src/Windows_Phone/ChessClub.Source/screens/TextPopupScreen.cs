@@ -31,8 +31,6 @@ namespace ChessClub
 			App = app;
 			Title = title;
 			Description = description;
-
-			screenManager.OnChangedLayout += onChangedLayout;
 		}
 
 		public override void ProcessTouch(TaldaZa.Input.Touch touch)
@@ -48,12 +46,14 @@ namespace ChessClub
 
 		public override void LoadContent()
 		{
+			ScreenManager.OnChangedLayout += onChangedLayout;
 			Widgets.AddLast(_textWidget = new TextWidget(this, DepthWidgets));
 			base.LoadContent();
 		}
 
 		public override void UnloadContent()
 		{
+			ScreenManager.OnChangedLayout -= onChangedLayout;
 			Widgets.Clear();
 
 			base.UnloadContent();

@@ -86,7 +86,7 @@ namespace TaldaZa.Input
 					{
 						input.ProcessTouch(touchFinger);
 
-						if (touchFinger.Handler == null)
+						if (touchFinger.Handler != null)
 						{
 							break;
 						}

@@ -19,11 +19,11 @@ namespace ChessClub
 			: base(screenManager)
 		{
 			App = app;
-			screenManager.OnChangedLayout += new ChangedLayout(onChangedLayout);
 		}
 
 		public override void LoadContent()
 		{
+			ScreenManager.OnChangedLayout += new ChangedLayout(onChangedLayout);
 			//-- initialize widgets
 
 			Widgets.AddLast(_drawWidget = new ButtonWidget(this, DepthWidgets, null));
@@ -42,6 +42,7 @@ namespace ChessClub
 
 		public override void UnloadContent()
 		{
+			ScreenManager.OnChangedLayout -= new ChangedLayout(onChangedLayout);
 			_drawWidget = null;
 			_resignWidget = null;
 			_takebackWidget = null;

@@ -20,7 +20,6 @@ namespace ChessClub
 		{
 			App = app;
 			OnResign = onResign;
-			screenManager.OnChangedLayout += new ChangedLayout(onChangedLayout);
 		}
 
 		public override void ProcessTouch(Touch touch)
@@ -43,6 +42,7 @@ namespace ChessClub
 
 		public override void LoadContent()
 		{
+			ScreenManager.OnChangedLayout += new ChangedLayout(onChangedLayout);
 			//-- initialize widgets
 
 			Widgets.AddLast(_textWidget = new TextWidget(this, DepthWidgets));
@@ -56,6 +56,7 @@ namespace ChessClub
 
 		public override void UnloadContent()
 		{
+			ScreenManager.OnChangedLayout -= new ChangedLayout(onChangedLayout);
 			Widgets.Clear();
 			base.UnloadContent();
 		}

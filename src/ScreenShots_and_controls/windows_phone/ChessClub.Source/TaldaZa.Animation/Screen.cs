@@ -32,6 +32,8 @@ namespace TaldaZa.Animation
 		
 		public virtual void UnloadContent()
 		{
+			if (SpriteBatch != null)
+				SpriteBatch.Dispose();
 			SpriteBatch = null;
 		}
 
