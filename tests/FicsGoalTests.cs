@@ -49,6 +49,9 @@ namespace ChessClub.Tests
 				game.ReconstructServer();
 				game.FramesUntil(() => game.Server.Status == Server.LoginStatus.Ready && game.Server.Identity == "alice");
 				game.FramesUntil(() => { lock (server.Club) return server.Club.Find(guest) == null; });
+				// -- another login takes the name and the server closes the program's connection: the program logs in again
+				using (var other = new Seat(server.FicsPort, "alice", "wonderland"))
+					game.FramesUntil(() => other.Has("Another login took this name"));
 				prefs.ServerType = ServerType.ICC;
 				prefs.ServerAddress = "localhost:" + server.IccPort;
 				prefs.Login = "bob";

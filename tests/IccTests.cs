@@ -71,6 +71,14 @@ namespace ChessClub.Tests
 				Game.Frames(3);
 			}
 
+			// Sends, and lets the program read it before anything else is sent.
+			public void SendApart(string text)
+			{
+				Send(text);
+				Thread.Sleep(100);
+				Game.Frames(3);
+			}
+
 			// Sends, then pings: the answer comes once the program has cracked everything before the ping.
 			public void Deliver(string text)
 			{
@@ -158,9 +166,10 @@ namespace ChessClub.Tests
 				wire.Game.FramesUntil(() => wire.Game.Server.Status == Server.LoginStatus.Ready);
 				Assert.Equal("Alice", wire.Game.Server.Identity);
 
-				// A datagram cut across two reads, plaintext around it, a ping and a board that follows.
+				// A datagram cut across three reads, the last cut inside its end, plaintext around it, a ping and a board that follows.
 				wire.Send("some \x19(15 7 Alice bob 0 Blitz 1 5 0 0 0 1 {} 1500 16");
-				wire.Send("00 0 {} {} 0 0 0 0 0\x19)\r\ntext\n\x9C" + "4711\n\x9E\n");
+				wire.SendApart("00 0 {} {} 0 0 0 0 0\x19");
+				wire.Send(")\r\ntext\n\x9C" + "4711\n\x9E\n");
 				Assert.Equal("\x9A" + "4711", wire.ReadLineBeginning("\x9A"));
 				Assert.Equal("\x9B", wire.ReadLine());
 				var game = wire.Game.Server.ActiveGame;
@@ -192,6 +201,8 @@ namespace ChessClub.Tests
 				var game = server.ActiveGame;
 				Assert.Equal(GameRelationship.PlayingBlack, game.Relationship);
 				Assert.Equal(5, game.TimeControl.MinutesStart);
+				wire.Deliver("\x19(56 3 W 290000 0\x19)\x19(56 3 B 280000 0\x19)\n");
+				Assert.Equal(new[] { 290.0, 280.0 }, new[] { game.CurrentClock.TimeWhite.TotalSeconds, game.CurrentClock.TimeBlack.TotalSeconds });
 
 				wire.Deliver("\x19(25 3 * {e4 e2e4 298} {e5 e7e5 299}\x19)\x19(24 3 Nf3 g1f3 0\x19)\x19(56 3 W 290500 0\x19)\n");
 				Assert.Equal(3, game.CurrentHalfmoveCount);
@@ -215,8 +226,8 @@ namespace ChessClub.Tests
 
 				server.CommandSendFinger();
 				Assert.Equal("finger", wire.ReadLineBeginning("finger"));
-				wire.Deliver("Finger of Alice:\n                 rating [need] win  loss  draw  disc   best\n" +
-					"Bullet           1420         3     4     0     0   1450 (2011-02-03)\nBlitz            1500 [5]     6     2     1     0   1500 (2011-02-03)\n\naics% ");
+				wire.SendApart("Finger of Alice:\n                 rating [need] win  loss  draw  disc   best\nBullet           1420         3     4     0     0   14");
+				wire.Deliver("50 (2011-02-03)\nBlitz            1500 [5]     6     2     1     0   1500 (2011-02-03)\n\naics% ");
 				Assert.Equal(2, server.Ratings.Count);
 				Assert.Equal("Blitz", server.Ratings[0].Category);
 				Assert.Equal(9, server.Ratings[0].GamesPlayed);

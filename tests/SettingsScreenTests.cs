@@ -175,6 +175,43 @@ namespace ChessClub.Tests
 			}
 		}
 
+		[Fact]
+		public void PlayAndAccountButtonsAnswerOnScreensLoadedAgain()
+		{
+			var preferences = new Preferences();
+			preferences.ServerType = ServerType.FICS;
+			preferences.IsGuest = false;
+			preferences.PlayRated = false;
+			using (var game = Harness.Start())
+			{
+				// -- the content of a screen is unloaded and loaded again, as the phone does: its buttons are made anew
+				var play = new PlaySettingsScreen(game.ScreenManager, game);
+				game.ScreenManager.Select(game.MainMenuScreen, play, null, ScreenManager.SelectAction.Jump);
+				reload(play);
+				tap(game, buttons(play)[2].Position.Center);
+				Assert.True(new Preferences().PlayRated);
+
+				game.OnMainMenuClickAccount();
+				settle(game);
+				var account = game.ScreenManager.Primary;
+				reload(account);
+				tap(game, buttons(account)[2].Position.Center);
+				Assert.True(new Preferences().IsGuest);
+			}
+		}
+
+		static void reload(Screen screen)
+		{
+			screen.UnloadContent();
+			screen.LoadContent();
+			screen.Layout();
+		}
+
+		static List<ButtonWidget> buttons(Screen screen)
+		{
+			return screen.Widgets.OfType<ButtonWidget>().OrderBy(b => b.Position.Top).ToList();
+		}
+
 		void cycleAndStart(Action<ChessClub> open, Func<Preferences, object> choice, object[] expected, string command)
 		{
 			using (var game = Harness.Start())

@@ -2,7 +2,9 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Phone.Shell;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input.Touch;
 using TaldaZa.Animation;
+using TaldaZa.Input;
 using Xunit;
 
 namespace ChessClub.Tests
@@ -48,6 +50,10 @@ namespace ChessClub.Tests
 		{
 			using (var game = Harness.Start())
 			{
+				// -- Puzzle is held down while the phone turns
+				var puzzle = game.MainMenuScreen.Widgets.OfType<ButtonWidget>().ToList()[4];
+				game.ScreenManager.ProcessTouch(new Touch(0, TouchLocationState.Pressed, new Vector2(puzzle.Position.Center.X, puzzle.Position.Center.Y), game.ScreenManager.Now));
+				game.Frames(1);
 				game.GraphicsDeviceManager.PreferredBackBufferWidth = 800;
 				game.GraphicsDeviceManager.PreferredBackBufferHeight = 480;
 				game.GraphicsDeviceManager.ApplyChanges();
@@ -56,6 +62,12 @@ namespace ChessClub.Tests
 				Assert.Equal(800, Configuration.ScreenWidth);
 				var buttons = game.MainMenuScreen.Widgets.OfType<ButtonWidget>().ToList();
 				Assert.True(buttons[4].Position.X > buttons[1].Position.Right - 5, "Puzzle stands in a second column beside Play");
+
+				// -- its pressed look is drawn at its new place
+				var pixels = new Color[800 * 480];
+				game.GraphicsDevice.GetBackBufferData(pixels);
+				var box = puzzle.Position;
+				Assert.True(Enumerable.Range(box.Top, box.Height).Sum(y => Enumerable.Range(box.Left, box.Width).Count(x => pixels[y * 800 + x].R > 200)) > 50);
 			}
 		}
 
