@@ -247,7 +247,15 @@ namespace ChessClub.Tests
 			touch.State = TouchLocationState.Moved;
 			touch.Duration = Configuration.TapAndHoldTime + TimeSpan.FromSeconds(0.1);
 			send(touch);
-			_game.FramesUntil(() => _game.ScreenManager.Primary is OfferScreen);
+			_game.FramesUntil(() => _game.ScreenManager.Primary is OfferScreen && !_game.ScreenManager.IsInTransition);
+
+			// -- the phone turns while the offers are up, and they close: the game screen under them is drawn again
+			_game.GraphicsDeviceManager.PreferredBackBufferWidth = 800;
+			_game.GraphicsDeviceManager.PreferredBackBufferHeight = 480;
+			_game.GraphicsDeviceManager.ApplyChanges();
+			_game.Frames(3);
+			_game.ScreenManager.FadeOutPopup();
+			_game.FramesUntil(() => _game.ScreenManager.Primary == _game.GameScreen && !_game.ScreenManager.IsInTransition);
 		}
 	}
 }

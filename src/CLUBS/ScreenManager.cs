@@ -704,6 +704,11 @@ namespace TaldaZa.Animation
                 _final = Manager.GetTransitionBuffer3(device);
 
                 _spriteBatch = new SpriteBatch(device);
+
+                // the screen under the popup is drawn again, but it was not updated while the popup was up
+                // (a turn of the phone lays it out anew)
+                if (Action == FadeAction.FadeOutPopup)
+                    Manager.Secondary.CallUpdate(Manager.GameTime);
             }
 
             public void CommitNow()
