@@ -254,14 +254,11 @@ namespace ChessClub
 					// -- start new receive task
 					_receiveOutstanding = false;
 
-					// -- queue received data
-					if (e.BytesTransferred != 0)
-					{
-						Byte [] copy = new Byte [e.BytesTransferred];
-						Array.Copy (e.Buffer, copy, e.BytesTransferred);
-						debug ("> received ", copy);
-						_inbound.Enqueue (copy);
-					}
+					// -- queue received data (a receive of no bytes has disconnected above)
+					Byte [] copy = new Byte [e.BytesTransferred];
+					Array.Copy (e.Buffer, copy, e.BytesTransferred);
+					debug ("> received ", copy);
+					_inbound.Enqueue (copy);
 				}
 			}
 		}
