@@ -193,15 +193,15 @@ namespace ChessClub
 		{
 			get
 			{
-				foreach (ChessGameEvent crn in Events)
+				foreach (ChessGameEvent evt in Events)
 				{
-					if (crn.Move != null)
+					if (evt.Move != null)
 					{
-						return crn.HalfmoveCountAfter;
+						return evt.HalfmoveCountAfter;
 					}
-					if (crn.IsRadicalChange)
+					if (evt.IsRadicalChange)
 					{
-						return crn.HalfmoveCountAfter;
+						return evt.HalfmoveCountAfter;
 					}
 				}
 
