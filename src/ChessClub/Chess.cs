@@ -877,8 +877,8 @@ namespace ChessClub
                     }
 
                     // let quick special case pawn capture: ex, cx#, d8x
-                    bool pieceMovedIsNotABishop = ss[0] == 'B';
-                    if (len >= 3 && Chess.IsFile(ss[0]) && !pieceMovedIsNotABishop && x1 == Chess.CharToFile(ss[0]))
+                    bool pieceMovedIsABishop = ss[0] == 'B';
+                    if (len >= 3 && Chess.IsFile(ss[0]) && !pieceMovedIsABishop && x1 == Chess.CharToFile(ss[0]))
                     {
                         // see if second character is 'x'
                         if (ss[1] == 'x' || ss[1] == 'X')
