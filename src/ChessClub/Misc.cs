@@ -49,8 +49,8 @@ namespace ChessClub
         /// <returns>Hex digit.</returns>
         public static char HexDigit(int val)
         {
-            if (val <= 9) return (char)((int)'0' + val);
-            if (val <= 15) return (char)((int)'A' + (val - 10));
+            if (val <= 9) return (char)('0' + val);
+            if (val <= 15) return (char)('A' + (val - 10));
             throw new Exception("illegal hex digit " + val);
         }
 
