@@ -141,8 +141,7 @@ namespace ChessClub
 		{
 			if (!IsActive)
 				return "";
-			long date = Misc.NowInMilliseconds;
-			long diff = date - _baseTime;
+			long diff = Misc.NowInMilliseconds - _baseTime;
 			return diff.ToString() + " ";
 		}
 
