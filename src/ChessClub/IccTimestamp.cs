@@ -37,7 +37,7 @@ namespace ChessClub
 		protected TimestampEncryptor _sendEncryptor;
 		protected TimestampEncryptor _receiveEncryptor;
 
-		public static int[] InexplicableStuff = new int[256];
+		public static int[] MixingTable = new int[256];
 
 		public string Imei
 		{
@@ -160,7 +160,7 @@ namespace ChessClub
 			_randomState1 = 0;
 			_randomState2 = 0;
 			for (var i = 0; i < 256; ++i)
-				InexplicableStuff[i] = stepGenerator(i);
+				MixingTable[i] = stepGenerator(i);
 		}
 
 		protected int stepGenerator (int d)

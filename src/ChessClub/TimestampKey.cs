@@ -76,7 +76,7 @@ namespace ChessClub
 				for (int i = 0; i < Size; i++)
 				{
 					carry += words[i] ^ other._words[(i + round) % Size];
-					carry = ((carry << 11) | (carry >> 21)) + (uint)IccTimestamp.InexplicableStuff[carry & 0xFF];
+					carry = ((carry << 11) | (carry >> 21)) + (uint)IccTimestamp.MixingTable[carry & 0xFF];
 					words[i] = carry;
 				}
 			}

@@ -75,7 +75,7 @@ namespace ChessServer
 			return words;
 		}
 
-		// the client's IccTimestamp.InexplicableStuff, from the same generator
+		// the client's IccTimestamp.MixingTable, from the same generator
 		static int[] table()
 		{
 			int[] stuff = new int[256];
