@@ -449,85 +449,85 @@ namespace ChessClub
 
 				switch (type)
 				{
-					case 0:
+					case IccDatagram.DG_WHO_AM_I:
 						{
 							IccServer.OnEventWhoAmI(datagram.PopString());
 							break;
 						}
 
-					case 18:
+					case IccDatagram.DG_STARTED_OBSERVING:
 						{
 							datagram.ProcessStartedObserving();
 							break;
 						}
 
-					case 39:
+					case IccDatagram.DG_FLIP:
 						{
 							datagram.ProcessFlip();
 							break;
 						}
 
-					case 25:
+					case IccDatagram.DG_MOVE_LIST:
 						{
 							datagram.ProcessMoveList();
 							break;
 						}
 
-					case 56:
+					case IccDatagram.DG_MSEC:
 						{
 							datagram.ProcessClockMsec();
 							break;
 						}
 
-					case 24:
+					case IccDatagram.DG_SEND_MOVES:
 						{
 							datagram.ProcessOneMove();
 							break;
 						}
 
-					case 16:
+					case IccDatagram.DG_MY_GAME_RESULT:
 						{
 							datagram.ProcessGameResult();
 							break;
 						}
 
-					case 23:
+					case IccDatagram.DG_BACKWARD:
 						{
 							datagram.ProcessBackwards();
 							break;
 						}
 
-					case 22:
+					case IccDatagram.DG_TAKEBACK:
 						{
 							datagram.ProcessTakeback();
 							break;
 						}
 
-					case 26:
+					case IccDatagram.DG_KIBITZ:
 						{
 							datagram.ProcessKibitz();
 							break;
 						}
 
-					case 31:
+					case IccDatagram.DG_PERSONAL_TELL:
 						{
 							datagram.ProcessPersonalTell();
 							break;
 						}
 
-					case 32:
+					case IccDatagram.DG_SHOUT:
 						{
 							datagram.ProcessShout();
 							break;
 						}
 
-					case 15:
+					case IccDatagram.DG_MY_GAME_STARTED:
 						{
 							datagram.ProcessMyGameStarted();
 							break;
 						}
 
-					case 21:
+					case IccDatagram.DG_OFFERS_IN_MY_GAME:
 						{
 							datagram.ProcessOffers();
 							break;
