@@ -289,9 +289,9 @@ namespace ChessClub
             bool isBrainy = game_type != 0 || wild || bughouse || chess960;
 
             Server.OnEventGameStart(gameID,
-                (GameRelationship)relationship, rated,
+                relationship, rated,
                 playerWhite, playerBlack,
-                (ChessTimeControl)initialTimeControl,
+                initialTimeControl,
                 isBrainy, isPlayedGame);
         }
 
@@ -351,7 +351,7 @@ namespace ChessClub
         {
             int gameID = PopInt();
             ChessPlayer player = PopChessPlayer();
-            TimeSpan ts = TimeSpan.FromTicks((long)(PopInt() * TimeSpan.TicksPerMillisecond));
+            TimeSpan ts = TimeSpan.FromTicks(PopInt() * TimeSpan.TicksPerMillisecond);
             PopInt(); // unknown extra field
             Server.OnEventClockMsec(gameID, player, ts);
         }
@@ -624,9 +624,9 @@ namespace ChessClub
                 while (ich < ss.Length && char.IsDigit(ss[ich]))
                     ms = ms * 10 + (ss[ich++] - '0');
                 if (playerMoving == ChessPlayer.White)
-                    clock.TimeWhite = TimeSpan.FromTicks((long)ms * TimeSpan.TicksPerSecond);
+                    clock.TimeWhite = TimeSpan.FromTicks(ms * TimeSpan.TicksPerSecond);
                 else
-                    clock.TimeBlack = TimeSpan.FromTicks((long)ms * TimeSpan.TicksPerSecond);
+                    clock.TimeBlack = TimeSpan.FromTicks(ms * TimeSpan.TicksPerSecond);
                 if (clock.TimeWhite != TimeSpan.Zero && clock.TimeBlack != TimeSpan.Zero)
                     e.ClockAfter = new ChessClock(clock);
             }
