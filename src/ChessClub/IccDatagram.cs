@@ -286,13 +286,13 @@ namespace ChessClub
                 else if (String.Compare(playerBlack.Identity, Server.Identity, StringComparison.InvariantCultureIgnoreCase) == 0)
                     relationship = GameRelationship.PlayingBlack;
             }
-            bool isBrainy = game_type != 0 || wild || bughouse || chess960;
+            bool isWild = game_type != 0 || wild || bughouse || chess960;
 
             Server.OnEventGameStart(gameID,
                 relationship, rated,
                 playerWhite, playerBlack,
                 initialTimeControl,
-                isBrainy, isPlayedGame);
+                isWild, isPlayedGame);
         }
 
         /// <summary>
@@ -375,9 +375,9 @@ namespace ChessClub
         public void ProcessGameResult()
         {
             int gameID = PopInt();
-            bool isPlayedGame = PopBool(); // isPlayedGame
+            bool examined = PopBool();
             ChessResult result = PopResult();
-            Server.OnEventGameResult(gameID, isPlayedGame, result);
+            Server.OnEventGameResult(gameID, examined, result);
         }
 
         /// <summary>
@@ -620,13 +620,13 @@ namespace ChessClub
 
             if (ich < ss.Length)
             {
-                int ms = 0;
+                int seconds = 0;
                 while (ich < ss.Length && char.IsDigit(ss[ich]))
-                    ms = ms * 10 + (ss[ich++] - '0');
+                    seconds = seconds * 10 + (ss[ich++] - '0');
                 if (playerMoving == ChessPlayer.White)
-                    clock.TimeWhite = TimeSpan.FromTicks(ms * TimeSpan.TicksPerSecond);
+                    clock.TimeWhite = TimeSpan.FromTicks(seconds * TimeSpan.TicksPerSecond);
                 else
-                    clock.TimeBlack = TimeSpan.FromTicks(ms * TimeSpan.TicksPerSecond);
+                    clock.TimeBlack = TimeSpan.FromTicks(seconds * TimeSpan.TicksPerSecond);
                 if (clock.TimeWhite != TimeSpan.Zero && clock.TimeBlack != TimeSpan.Zero)
                     e.ClockAfter = new ChessClock(clock);
             }
