@@ -25,7 +25,7 @@ namespace ChessClub
 		public ChessGame ActiveGame;
 		public ChessGame VisibleGame;
 		public TimeSpan VisibleGameEnded = TimeSpan.Zero;
-		public TimeSpan VisibleGameEndDelay = TimeSpan.FromTicks(5L * 10000000L);
+		public TimeSpan VisibleGameEndDelay = TimeSpan.FromTicks(5L * TimeSpan.TicksPerSecond);
 		public List<ServerRating> Ratings;
 		protected string lastStatus;
 		protected NetStream _stream;
@@ -81,7 +81,7 @@ namespace ChessClub
 				}
 				else if(Status != _loginTimeoutState || _timeLoginTimeout == TimeSpan.Zero) {
 					_loginTimeoutState = Status;
-					_timeLoginTimeout = gameTime.TotalGameTime + TimeSpan.FromTicks(LoginTimeoutInSeconds * 10000000L);
+					_timeLoginTimeout = gameTime.TotalGameTime + TimeSpan.FromTicks(LoginTimeoutInSeconds * TimeSpan.TicksPerSecond);
 				}
 			}
 			if(_needReconnect && _stream.State != NetStreamState.Disconnected) {
@@ -524,12 +524,11 @@ namespace ChessClub
 			if(_stream.LagSince == TimeSpan.Zero) {
 				return TimeSpan.Zero;
 			}
-			TimeSpan now = App.ScreenManager.Now;
-			return now - _stream.LagSince;
+			return App.ScreenManager.Now - _stream.LagSince;
 		}
 		protected void debugStatus()
 		{
-			string newStatus = Status.ToString() + ", lag " + TimeSpan.FromSeconds(LagTime.Ticks / 10000000L);
+			string newStatus = Status.ToString() + ", lag " + TimeSpan.FromSeconds(LagTime.Ticks / TimeSpan.TicksPerSecond);
 			if(newStatus != lastStatus) {
 				lastStatus = newStatus;
 				_stream.debug("< status " + newStatus);
