@@ -21,7 +21,7 @@ namespace ChessClub
 			_stream.debug(">> ", data);
 			int start = 0;
 			for(int i = 0; i < data.Length; i++) {
-				if(data[i] == (byte)0x0A) {
+				if(data[i] == 0x0A) {
 					Send(data, start, i - start);
 					start = i + 1;
 				}
@@ -77,7 +77,7 @@ namespace ChessClub
 					Status = Server.LoginStatus.PasswordFail;
 				}
 				else if(Status == Server.LoginStatus.PasswordPrompt && Misc.LineBegins(inbound, "Press return to enter the server as ")) {
-					Identity = inbound.Split((char)0x22)[1];
+					Identity = inbound.Split('"')[1];
 					Status = Server.LoginStatus.CommandPrompt;
 					Send("\n");
 					_stream.debug("< logged in as " + Identity);
