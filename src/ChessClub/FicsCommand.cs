@@ -105,29 +105,29 @@ namespace ChessClub
 
             GameRelationship relationship = PopGameRelationship(nextToMove);
 
-            int whiteMinutes = PopInt();
-            int blackMinutes = PopInt();
+            int initialMinutes = PopInt();
+            int incrementSeconds = PopInt();
             SkipInt();
             SkipInt();
-            int whiteTimeMsec = PopInt();
-            int blackTimeMsec = PopInt();
-            int halfmoveCount = PopInt();
+            int whiteSeconds = PopInt();
+            int blackSeconds = PopInt();
+            int moveNumber = PopInt();
             ChessMove lastMove = PopMove(Chess.OtherPlayer(nextToMove));
             SkipString(); //last move in algebraic notation, we have a better one elsewhere
-            string lastMoves = PopString();
+            string lastMoveText = PopString();
 
             FlipState ficsFlip = PopFlipState();
 
             bool isRated = true;
-            int halfmoveNumber = (halfmoveCount == 0 && lastMove == null)
+            int halfmoveNumber = (moveNumber == 0 && lastMove == null)
                 ? 0
-                : ((halfmoveCount - 1) * 2) + (nextToMove == ChessPlayer.White ? 0 : 1);
+                : ((moveNumber - 1) * 2) + (nextToMove == ChessPlayer.White ? 0 : 1);
 
-            bool canSendMove = (relationship != GameRelationship.Editing && relationship != GameRelationship.Unrelated
+            bool isLive = (relationship != GameRelationship.Editing && relationship != GameRelationship.Unrelated
                 && relationship != GameRelationship.WatchingEdit);
 
             bool isIntendedOpponent = (relationship == GameRelationship.PlayingWhite || relationship == GameRelationship.PlayingBlack);
-            bool isDarkSquares = false;
+            bool isWild = false;
 
             ChessGame game = FicsServer.PickGame(gameID);
             if (game == null)
@@ -148,13 +148,13 @@ namespace ChessClub
                     }
                 }
                 ChessTimeControl startingTime = new ChessTimeControl();
-                startingTime.MinutesStart = whiteMinutes;
-                startingTime.SecondsIncrement = blackMinutes;
+                startingTime.MinutesStart = initialMinutes;
+                startingTime.SecondsIncrement = incrementSeconds;
                 FicsServer.OnEventGameStart(gameID, relationship,
                                             isRated,
                                             whitePlayer, blackPlayer,
                                             startingTime,
-                                            isDarkSquares, canSendMove);
+                                            isWild, isLive);
                 FicsServer.OnEventFlipGame(gameID, ficsFlip);
 
                 game = FicsServer.PickGame(gameID);
@@ -182,14 +182,14 @@ namespace ChessClub
             if (game != null && lastMove != null)
             {
                 if (game.CurrentHalfmoveCount != halfmoveNumber - 1)
-                    FicsServer.OnEventRadicalMove(gameID, lastMove, lastMoves, board, halfmoveNumber);
+                    FicsServer.OnEventRadicalMove(gameID, lastMove, lastMoveText, board, halfmoveNumber);
                 else
-                    FicsServer.OnEventMove(gameID, lastMove, lastMoves);
+                    FicsServer.OnEventMove(gameID, lastMove, lastMoveText);
 
                 FicsServer.OnEventClockMsec(gameID, ChessPlayer.White,
-                    TimeSpan.FromTicks(whiteTimeMsec * TimeSpan.TicksPerSecond));
+                    TimeSpan.FromTicks(whiteSeconds * TimeSpan.TicksPerSecond));
                 FicsServer.OnEventClockMsec(gameID, ChessPlayer.Black,
-                    TimeSpan.FromTicks(blackTimeMsec * TimeSpan.TicksPerSecond));
+                    TimeSpan.FromTicks(blackSeconds * TimeSpan.TicksPerSecond));
             }
         }
 
