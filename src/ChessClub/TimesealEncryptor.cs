@@ -19,39 +19,39 @@ namespace ChessClub
         {
             // build the timestamp trailer
             long milliseconds = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond % 10000000;
-            string dataSize = "\x18" + milliseconds.ToString() + "\x19";
-            byte[] data2 = Encoding.GetBytes(dataSize);
-            int totalSizeBeforePadding = length + data2.Length;
+            string timestamp = "\x18" + milliseconds.ToString() + "\x19";
+            byte[] timestampData = Encoding.GetBytes(timestamp);
+            int totalSizeBeforePadding = length + timestampData.Length;
 
             // determine the encryption/ciphertext size, how much padding it has
             int ciphertextPadding = (12 - (totalSizeBeforePadding % 12)) % 12;
-            int totalSizeOfProfileAndPadding = totalSizeBeforePadding + ciphertextPadding;
+            int paddedSize = totalSizeBeforePadding + ciphertextPadding;
 
             // transform the plaintext DATA into CIPHERTEXT
-            byte[] ciphertext = new byte[totalSizeOfProfileAndPadding + 2];
+            byte[] ciphertext = new byte[paddedSize + 2];
             for (int i = 0; i < length; i++)
                 ciphertext[i] = data[start + i]; // the data we're encrypting
-            for (int i = 0; i < data2.Length; i++)
-                ciphertext[length + i] = data2[i]; // appending the timestamp
+            for (int i = 0; i < timestampData.Length; i++)
+                ciphertext[length + i] = timestampData[i]; // appending the timestamp
             for (int i = 0; i < ciphertextPadding; i++)
                 ciphertext[totalSizeBeforePadding + i] = 0x31; // padding for the end
-            for (int blockOfTwelve = 0; blockOfTwelve < totalSizeOfProfileAndPadding; blockOfTwelve += 12)
+            for (int blockOfTwelve = 0; blockOfTwelve < paddedSize; blockOfTwelve += 12)
             {
-                Hash(ciphertext, blockOfTwelve, blockOfTwelve + 11);
-                Hash(ciphertext, blockOfTwelve + 2, blockOfTwelve + 9);
-                Hash(ciphertext, blockOfTwelve + 4, blockOfTwelve + 7);
+                Swap(ciphertext, blockOfTwelve, blockOfTwelve + 11);
+                Swap(ciphertext, blockOfTwelve + 2, blockOfTwelve + 9);
+                Swap(ciphertext, blockOfTwelve + 4, blockOfTwelve + 7);
             }
-            for (int i = 0; i < totalSizeOfProfileAndPadding; i++) // encrypt every byte with the key
+            for (int i = 0; i < paddedSize; i++) // encrypt every byte with the key
                 ciphertext[i] = (byte)(((ciphertext[i] | 0x80) ^ KeyData[i % KeyData.Length]) - 32); // xor it and subract 32
 
             // put on the "trailer" at the end
-            ciphertext[totalSizeOfProfileAndPadding] = 0x80;
-            ciphertext[totalSizeOfProfileAndPadding + 1] = 10;
+            ciphertext[paddedSize] = 0x80;
+            ciphertext[paddedSize + 1] = 10;
 
             return ciphertext;
         }
 
-        protected void Hash(byte[] data, int a, int b)
+        protected void Swap(byte[] data, int a, int b)
         {
             data[b] ^= (data[a] ^= data[b]);
             data[a] ^= data[b];
