@@ -508,14 +508,14 @@ namespace ChessClub
             if (Data[Cursor] == '\x19' && Data[Cursor + 1] == '{')
             {
                 Cursor += 2;
-                while (!(Data[Cursor] == '\x19' && Data[Cursor + 1] == '\x7D'))
+                while (!(Data[Cursor] == '\x19' && Data[Cursor + 1] == '}'))
                     s.Append((Char)Data[Cursor++]);
                 Cursor += 2;
             }
             else if (Data[Cursor] == '{')
             {
                 ++Cursor;
-                while (Data[Cursor] != '\x7D')
+                while (Data[Cursor] != '}')
                     s.Append((Char)Data[Cursor++]);
                 ++Cursor;
             }
@@ -537,14 +537,14 @@ namespace ChessClub
             if (Data[Cursor] == '\x19' && Data[Cursor + 1] == '{')
             {
                 Cursor += 2;
-                while (!(Data[Cursor] == '\x19' && Data[Cursor + 1] == '\x7D'))
+                while (!(Data[Cursor] == '\x19' && Data[Cursor + 1] == '}'))
                     ++Cursor;
                 Cursor += 2;
             }
             else if (Data[Cursor] == '{')
             {
                 ++Cursor;
-                while (Data[Cursor] != '\x7D')
+                while (Data[Cursor] != '}')
                     ++Cursor;
                 ++Cursor;
                 while (Cursor < Data.Length && Char.IsWhiteSpace((Char)Data[Cursor]))
