@@ -286,13 +286,13 @@ namespace ChessClub
                 else if (String.Compare(playerBlack.Identity, Server.Identity, StringComparison.InvariantCultureIgnoreCase) == 0)
                     relationship = GameRelationship.PlayingBlack;
             }
-            bool isBrainy = game_type != 0 || wild || bughouse || chess960;
+            bool isWild = game_type != 0 || wild || bughouse || chess960;
 
             Server.OnEventGameStart(gameID,
-                (GameRelationship)relationship, rated,
+                relationship, rated,
                 playerWhite, playerBlack,
-                (ChessTimeControl)initialTimeControl,
-                isBrainy, isPlayedGame);
+                initialTimeControl,
+                isWild, isPlayedGame);
         }
 
         /// <summary>
@@ -351,7 +351,7 @@ namespace ChessClub
         {
             int gameID = PopInt();
             ChessPlayer player = PopChessPlayer();
-            TimeSpan ts = TimeSpan.FromTicks((long)(PopInt() * TimeSpan.TicksPerMillisecond));
+            TimeSpan ts = TimeSpan.FromTicks(PopInt() * TimeSpan.TicksPerMillisecond);
             PopInt(); // unknown extra field
             Server.OnEventClockMsec(gameID, player, ts);
         }
@@ -375,9 +375,9 @@ namespace ChessClub
         public void ProcessGameResult()
         {
             int gameID = PopInt();
-            bool isPlayedGame = PopBool(); // isPlayedGame
+            bool examined = PopBool();
             ChessResult result = PopResult();
-            Server.OnEventGameResult(gameID, isPlayedGame, result);
+            Server.OnEventGameResult(gameID, examined, result);
         }
 
         /// <summary>
@@ -508,14 +508,14 @@ namespace ChessClub
             if (Data[Cursor] == '\x19' && Data[Cursor + 1] == '{')
             {
                 Cursor += 2;
-                while (!(Data[Cursor] == '\x19' && Data[Cursor + 1] == '\x7D'))
+                while (!(Data[Cursor] == '\x19' && Data[Cursor + 1] == '}'))
                     s.Append((Char)Data[Cursor++]);
                 Cursor += 2;
             }
             else if (Data[Cursor] == '{')
             {
                 ++Cursor;
-                while (Data[Cursor] != '\x7D')
+                while (Data[Cursor] != '}')
                     s.Append((Char)Data[Cursor++]);
                 ++Cursor;
             }
@@ -537,14 +537,14 @@ namespace ChessClub
             if (Data[Cursor] == '\x19' && Data[Cursor + 1] == '{')
             {
                 Cursor += 2;
-                while (!(Data[Cursor] == '\x19' && Data[Cursor + 1] == '\x7D'))
+                while (!(Data[Cursor] == '\x19' && Data[Cursor + 1] == '}'))
                     ++Cursor;
                 Cursor += 2;
             }
             else if (Data[Cursor] == '{')
             {
                 ++Cursor;
-                while (Data[Cursor] != '\x7D')
+                while (Data[Cursor] != '}')
                     ++Cursor;
                 ++Cursor;
                 while (Cursor < Data.Length && Char.IsWhiteSpace((Char)Data[Cursor]))
@@ -620,13 +620,13 @@ namespace ChessClub
 
             if (ich < ss.Length)
             {
-                int ms = 0;
+                int seconds = 0;
                 while (ich < ss.Length && char.IsDigit(ss[ich]))
-                    ms = ms * 10 + (ss[ich++] - '0');
+                    seconds = seconds * 10 + (ss[ich++] - '0');
                 if (playerMoving == ChessPlayer.White)
-                    clock.TimeWhite = TimeSpan.FromTicks((long)ms * TimeSpan.TicksPerSecond);
+                    clock.TimeWhite = TimeSpan.FromTicks(seconds * TimeSpan.TicksPerSecond);
                 else
-                    clock.TimeBlack = TimeSpan.FromTicks((long)ms * TimeSpan.TicksPerSecond);
+                    clock.TimeBlack = TimeSpan.FromTicks(seconds * TimeSpan.TicksPerSecond);
                 if (clock.TimeWhite != TimeSpan.Zero && clock.TimeBlack != TimeSpan.Zero)
                     e.ClockAfter = new ChessClock(clock);
             }
