@@ -80,8 +80,7 @@ namespace TaldaZa.Animation
 
         public virtual TimeSpan FrameTime(int frameIndex)
         {
-            var now = Now;
-            return TimeSpan.FromTicks(now.Ticks + Game.TargetElapsedTime.Ticks * frameIndex);
+            return TimeSpan.FromTicks(Now.Ticks + Game.TargetElapsedTime.Ticks * frameIndex);
         }
 
         public virtual void ProcessTouch(Touch touch)
@@ -753,7 +752,7 @@ namespace TaldaZa.Animation
                     _backTint.R = _backTint.G = _backTint.B = (byte)lerp(_progress, 255, BackDarkTotalDark);
 
                 _foreTint.R = _foreTint.G = _foreTint.B = (byte)lerp(_progress, FrontMinDark, 255);
-                _foreTint.A = (byte)lerp(_progress, 0, 255);
+                _foreTint.A = (byte)lerp(_progress, FrontMinAlpha, 255);
 
                 _backTarget.Width = lerp(_progress, Configuration.ScreenWidth, (int)(FadeBackTotal * Configuration.ScreenWidth));
                 _backTarget.X = (Configuration.ScreenWidth - _backTarget.Width) / 2;
