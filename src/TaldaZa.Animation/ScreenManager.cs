@@ -672,8 +672,8 @@ namespace TaldaZa.Animation
 
             protected RenderTarget2D _final;
 
-            protected RenderTarget2D _buffer1;
-            protected RenderTarget2D _buffer2;
+            protected RenderTarget2D _back;
+            protected RenderTarget2D _front;
 
             protected SpriteBatch _spriteBatch;
             protected float _progress;
@@ -698,8 +698,8 @@ namespace TaldaZa.Animation
 
             public void Prepare(GraphicsDevice device)
             {
-                _buffer1 = Manager.GetTransitionBuffer1(device);
-                _buffer2 = Manager.GetTransitionBuffer2(device);
+                _back = Manager.GetTransitionBuffer1(device);
+                _front = Manager.GetTransitionBuffer2(device);
                 _final = Manager.GetTransitionBuffer3(device);
 
                 _spriteBatch = new SpriteBatch(device);
@@ -769,18 +769,18 @@ namespace TaldaZa.Animation
             {
                 // draw regular screen to _back
                 var saved = device.GetRenderTargets();
-                device.SetRenderTarget(_buffer1);
+                device.SetRenderTarget(_back);
                 Manager.Secondary.Draw(device);
 
                 // draw popup to _front
-                device.SetRenderTarget(_buffer2);
+                device.SetRenderTarget(_front);
                 Manager.Primary.Draw(device);
 
                 // draw back to _final
                 device.SetRenderTargets(_final);
                 device.Clear(Configuration.IsLightTheme ? Color.White : Color.Black);
                 _spriteBatch.Begin();
-                _spriteBatch.Draw(_buffer1, _backTarget, _backTint);
+                _spriteBatch.Draw(_back, _backTarget, _backTint);
                 _spriteBatch.End();
 
                 // next to screen, but in the center of the screen
@@ -788,7 +788,7 @@ namespace TaldaZa.Animation
 
                 _spriteBatch.Begin();
                 _spriteBatch.Draw(_final, Manager.FullScreen, Color.White);
-                _spriteBatch.Draw(_buffer2, _foreTarget, Manager.Primary.Position, _foreTint);
+                _spriteBatch.Draw(_front, _foreTarget, Manager.Primary.Position, _foreTint);
                 _spriteBatch.End();
             }
 
