@@ -97,10 +97,10 @@ namespace TaldaZa.Animation
 
 		protected void sortWidgets()
 		{
-			bool foundInOrder;
+			bool foundOutOfOrder;
 			do
 			{
-				foundInOrder = false;
+				foundOutOfOrder = false;
 				Widget previous = null;
 				foreach (Widget widget in Widgets)
 				{
@@ -119,13 +119,13 @@ namespace TaldaZa.Animation
 								Widgets.AddFirst(widget);
 							else
 								Widgets.AddAfter(insertAfter, widget);
-							foundInOrder = true;
+							foundOutOfOrder = true;
 							break;
 						}
 					previous = widget;
 				}
 			}
-			while (foundInOrder);
+			while (foundOutOfOrder);
 		}
 	}
 }
