@@ -123,9 +123,9 @@ namespace TaldaZa.Animation
                     _pickerFillVertices[c] = new VertexPositionColorTexture();
                     _pickerFillVertices[c].Position = new Microsoft.Xna.Framework.Vector3();
                     _pickerFillVertices[c].TextureCoordinate.X = c % 2 == 0? 0 : 1;
-                    _pickerFillVertices[c].TextureCoordinate.Y = (float) _pickerPosition.Height * (float) (c / 2) / (float) (_numVertices / 2 - 1);
-                    _pickerFillVertices[c].Position.X = (float) left / (float) device.Viewport.Width * 2 - 1;
-                    _pickerFillVertices[c].Position.Y = (float) top / (float) device.Viewport.Height * -2 + 1;
+                    _pickerFillVertices[c].TextureCoordinate.Y = (float) _pickerPosition.Height * (c / 2) / (_numVertices / 2 - 1);
+                    _pickerFillVertices[c].Position.X = left / device.Viewport.Width * 2 - 1;
+                    _pickerFillVertices[c].Position.Y = top / device.Viewport.Height * -2 + 1;
                     _pickerFillVertices[c].Position.Z = 0;
                 }
 
@@ -137,8 +137,8 @@ namespace TaldaZa.Animation
                     _pickerFrameVertices[c].Position = new Microsoft.Xna.Framework.Vector3();
                     _pickerFrameVertices[c].TextureCoordinate.X = c == 0 || c == 3? 1 : 0;
                     _pickerFrameVertices[c].TextureCoordinate.Y = c == 0 || c == 1? 0 : 1;
-                    _pickerFrameVertices[c].Position.X = (float) left / (float) device.Viewport.Width * 2 - 1;
-                    _pickerFrameVertices[c].Position.Y = (float) top / (float) device.Viewport.Height * -2 + 1;
+                    _pickerFrameVertices[c].Position.X = left / device.Viewport.Width * 2 - 1;
+                    _pickerFrameVertices[c].Position.Y = top / device.Viewport.Height * -2 + 1;
                     _pickerFrameVertices[c].Position.Z = 0;
                 }
 

@@ -44,7 +44,7 @@ namespace TaldaZa.Animation
 			double p = 2 * l - q;
 			double h = H / 256.0;
 			return new Color((int)Math.Round(255 * hueToChannel(p, q, h + 1 / 3.0)), (int)Math.Round(255 * hueToChannel(p, q, h)),
-				(int)Math.Round(255 * hueToChannel(p, q, h - 1 / 3.0)), (int)A);
+				(int)Math.Round(255 * hueToChannel(p, q, h - 1 / 3.0)), A);
 		}
 
 		/// <summary>

@@ -46,7 +46,7 @@ namespace TaldaZa.Animation
 				}
 				else
 				{
-					GpuVertices [i].Position.X = (float) ((double) xpos * 2 / (double) dev.Viewport.Width - 1);
+					GpuVertices [i].Position.X = (float) ((double) xpos * 2 / dev.Viewport.Width - 1);
 				}
 
 				if (ypos == 0)
@@ -59,7 +59,7 @@ namespace TaldaZa.Animation
 				}
 				else
 				{
-					GpuVertices [i].Position.Y = (float) (1 - (float) ypos * 2 / (double) dev.Viewport.Height);
+					GpuVertices [i].Position.Y = (float) (1 - ypos * 2 / (double) dev.Viewport.Height);
 				}
 
 				GpuVertices [i].Position.Z = 0;

@@ -42,8 +42,8 @@ namespace TaldaZa.Animation
 				GpuVertices[i] = new VertexPositionColorTexture();
 				GpuVertices[i].Position = new Vector3();
 				GpuVertices[i].Color = Color.White;
-				GpuVertices[i].TextureCoordinate.X = (float)(i % PointsAcross) / (float)(PointsAcross - 1);
-				GpuVertices[i].TextureCoordinate.Y = (float)(i / PointsAcross) / (float)(PointsHigh - 1);
+				GpuVertices[i].TextureCoordinate.X = (float)(i % PointsAcross) / (PointsAcross - 1);
+				GpuVertices[i].TextureCoordinate.Y = (float)(i / PointsAcross) / (PointsHigh - 1);
 
 				if ((i+1) % (PointsAcross) != 0 && i / (PointsAcross) != PointsHigh - 1)
 				{
@@ -65,18 +65,18 @@ namespace TaldaZa.Animation
 			int at = 0;
 			for (int j = 0; j < PointsHigh; j++)
 			{
-				float xm1 = Points[0].X + (float)(Points[3].X - Points[0].X) * (float)j / (float)(PointsHigh-1);
-				float xm2 = Points[1].X + (float)(Points[2].X - Points[1].X) * (float)j / (float)(PointsHigh-1);
+				float xm1 = Points[0].X + (float)(Points[3].X - Points[0].X) * j / (PointsHigh-1);
+				float xm2 = Points[1].X + (float)(Points[2].X - Points[1].X) * j / (PointsHigh-1);
 				for (int i = 0; i < PointsAcross; i++)
 				{
-					float ym1 = Points[0].Y + (float)(Points[1].Y - Points[0].Y) * (float)i / (float)(PointsAcross-1);
-					float ym2 = Points[3].Y + (float)(Points[2].Y - Points[3].Y) * (float)i / (float)(PointsAcross-1);
+					float ym1 = Points[0].Y + (float)(Points[1].Y - Points[0].Y) * i / (PointsAcross-1);
+					float ym2 = Points[3].Y + (float)(Points[2].Y - Points[3].Y) * i / (PointsAcross-1);
 
 					float x = xm1 + (xm2 - xm1) * i / (PointsAcross-1);
 					float y = ym1 + (ym2 - ym1) * j / (PointsHigh-1);
 
-					GpuVertices[at].Position.X = x / (float)dev.PresentationParameters.BackBufferWidth * 2f - 1;
-					GpuVertices[at].Position.Y = y / (float)dev.PresentationParameters.BackBufferHeight * -2f + 1;
+					GpuVertices[at].Position.X = x / dev.PresentationParameters.BackBufferWidth * 2f - 1;
+					GpuVertices[at].Position.Y = y / dev.PresentationParameters.BackBufferHeight * -2f + 1;
 					GpuVertices[at].Position.Z = 0f;
 
 					at++;
