@@ -116,8 +116,7 @@ namespace TaldaZa.Animation
 		{
 			if (DebugSize)
 			{
-				var dbrect = new PrimitiveRect(device, Position);
-				dbrect.Fill(Screen.SpriteBatch, null, Color.Blue);
+				new PrimitiveRect(device, Position).Fill(Screen.SpriteBatch, null, Color.Blue);
 			}
 			if (touchEffect == null || !UseTouchEffect)
 			{
