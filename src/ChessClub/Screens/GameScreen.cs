@@ -117,22 +117,22 @@ namespace ChessClub
             }
             else
             {
-                var ROpt = Configuration.ScreenWidth - BoardSize;
-                var COpt = Configuration.ScaleX(0.11);
-                var DOpt = Configuration.ScaleX(0.04);
+                var sideWidth = Configuration.ScreenWidth - BoardSize;
+                var clockWidth = Configuration.ScaleX(0.11);
+                var barHeight = Configuration.ScaleX(0.04);
 
                 _boardWidget.Position = new Rectangle(0, 0, BoardSize, BoardSize);
-                _topPlayerWidget.Position = new Rectangle(BoardSize, 0, ROpt - COpt, DOpt);
-                _topClockWidget.Position = new Rectangle(_topPlayerWidget.Position.Right, _topPlayerWidget.Position.Top, COpt, DOpt);
-                _topLineWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, _topPlayerWidget.Position.Bottom, ROpt, 1);
+                _topPlayerWidget.Position = new Rectangle(BoardSize, 0, sideWidth - clockWidth, barHeight);
+                _topClockWidget.Position = new Rectangle(_topPlayerWidget.Position.Right, _topPlayerWidget.Position.Top, clockWidth, barHeight);
+                _topLineWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, _topPlayerWidget.Position.Bottom, sideWidth, 1);
                 _touchWidget.Position = new Rectangle(0, 0, BoardSize, BoardSize);
                 _boardLineWidget.Position = new Rectangle(BoardSize - 1, 0, 2, Configuration.ScreenHeight);
-                _moveListWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, Configuration.ScreenHeight - DOpt, ROpt, DOpt);
-                _moveListLineWidget.Position = new Rectangle(_moveListWidget.Position.Left, _moveListWidget.Position.Top - 1, ROpt, 1);
-                _bottomPlayerWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, _moveListLineWidget.Position.Top - DOpt, _topPlayerWidget.Position.Width, DOpt);
-                _bottomClockWidget.Position = new Rectangle(_bottomPlayerWidget.Position.Right, _bottomPlayerWidget.Position.Top, _topClockWidget.Position.Width, DOpt);
-                _bottomLineWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, _bottomPlayerWidget.Position.Top - 1, ROpt, 1);
-                _textPanelWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, _topLineWidget.Position.Bottom, ROpt - 1, _bottomLineWidget.Position.Top - _topLineWidget.Position.Bottom);
+                _moveListWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, Configuration.ScreenHeight - barHeight, sideWidth, barHeight);
+                _moveListLineWidget.Position = new Rectangle(_moveListWidget.Position.Left, _moveListWidget.Position.Top - 1, sideWidth, 1);
+                _bottomPlayerWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, _moveListLineWidget.Position.Top - barHeight, _topPlayerWidget.Position.Width, barHeight);
+                _bottomClockWidget.Position = new Rectangle(_bottomPlayerWidget.Position.Right, _bottomPlayerWidget.Position.Top, _topClockWidget.Position.Width, barHeight);
+                _bottomLineWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, _bottomPlayerWidget.Position.Top - 1, sideWidth, 1);
+                _textPanelWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, _topLineWidget.Position.Bottom, sideWidth - 1, _bottomLineWidget.Position.Top - _topLineWidget.Position.Bottom);
             }
             _clearColor = App.Preferences.ChatBackgroundColor;
             _topPlayerWidget.BackgroundColor = App.Preferences.PlayerBackgroundColor;
