@@ -670,7 +670,7 @@ namespace ChessClub
                     var move = Viewing.Events[Viewing.EventsPlayed].Move;
                     var startWidget = _pieceWidgets[move.x1, move.y1];
                     var removeWidget = _pieceWidgets[move.x2, move.y2];
-                    GamePieceWidget rankWidget = null;
+                    GamePieceWidget rookWidget = null;
                     if (startWidget == null)
                     {
                         if (action == IncrementalMoveAction.AdvanceAlways)
@@ -691,10 +691,10 @@ namespace ChessClub
                         }
                         if (startWidget.Piece == ChessPieceType.King && 2 == Math.Abs(move.x2 - move.x1)) // castling
                         {
-                            var iRank = move.x2 == 2 ? 0 : 7;
-                            rankWidget = _pieceWidgets[iRank, move.y2]; // may be null if we process earlier move
-                            _pieceWidgets[iRank, move.y2] = null;
-                            _pieceWidgets[(move.x1 + move.x2) / 2, move.y2] = rankWidget;
+                            var rookFile = move.x2 == 2 ? 0 : 7;
+                            rookWidget = _pieceWidgets[rookFile, move.y2]; // may be null if we process earlier move
+                            _pieceWidgets[rookFile, move.y2] = null;
+                            _pieceWidgets[(move.x1 + move.x2) / 2, move.y2] = rookWidget;
                         }
                         _pieceWidgets[move.x1, move.y1] = null;
                         _pieceWidgets[move.x2, move.y2] = startWidget;
@@ -704,10 +704,10 @@ namespace ChessClub
                         var captureTime = TimeSpan.FromTicks(moveTime.Ticks / 4);
                         ScreenManager.ApplyAllActions(startWidget);
                         _animationDone = AnimationUtils.QueueParabolicMoveAction(startWidget, GetSquareRectangle(move.x2, move.y2, Viewing.Flip), start, moveTime);
-                        if (rankWidget != null)
+                        if (rookWidget != null)
                         {
-                            ScreenManager.ApplyAllActions(rankWidget);
-                            _animationDone = AnimationUtils.QueueParabolicMoveAction(rankWidget, GetSquareRectangle((move.x1 + move.x2) / 2, move.y2, Viewing.Flip), start + captureStart, moveTime);
+                            ScreenManager.ApplyAllActions(rookWidget);
+                            _animationDone = AnimationUtils.QueueParabolicMoveAction(rookWidget, GetSquareRectangle((move.x1 + move.x2) / 2, move.y2, Viewing.Flip), start + captureStart, moveTime);
                         }
                         if (removeWidget != null)
                         {
@@ -788,7 +788,7 @@ namespace ChessClub
             {
                 var move = Viewing.Events[Viewing.Events.Count - 1].Move;
                 var prevBoard = Viewing.GetBoardAtEvent(Viewing.Events.Count - 1);
-                var blackPlayer = Chess.OtherPlayer(Viewing.CurrentPlayer);
+                var movedPlayer = Chess.OtherPlayer(Viewing.CurrentPlayer);
                 var playerBySide = Viewing.Relationship == GameRelationship.PlayingWhite ? ChessPlayer.White
                                  : Viewing.Relationship == GameRelationship.PlayingBlack ? ChessPlayer.Black
                                  : ChessPlayer.None;
@@ -802,15 +802,15 @@ namespace ChessClub
                 }
                 if (isCapture)
                 {
-                    App.PlaySound(SoundEffectType.Capture, blackPlayer, playerBySide);
+                    App.PlaySound(SoundEffectType.Capture, movedPlayer, playerBySide);
                 }
                 if (isCastle)
                 {
-                    App.PlaySound(SoundEffectType.Castle, blackPlayer, playerBySide);
+                    App.PlaySound(SoundEffectType.Castle, movedPlayer, playerBySide);
                 }
                 else
                 {
-                    App.PlaySound(SoundEffectType.Move, blackPlayer, playerBySide);
+                    App.PlaySound(SoundEffectType.Move, movedPlayer, playerBySide);
                 }
             }
         }
