@@ -47,7 +47,7 @@ namespace ChessClub
 		 	: base ()
 		{
 			// -- manually control the frame rate, because we are bandwidth-limited and because the framework auto-adjust fails
-			TargetElapsedTime = TimeSpan.FromTicks (333333);
+			TargetElapsedTime = TimeSpan.FromTicks (TimeSpan.TicksPerSecond / FRAMES_PER_SECOND);
 
 			GraphicsDeviceManager = new GraphicsDeviceManager (this);
 			GraphicsDeviceManager.IsFullScreen = true;

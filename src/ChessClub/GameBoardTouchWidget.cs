@@ -134,7 +134,7 @@ namespace ChessClub
                 if (to != _from)
                 {
                     widget.Position = dropped;
-                    AnimationUtils.QueueParabolicMoveAction(widget, GameScreen.GetSquareRectangle(_from.ix, _from.iy, game.Flip), Screen.ScreenManager.FrameTime(1), TimeSpan.FromTicks(10000000 / 4));
+                    AnimationUtils.QueueParabolicMoveAction(widget, GameScreen.GetSquareRectangle(_from.ix, _from.iy, game.Flip), Screen.ScreenManager.FrameTime(1), TimeSpan.FromTicks(TimeSpan.TicksPerSecond / 4));
                     GameScreen.App.PlaySound(SoundEffectType.BadInput);
                 }
             }

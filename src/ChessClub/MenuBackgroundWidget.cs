@@ -223,12 +223,12 @@ namespace ChessClub
 
 			if (moving != null)
 			{
-				AnimationUtils.QueueParabolicMoveAction(moving, GetSquareRectangle(move.x2, move.y2), FrameTime(1), TimeSpan.FromTicks(10*1000*1000));
+				AnimationUtils.QueueParabolicMoveAction(moving, GetSquareRectangle(move.x2, move.y2), FrameTime(1), TimeSpan.FromTicks(TimeSpan.TicksPerSecond));
 			}
 
 			if (captured != null)
 			{
-				QueueAction(new RemoveWidgetAction(TimeSpan.FromTicks(Screen.ScreenManager.Now.Ticks + 5 * 1000 * 1000), captured));
+				QueueAction(new RemoveWidgetAction(TimeSpan.FromTicks(Screen.ScreenManager.Now.Ticks + TimeSpan.TicksPerSecond / 2), captured));
 			}
 
 			_pieces[move.x2, move.y2] = moving;
@@ -237,7 +237,7 @@ namespace ChessClub
 
 		protected TimeSpan pickNextMoveTime()
 		{
-			return TimeSpan.FromTicks(Screen.ScreenManager.Now.Ticks + 10 * 1000 * 1000);
+			return TimeSpan.FromTicks(Screen.ScreenManager.Now.Ticks + TimeSpan.TicksPerSecond);
 		}
 
 		protected void onChangedLayout()

@@ -699,7 +699,7 @@ namespace ChessClub
                         _pieceWidgets[move.x1, move.y1] = null;
                         _pieceWidgets[move.x2, move.y2] = startWidget;
                         var animationSpeed = Viewing.IsBullet ? 3 : 2;
-                        var moveTime = TimeSpan.FromTicks(10000000 / animationSpeed);
+                        var moveTime = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / animationSpeed);
                         var captureStart = TimeSpan.FromTicks(moveTime.Ticks / 2);
                         var captureTime = TimeSpan.FromTicks(moveTime.Ticks / 4);
                         ScreenManager.ApplyAllActions(startWidget);
