@@ -965,7 +965,7 @@ namespace ChessClub
                     }
                     if (App.Server.ServerType == ServerType.FICS)
                     {
-                        Viewing.AddText(App.Server.Identity, text, 5);
+                        Viewing.AddText(App.Server.Identity, text, ChessGame.ChatImportance);
                         IncrementalMove(IncrementalMoveAction.AdvanceToCurrent);
                     }
                     break;
@@ -973,7 +973,7 @@ namespace ChessClub
                     App.Server.CommandSendWhisper(text);
                     if (App.Server.ServerType == ServerType.FICS)
                     {
-                        Viewing.AddText(App.Server.Identity, text, 5);
+                        Viewing.AddText(App.Server.Identity, text, ChessGame.ChatImportance);
                         IncrementalMove(IncrementalMoveAction.AdvanceToCurrent);
                     }
                     break;
@@ -981,7 +981,7 @@ namespace ChessClub
                     App.Server.CommandSendWhisper(text);
                     if (App.Server.ServerType == ServerType.FICS)
                     {
-                        Viewing.AddText(App.Server.Identity, text, 5);
+                        Viewing.AddText(App.Server.Identity, text, ChessGame.ChatImportance);
                         IncrementalMove(IncrementalMoveAction.AdvanceToCurrent);
                     }
                     break;
