@@ -155,24 +155,24 @@ namespace ChessClub
                 case ChessPlayer.Black:
                     switch(piece)
                     {
-                        case ChessPieceType.Pawn: return VectorBoardPieces[6];
-                        case ChessPieceType.Knight: return VectorBoardPieces[7];
-                        case ChessPieceType.Bishop: return VectorBoardPieces[8];
-                        case ChessPieceType.Rook: return VectorBoardPieces[9];
-                        case ChessPieceType.Queen: return VectorBoardPieces[10];
-                        case ChessPieceType.King: return VectorBoardPieces[11];
+                        case ChessPieceType.Pawn: return VectorBoardPieces[(int)PieceImage.BlackPawn];
+                        case ChessPieceType.Knight: return VectorBoardPieces[(int)PieceImage.BlackKnight];
+                        case ChessPieceType.Bishop: return VectorBoardPieces[(int)PieceImage.BlackBishop];
+                        case ChessPieceType.Rook: return VectorBoardPieces[(int)PieceImage.BlackRook];
+                        case ChessPieceType.Queen: return VectorBoardPieces[(int)PieceImage.BlackQueen];
+                        case ChessPieceType.King: return VectorBoardPieces[(int)PieceImage.BlackKing];
                     }
                     break;
 
                 default:
                     switch(piece)
                     {
-                        case ChessPieceType.Pawn: return VectorBoardPieces[0];
-                        case ChessPieceType.Knight: return VectorBoardPieces[1];
-                        case ChessPieceType.Bishop: return VectorBoardPieces[2];
-                        case ChessPieceType.Rook: return VectorBoardPieces[3];
-                        case ChessPieceType.Queen: return VectorBoardPieces[4];
-                        case ChessPieceType.King: return VectorBoardPieces[5];
+                        case ChessPieceType.Pawn: return VectorBoardPieces[(int)PieceImage.WhitePawn];
+                        case ChessPieceType.Knight: return VectorBoardPieces[(int)PieceImage.WhiteKnight];
+                        case ChessPieceType.Bishop: return VectorBoardPieces[(int)PieceImage.WhiteBishop];
+                        case ChessPieceType.Rook: return VectorBoardPieces[(int)PieceImage.WhiteRook];
+                        case ChessPieceType.Queen: return VectorBoardPieces[(int)PieceImage.WhiteQueen];
+                        case ChessPieceType.King: return VectorBoardPieces[(int)PieceImage.WhiteKing];
                     }
                     break;
             }

@@ -229,7 +229,7 @@ namespace ChessClub
             pawn.Draw(SpriteBatch, _pawnPosition);
 
             // Draw an arrow
-            TextureCell arrow = App.Resources.PromoteArrows[Player == ChessPlayer.White ? 0 : 1];
+            TextureCell arrow = App.Resources.PromoteArrows[(int)(Player == ChessPlayer.White ? Resources.PromoteArrowImage.WhiteArrow : Resources.PromoteArrowImage.BlackArrow)];
             arrow.Draw(SpriteBatch, _arrowPosition);
 
             // Draw squares and pieces
