@@ -117,22 +117,22 @@ namespace ChessClub
             }
             else
             {
-                var ROpt = Configuration.ScreenWidth - BoardSize;
-                var COpt = Configuration.ScaleX(0.11);
-                var DOpt = Configuration.ScaleX(0.04);
+                var sideWidth = Configuration.ScreenWidth - BoardSize;
+                var clockWidth = Configuration.ScaleX(0.11);
+                var barHeight = Configuration.ScaleX(0.04);
 
                 _boardWidget.Position = new Rectangle(0, 0, BoardSize, BoardSize);
-                _topPlayerWidget.Position = new Rectangle(BoardSize, 0, ROpt - COpt, DOpt);
-                _topClockWidget.Position = new Rectangle(_topPlayerWidget.Position.Right, _topPlayerWidget.Position.Top, COpt, DOpt);
-                _topLineWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, _topPlayerWidget.Position.Bottom, ROpt, 1);
+                _topPlayerWidget.Position = new Rectangle(BoardSize, 0, sideWidth - clockWidth, barHeight);
+                _topClockWidget.Position = new Rectangle(_topPlayerWidget.Position.Right, _topPlayerWidget.Position.Top, clockWidth, barHeight);
+                _topLineWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, _topPlayerWidget.Position.Bottom, sideWidth, 1);
                 _touchWidget.Position = new Rectangle(0, 0, BoardSize, BoardSize);
                 _boardLineWidget.Position = new Rectangle(BoardSize - 1, 0, 2, Configuration.ScreenHeight);
-                _moveListWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, Configuration.ScreenHeight - DOpt, ROpt, DOpt);
-                _moveListLineWidget.Position = new Rectangle(_moveListWidget.Position.Left, _moveListWidget.Position.Top - 1, ROpt, 1);
-                _bottomPlayerWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, _moveListLineWidget.Position.Top - DOpt, _topPlayerWidget.Position.Width, DOpt);
-                _bottomClockWidget.Position = new Rectangle(_bottomPlayerWidget.Position.Right, _bottomPlayerWidget.Position.Top, _topClockWidget.Position.Width, DOpt);
-                _bottomLineWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, _bottomPlayerWidget.Position.Top - 1, ROpt, 1);
-                _textPanelWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, _topLineWidget.Position.Bottom, ROpt - 1, _bottomLineWidget.Position.Top - _topLineWidget.Position.Bottom);
+                _moveListWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, Configuration.ScreenHeight - barHeight, sideWidth, barHeight);
+                _moveListLineWidget.Position = new Rectangle(_moveListWidget.Position.Left, _moveListWidget.Position.Top - 1, sideWidth, 1);
+                _bottomPlayerWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, _moveListLineWidget.Position.Top - barHeight, _topPlayerWidget.Position.Width, barHeight);
+                _bottomClockWidget.Position = new Rectangle(_bottomPlayerWidget.Position.Right, _bottomPlayerWidget.Position.Top, _topClockWidget.Position.Width, barHeight);
+                _bottomLineWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, _bottomPlayerWidget.Position.Top - 1, sideWidth, 1);
+                _textPanelWidget.Position = new Rectangle(_topPlayerWidget.Position.Left, _topLineWidget.Position.Bottom, sideWidth - 1, _bottomLineWidget.Position.Top - _topLineWidget.Position.Bottom);
             }
             _clearColor = App.Preferences.ChatBackgroundColor;
             _topPlayerWidget.BackgroundColor = App.Preferences.PlayerBackgroundColor;
@@ -670,7 +670,7 @@ namespace ChessClub
                     var move = Viewing.Events[Viewing.EventsPlayed].Move;
                     var startWidget = _pieceWidgets[move.x1, move.y1];
                     var removeWidget = _pieceWidgets[move.x2, move.y2];
-                    GamePieceWidget rankWidget = null;
+                    GamePieceWidget rookWidget = null;
                     if (startWidget == null)
                     {
                         if (action == IncrementalMoveAction.AdvanceAlways)
@@ -691,23 +691,23 @@ namespace ChessClub
                         }
                         if (startWidget.Piece == ChessPieceType.King && 2 == Math.Abs(move.x2 - move.x1)) // castling
                         {
-                            var iRank = move.x2 == 2 ? 0 : 7;
-                            rankWidget = _pieceWidgets[iRank, move.y2]; // may be null if we process earlier move
-                            _pieceWidgets[iRank, move.y2] = null;
-                            _pieceWidgets[(move.x1 + move.x2) / 2, move.y2] = rankWidget;
+                            var rookFile = move.x2 == 2 ? 0 : 7;
+                            rookWidget = _pieceWidgets[rookFile, move.y2]; // may be null if we process earlier move
+                            _pieceWidgets[rookFile, move.y2] = null;
+                            _pieceWidgets[(move.x1 + move.x2) / 2, move.y2] = rookWidget;
                         }
                         _pieceWidgets[move.x1, move.y1] = null;
                         _pieceWidgets[move.x2, move.y2] = startWidget;
                         var animationSpeed = Viewing.IsBullet ? 3 : 2;
-                        var moveTime = TimeSpan.FromTicks(10000000 / animationSpeed);
+                        var moveTime = TimeSpan.FromTicks(TimeSpan.TicksPerSecond / animationSpeed);
                         var captureStart = TimeSpan.FromTicks(moveTime.Ticks / 2);
                         var captureTime = TimeSpan.FromTicks(moveTime.Ticks / 4);
                         ScreenManager.ApplyAllActions(startWidget);
                         _animationDone = AnimationUtils.QueueParabolicMoveAction(startWidget, GetSquareRectangle(move.x2, move.y2, Viewing.Flip), start, moveTime);
-                        if (rankWidget != null)
+                        if (rookWidget != null)
                         {
-                            ScreenManager.ApplyAllActions(rankWidget);
-                            _animationDone = AnimationUtils.QueueParabolicMoveAction(rankWidget, GetSquareRectangle((move.x1 + move.x2) / 2, move.y2, Viewing.Flip), start + captureStart, moveTime);
+                            ScreenManager.ApplyAllActions(rookWidget);
+                            _animationDone = AnimationUtils.QueueParabolicMoveAction(rookWidget, GetSquareRectangle((move.x1 + move.x2) / 2, move.y2, Viewing.Flip), start + captureStart, moveTime);
                         }
                         if (removeWidget != null)
                         {
@@ -788,7 +788,7 @@ namespace ChessClub
             {
                 var move = Viewing.Events[Viewing.Events.Count - 1].Move;
                 var prevBoard = Viewing.GetBoardAtEvent(Viewing.Events.Count - 1);
-                var blackPlayer = Chess.OtherPlayer(Viewing.CurrentPlayer);
+                var movedPlayer = Chess.OtherPlayer(Viewing.CurrentPlayer);
                 var playerBySide = Viewing.Relationship == GameRelationship.PlayingWhite ? ChessPlayer.White
                                  : Viewing.Relationship == GameRelationship.PlayingBlack ? ChessPlayer.Black
                                  : ChessPlayer.None;
@@ -802,15 +802,15 @@ namespace ChessClub
                 }
                 if (isCapture)
                 {
-                    App.PlaySound(SoundEffectType.Capture, blackPlayer, playerBySide);
+                    App.PlaySound(SoundEffectType.Capture, movedPlayer, playerBySide);
                 }
                 if (isCastle)
                 {
-                    App.PlaySound(SoundEffectType.Castle, blackPlayer, playerBySide);
+                    App.PlaySound(SoundEffectType.Castle, movedPlayer, playerBySide);
                 }
                 else
                 {
-                    App.PlaySound(SoundEffectType.Move, blackPlayer, playerBySide);
+                    App.PlaySound(SoundEffectType.Move, movedPlayer, playerBySide);
                 }
             }
         }
@@ -965,7 +965,7 @@ namespace ChessClub
                     }
                     if (App.Server.ServerType == ServerType.FICS)
                     {
-                        Viewing.AddText(App.Server.Identity, text, 5);
+                        Viewing.AddText(App.Server.Identity, text, ChessGame.ChatImportance);
                         IncrementalMove(IncrementalMoveAction.AdvanceToCurrent);
                     }
                     break;
@@ -973,7 +973,7 @@ namespace ChessClub
                     App.Server.CommandSendWhisper(text);
                     if (App.Server.ServerType == ServerType.FICS)
                     {
-                        Viewing.AddText(App.Server.Identity, text, 5);
+                        Viewing.AddText(App.Server.Identity, text, ChessGame.ChatImportance);
                         IncrementalMove(IncrementalMoveAction.AdvanceToCurrent);
                     }
                     break;
@@ -981,7 +981,7 @@ namespace ChessClub
                     App.Server.CommandSendWhisper(text);
                     if (App.Server.ServerType == ServerType.FICS)
                     {
-                        Viewing.AddText(App.Server.Identity, text, 5);
+                        Viewing.AddText(App.Server.Identity, text, ChessGame.ChatImportance);
                         IncrementalMove(IncrementalMoveAction.AdvanceToCurrent);
                     }
                     break;
