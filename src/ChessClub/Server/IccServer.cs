@@ -238,60 +238,60 @@ namespace ChessClub
 					if(Misc.LineBegins(text, "That concludes this lecture.")) {
 						text = Strings.FinishedLectureIcc;
 					}
-					return 20;
+					return ChessGame.LectureImportance;
 				}
 				else if(lower == "puzzlebot") {
 					if(Misc.LineBegins(text, "To solve the next problem type ")) {
-						return 0;
+						return ChessGame.Squelch;
 					}
 					else if(text == "There is a better move.") {
-						return -1;
+						return ChessGame.Announce;
 					}
 					else if(Misc.LineContains(text, "wrong moves and needed")) {
-						return 0;
+						return ChessGame.Squelch;
 					}
 					else if(Misc.LineBegins(text, "You solved ")) {
 						OnEventFinishedPuzzle();
-						return 0;
+						return ChessGame.Squelch;
 					}
 					else if(Misc.LineBegins(text, "This is ")) {
-						return 0;
+						return ChessGame.Squelch;
 					}
 					else if(Misc.LineBegins(text, "try ")) {
 						text = "Hint: " + text;
-						return -1;
+						return ChessGame.Announce;
 					}
 					else if(Misc.LineContains(text, "no hint available")) {
-						return -1;
+						return ChessGame.Announce;
 					}
 					else {
-						return 1000;
+						return ChessGame.RetitleImportance;
 					}
 				}
 				else if(lower == "endgamebot") {
 					if(Misc.LineBegins(text, "Hello from endgamebot.")) {
-						return 0;
+						return ChessGame.Squelch;
 					}
 					else if(Misc.LineBegins(text, "You mated in ")) {
-						return 0;
+						return ChessGame.Squelch;
 					}
 					else if(Misc.LineBegins(text, "You drew in ")) {
-						return 0;
+						return ChessGame.Squelch;
 					}
 					else if(Misc.LineBegins(text, "Stalemate")) {
 						OnEventFinishedEndgame(false);
-						return 0;
+						return ChessGame.Squelch;
 					}
 					else if(Misc.LineBegins(text, "To play again type")) {
 						OnEventFinishedEndgame(true);
-						return 0;
+						return ChessGame.Squelch;
 					}
 					else if(Misc.LineContains(text, "this position is drawn")) {
 						OnEventFinishedEndgame(false);
-						return 0;
+						return ChessGame.Squelch;
 					}
 					else {
-						return 1000;
+						return ChessGame.RetitleImportance;
 					}
 				}
 			}

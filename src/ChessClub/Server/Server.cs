@@ -341,7 +341,7 @@ namespace ChessClub
 			if(Goal == Goal.Puzzle && !IsGoalFinished) {
 				if(VisibleGame != null) {
 					VisibleGame.Relationship = GameRelationship.Unrelated;
-					VisibleGame.AddText(null, Strings.FinishedPuzzle, 1);
+					VisibleGame.AddText(null, Strings.FinishedPuzzle, ChessGame.BotImportance);
 					App.GameScreen.TapAction = TapAction.RestartPuzzle;
 					App.GameScreen.IncrementalMove(IncrementalMoveAction.AdvanceToCurrent);
 				}
@@ -354,10 +354,10 @@ namespace ChessClub
 				if(VisibleGame != null) {
 					VisibleGame.Relationship = GameRelationship.Unrelated;
 					if(success) {
-						VisibleGame.AddText(null, Strings.FinishedEndgameSuccess, 1);
+						VisibleGame.AddText(null, Strings.FinishedEndgameSuccess, ChessGame.BotImportance);
 					}
 					else {
-						VisibleGame.AddText(null, Strings.FinishedEndgameFail, 1);
+						VisibleGame.AddText(null, Strings.FinishedEndgameFail, ChessGame.BotImportance);
 					}
 					App.GameScreen.IncrementalMove(IncrementalMoveAction.AdvanceToCurrent);
 					App.GameScreen.TapAction = TapAction.RestartEndgame;
@@ -427,13 +427,13 @@ namespace ChessClub
 		protected virtual int filterGameText(Server.GameTextType type, string from, ref string text)
 		{
 			if(type == Server.GameTextType.System) {
-				return 1;
+				return ChessGame.BotImportance;
 			}
 			else if(type == Server.GameTextType.Shout) {
-				return !App.Preferences.ShowShout ? 0 : 5;
+				return !App.Preferences.ShowShout ? ChessGame.Squelch : ChessGame.ChatImportance;
 			}
 			else {
-				return !App.Preferences.ShowChat ? 0 : 5;
+				return !App.Preferences.ShowChat ? ChessGame.Squelch : ChessGame.ChatImportance;
 			}
 		}
 		protected void showActiveGame()
